@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using UnityEngine;
 using VallaNex;
-using VallaNex.Easing;
+using static VallaNex.Easing;
 
 /// <summary>
 /// Shows the reward chest model for a race result and idles it with a gentle wobble until it is

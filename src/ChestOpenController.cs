@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using UnityEngine;
 using VallaNex;
-using VallaNex.Easing;
+using static VallaNex.Easing;
 using UnityEngine.UI;
 using TMPro;
 

@@ -1,6 +1,6 @@
 using UnityEngine;
 using VallaNex;
-using VallaNex.Easing;
+using static VallaNex.Easing;
 using TMPro;
 using UnityEngine.SceneManagement;
 using BayatGames;

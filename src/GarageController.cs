@@ -1,7 +1,7 @@
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using VallaNex;
-using VallaNex.Easing;
+using static VallaNex.Easing;
 using TMPro;
 
 /// <summary>

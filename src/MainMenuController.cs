@@ -1,7 +1,7 @@
 using UnityEngine;
 using UnityEngine.UI;
 using VallaNex;
-using VallaNex.Easing;
+using static VallaNex.Easing;
 using SimpleJson;
 
 public class MainMenuController : BaseMenuController

@@ -5,7 +5,7 @@ using SimpleJson;
 
 using UnityEngine;
 using VallaNex;
-using VallaNex.Easing;
+using static VallaNex.Easing;
 
 /// <summary>
 /// Keeps the current position in a tree of menu states and opens menus after a short delay so the

@@ -2,7 +2,7 @@ using System.Text;
 using TMPro;
 using UnityEngine;
 using VallaNex;
-using VallaNex.Easing;
+using static VallaNex.Easing;
 using VallaNex.MoonShine.Car;
 
 /// <summary>

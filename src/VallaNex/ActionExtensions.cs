@@ -55,7 +55,7 @@ namespace VallaNex
         /// ActionFunc sets its duration to zero, so how often updateAction is called depends on how
         /// Action handles a zero duration.
         /// </summary>
-        public static Action Func(this ActionHandler handler, GameObject target, Action<GameObject> activationAction, Action<GameObject, float> updateAction)
+        public static Action Func(this ActionHandler handler, GameObject target, Action<GameObject> activationAction, Action<GameObject, float> updateAction = null)
         {
             return handler.AddAction( new ActionFunc(target, activationAction, updateAction) );
         }
@@ -196,7 +196,7 @@ namespace VallaNex
             return handler.AddAction( new ActionFadeTo(target, startAlpha, targetAlpha, duration, easing) );
         }
 
-        public static Action Func(this Action handler, GameObject target, Action<GameObject> activationAction, Action<GameObject, float> updateAction)
+        public static Action Func(this Action handler, GameObject target, Action<GameObject> activationAction, Action<GameObject, float> updateAction = null)
         {
             return handler.AddAction( new ActionFunc(target, activationAction, updateAction) );
         }
