@@ -47,7 +47,7 @@ public static class ProfileHelper
         }
     }
 
-    public static void SetObject(string key, object obj, bool isRootObject)
+    public static void SetObject(string key, object obj, bool isRootObject = true)
     {
         var profile = Profile.GetProfile();
 

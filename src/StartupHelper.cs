@@ -224,14 +224,14 @@ public class StartupHelper : MonoBehaviour
         ProfileHelper.SetObject("facebook", id);
 
         // The flag defaults to 1 when unset. While it reads 1, logging in tries to switch to the
-        // server account linked to this id. Otherwise only friends are synced.
+        // server account linked to this id; a successful switch sets it to 0, so later logins only sync friends.
         if (PlayerPrefs.GetInt("first_fb_login", 1) == 1)
         {
             ChangeAccount(id, null, ok =>
             {
                 if (ok)
                 {
-                    PlayerPrefs.SetInt("first_fb_login", 1);
+                    PlayerPrefs.SetInt("first_fb_login", 0);
                     PlayerPrefs.Save();
                 }
             });
@@ -259,7 +259,7 @@ public class StartupHelper : MonoBehaviour
                 }
                 if (ok)
                 {
-                    PlayerPrefs.SetInt("first_social_login", 1);
+                    PlayerPrefs.SetInt("first_social_login", 0);
                     PlayerPrefs.Save();
                 }
             });
