@@ -226,6 +226,12 @@ public class GhostRecorder : MonoBehaviour {
         }
     }
 
+    // After a ghost view, back to the menu as UI.Exit does.
+    void BackToMenu() {
+        Time.timeScale = 1.0f;
+        Application.LoadLevel("mainmenu");
+    }
+
     bool finished = false;
     void FixedUpdate() {
         if (mode == GhostMode.None) {

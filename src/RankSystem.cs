@@ -153,7 +153,7 @@ public class RankSystem : Photon.MonoBehaviour
 						ReceiveScore(score, placement);
 					}
 
-					ResultsHelper.Instance.SetScore(device, score);
+					ResultsScreen.Instance.SetScore(device, score);
 
 
 					placement++;
