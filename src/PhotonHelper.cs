@@ -1,6 +1,7 @@
 using UnityEngine;
 using System.Collections;
 using ExitGames.Client.Photon;
+using Hashtable = ExitGames.Client.Photon.Hashtable;
 
 /// <summary>
 /// Owns the Photon connection, rank-widening matchmaking, custom race rooms and a data-silence
