@@ -157,7 +157,7 @@ public class CarEffectsController : MonoBehaviour
             {
               // On surfaces other than the DirtShit type, 4 in 10 candidate emissions are dropped,
               // so only that surface throws the full amount of dust.
-              if(trackData[i].type != TrackPartType.DirtShit && Random.Range(0, 10) > 5) continue;
+              if(trackData[i].type != TrackType.OFFROAD && Random.Range(0, 10) > 5) continue;
               p.position = tire.contact.point + groundParticleOffset;
               p.velocity = carVelocity * 0.2f;
               float t = Random.Range(0.3f, 0.4f);

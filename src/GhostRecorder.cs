@@ -169,7 +169,7 @@ public class GhostRecorder : MonoBehaviour {
         }
 
         if (upgradeData != null) {
-            car.SetUpgrades(CarProperties.Values.DeSerialize(upgradeData));
+            car.SetUpgrades((CarProperties.Values) CarProperties.Values.DeSerialize(upgradeData));
         }
     }
 

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using UnityEngine;
-using VallaNex.MoonShine.Car;
 
 /// <summary>
 /// Draws a strip of tire marks behind one tire while the car drifts or after a landing; keeps at

@@ -3,7 +3,6 @@ using TMPro;
 using UnityEngine;
 using VallaNex;
 using static VallaNex.Easing;
-using VallaNex.MoonShine.Car;
 
 /// <summary>
 /// Race HUD: lap, time, position, ping, end-of-race warning, results and spectator switching.

@@ -1,0 +1,7 @@
+// Where a car's steering and boost come from.
+public enum ControlType {
+    Touch,
+    Keyboard,
+    Gamepad,
+    AI
+}
