@@ -287,8 +287,9 @@ public class ShadowVolumeGenerator : MonoBehaviour {
 		}
 
 		// A temporary collider of the merged caster lets the hole test ask whether a region faces
-		// the caster. It is destroyed before the object's colliders are turned back on.
-		MeshCollider col = gameObject.AddComponent<MeshCollider> ();
+		// the caster. It sits on its own object at the origin, as the merged mesh is already in
+		// world space, and is destroyed before the object's colliders are turned back on.
+		MeshCollider col = new GameObject ().AddComponent<MeshCollider> ();
 		col.sharedMesh = casterMesh;
 
 		debugLines.Clear ();
@@ -341,7 +342,7 @@ public class ShadowVolumeGenerator : MonoBehaviour {
 				}
 			}
 		}
-		DestroyImmediate (col);
+		DestroyImmediate (col.gameObject);
 		triangleMesh = new TriangleNet.Mesh ();
 		triangleMesh.Triangulate (inputG);
 		CreateShadowMesh ();

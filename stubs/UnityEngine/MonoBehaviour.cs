@@ -176,6 +176,12 @@ namespace UnityEngine {
 			foreach (var d in destroyQueue.Where(d => d.time <= Time.time).ToList()) { destroyQueue.Remove(d); Object.DestroyNow(d.obj); }
 		}
 
+		// The editor's gizmo pass: every live behaviour's OnDrawGizmos, into a cleared Gizmos.lines.
+		public static void DrawGizmos() {
+			Gizmos.lines.Clear();
+			foreach (var b in Live()) b.Call("OnDrawGizmos");
+		}
+
 		public static void Run(int frames) { for (int i = 0; i < frames; i++) Frame(); }
 		public static bool RunUntil(Func<bool> condition, float seconds) {
 			for (float end = Time.unscaledTime + seconds; Time.unscaledTime < end;) { if (condition()) return true; Frame(); }

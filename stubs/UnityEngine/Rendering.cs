@@ -200,9 +200,11 @@ namespace UnityEngine {
 		public static void Blit(Texture source, RenderTexture dest, Material mat) { }
 	}
 
+	// Keeps the lines of the last gizmo pass (Engine.DrawGizmos) instead of drawing them.
 	public static class Gizmos {
 		public static Color color = Color.white;
-		public static void DrawLine(Vector3 from, Vector3 to) { }
+		public static readonly List<(Vector3 from, Vector3 to, Color color)> lines = new List<(Vector3, Vector3, Color)>();
+		public static void DrawLine(Vector3 from, Vector3 to) { lines.Add((from, to, color)); }
 	}
 
 	public static class GUI {
