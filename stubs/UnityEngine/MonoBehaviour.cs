@@ -152,6 +152,7 @@ namespace UnityEngine {
 			frameStart?.Invoke();
 			Application.FinishLevelLoad();
 
+			StartPending();
 			fixedAccumulator += Time.frameDelta;
 			while (fixedAccumulator >= Time.fixedDeltaTime && Time.fixedDeltaTime > 0) {
 				fixedAccumulator -= Time.fixedDeltaTime;
@@ -161,7 +162,7 @@ namespace UnityEngine {
 				Time.inFixed = false;
 				foreach (var b in Live()) foreach (var c in b.coroutines.ToList()) c.Step(new WaitForFixedUpdate());
 			}
-			foreach (var b in Live()) if (!b.started) { b.started = true; b.Call("Start"); }
+			StartPending();
 			foreach (var b in Live()) b.Call("Update");
 			foreach (var inv in invokes.Where(i => i.time <= Time.time).ToList()) {
 				if (inv.target.destroyed) { invokes.Remove(inv); continue; }
@@ -175,6 +176,8 @@ namespace UnityEngine {
 				foreach (var c in b.coroutines.ToList()) { c.Step(new WaitForEndOfFrame()); if (c.done) b.coroutines.Remove(c); }
 			foreach (var d in destroyQueue.Where(d => d.time <= Time.time).ToList()) { destroyQueue.Remove(d); Object.DestroyNow(d.obj); }
 		}
+
+		static void StartPending() { foreach (var b in Live()) if (!b.started) { b.started = true; b.Call("Start"); } }
 
 		public static void Run(int frames) { for (int i = 0; i < frames; i++) Frame(); }
 		public static bool RunUntil(Func<bool> condition, float seconds) {
