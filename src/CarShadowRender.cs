@@ -128,6 +128,14 @@ public class CarShadowRender : MonoBehaviour {
             return;
         }
 
+        // Items of destroyed cars are dropped, their shadow models with them.
+        for (int i = items.Count - 1; i >= 0; i--) {
+            if (items[i].shadowRenderer == null) {
+                Destroy(items[i].shadowMesh.gameObject);
+                items.RemoveAt(i);
+            }
+        }
+
         // A change in car count rebuilds the texture so the grid fits the new number.
         if (prevCount != items.Count) {
             DestroyTexture();

@@ -163,7 +163,7 @@ namespace UnityEngine {
 				foreach (var b in Live()) foreach (var c in b.coroutines.ToList()) c.Step(new WaitForFixedUpdate());
 			}
 			StartPending();
-			foreach (var b in Live()) b.Call("Update");
+			foreach (var b in Live()) if (b.started) b.Call("Update");
 			foreach (var inv in invokes.Where(i => i.time <= Time.time).ToList()) {
 				if (inv.target.destroyed) { invokes.Remove(inv); continue; }
 				if (inv.repeat < 0) invokes.Remove(inv); else inv.time += Mathf.Max(inv.repeat, 0.0001f);
@@ -177,7 +177,9 @@ namespace UnityEngine {
 			foreach (var d in destroyQueue.Where(d => d.time <= Time.time).ToList()) { destroyQueue.Remove(d); Object.DestroyNow(d.obj); }
 		}
 
-		static void StartPending() { foreach (var b in Live()) if (!b.started) { b.started = true; b.Call("Start"); } }
+		// A behaviour whose object is destroyed this frame (e.g. by its own Awake) never starts.
+		static void StartPending() { foreach (var b in Live()) if (!b.started && !Doomed(b)) { b.started = true; b.Call("Start"); } }
+		static bool Doomed(MonoBehaviour b) { return destroyQueue.Any(d => d.time <= Time.time && (d.obj == b || d.obj is GameObject g && b.transform.IsChildOf(g.transform))); }
 
 		// The editor's gizmo pass: every live behaviour's OnDrawGizmos, into a cleared Gizmos.lines.
 		public static void DrawGizmos() {
