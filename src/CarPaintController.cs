@@ -57,7 +57,9 @@ public class CarPaintController : BaseMenuController {
             });
 
             // Commits the skin, then refreshes every button so only the new one shows as selected.
+            // PaintItemController's listener has bought it first; an unbought skin is not applied.
             paintItemController.useButton.GetComponent<Button> ().onClick.AddListener (() => {
+                if (!paintItemController.purchased) return;
                 car.SetSkin (index);
                 carPreview.UpdateCar (car.prefabName, index);
                 UpdateButtons ();

@@ -121,13 +121,13 @@ public class ChestRandomizationManager : MonoBehaviour {
             json["partType"] = (int)newPart.part;
             json["isNew"] = (newPart.isNew) ? 1 : 0;
             json["carUnlocked"] = (newPart.carUnlocked) ? 1 : 0;
-            json["boosted"] = (boosted) ? 1 : 0;
         }else{
             // Random.Range with int bounds excludes max, so +1 makes premiumMax reachable.
             int max = Random.Range(def.premiumMin, def.premiumMax+1);
             CurrencyManager.Instance.UpdateCurrency(CurrencyManager.CurrencyType.HARD, max);
             json["premiumGiven"] = max;
         }
+        json["boosted"] = (boosted) ? 1 : 0;
 
         int gold = Random.Range(def.goldMin, def.goldMax+1);
         CurrencyManager.Instance.UpdateCurrency(CurrencyManager.CurrencyType.SOFT, gold);

@@ -2,10 +2,8 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 
-/// <summary>
-/// Timed charges (the chest boosts) that come back one per period up to a maximum. The charges and
-/// the start of the running period live in CloudPlayerPrefs, so they survive a restart.
-/// </summary>
+// Timed charges (the chest boosts) that come back one per period up to a maximum. The charges and
+// the start of the running period live in CloudPlayerPrefs, so they survive a restart.
 public class IntervalManager : MonoBehaviour {
     [Serializable]
     public class Interval {

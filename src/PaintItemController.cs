@@ -2,10 +2,8 @@ using UnityEngine;
 using UnityEngine.UI;
 using TMPro;
 
-/// <summary>
-/// One skin in the paint menu. An unbought skin shows its price and its use button buys it; the
-/// button can't be pressed while the skin is unaffordable, so the skin is not applied.
-/// </summary>
+// One skin in the paint menu. An unbought skin shows its price and its use button buys it; the
+// paint menu applies the skin only once it is bought.
 public class PaintItemController : MonoBehaviour {
     public Graphic PaintImage;
     public GameObject previewButton;

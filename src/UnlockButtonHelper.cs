@@ -31,7 +31,7 @@ public class UnlockButtonHelper : ButtonHelper
         GetComponent<UnityEngine.UI.Button>().interactable = !active;
         priceTag.SetActive(!active);
         checkIcon.SetActive(active);
-        priceTag.GetComponentInChildren<TextMeshProUGUI>().text = cost.ToString();
+        priceTag.GetComponentInChildren<TextMeshProUGUI>(true).text = cost.ToString();
 
         if (active)
         {

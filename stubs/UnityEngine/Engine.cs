@@ -116,7 +116,8 @@ namespace UnityEngine {
 	public static class Screen {
 		public static int width = 1280, height = 720;
 		public static bool fullScreen = true;
-		public static Resolution currentResolution { get { return new Resolution { width = width, height = height, refreshRate = 60 }; } }
+		// The display's own mode, which SetResolution (the game's render size) leaves alone.
+		public static Resolution currentResolution { get { return new Resolution { width = 1280, height = 720, refreshRate = 60 }; } }
 		public static void SetResolution(int w, int h, bool full) { width = w; height = h; fullScreen = full; }
 	}
 

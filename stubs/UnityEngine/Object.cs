@@ -147,7 +147,7 @@ namespace UnityEngine {
 	public class GameObject : Object {
 		internal readonly List<Component> components = new List<Component>();
 		internal bool activeSelfFlag = true;
-		internal bool activeFlag;
+		internal bool activeFlag, notified;
 		public Transform transform { get; private set; }
 		public string tag = "Untagged";
 		public int layer;
@@ -163,7 +163,7 @@ namespace UnityEngine {
 			transform = new Transform();
 			Attach(transform);
 			Engine.objects.Add(this);
-			if (live) activeFlag = true;
+			if (live) activeFlag = notified = true;
 		}
 
 		internal void Attach(Component c) { c.gameObject = this; components.Add(c); }
@@ -186,17 +186,24 @@ namespace UnityEngine {
 			RefreshActive(transform);
 		}
 
+		// The whole subtree takes its new state first, then its scripts hear of it (a parent's Awake sees its children active), unless a script changed it back meanwhile.
 		internal static void RefreshActive(Transform t) {
-			Transform p = t.parentT;
-			bool active = t.gameObject.activeSelfFlag && (p == null || p.gameObject.activeFlag);
-			GameObject go = t.gameObject;
-			if (go.activeFlag != active) {
-				go.activeFlag = active;
+			var changed = new List<GameObject>();
+			Mark(t, changed);
+			foreach (var go in changed) {
+				if (go.activeFlag == go.notified) continue;
+				bool active = go.notified = go.activeFlag;
 				foreach (var c in go.components.ToList())
 					if (c is MonoBehaviour mb) { if (active) mb.Activate(); else mb.Deactivate(); }
 					else if (c is Behaviour b && b.enabledFlag) b.OnEnabledChanged(active);
 			}
-			foreach (var child in t.children.ToList()) RefreshActive(child);
+		}
+		static void Mark(Transform t, List<GameObject> changed) {
+			Transform p = t.parentT;
+			GameObject go = t.gameObject;
+			bool active = go.activeSelfFlag && (p == null || p.gameObject.activeFlag);
+			if (go.activeFlag != active) { go.activeFlag = active; changed.Add(go); }
+			foreach (var child in t.children.ToList()) Mark(child, changed);
 		}
 
 		public T AddComponent<T>() where T : Component { return (T)AddComponent(typeof(T)); }
