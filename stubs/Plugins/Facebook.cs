@@ -21,8 +21,9 @@ namespace Facebook.Unity {
 	}
 
 	public static class FB {
-		// Test switch: the account the login dialog signs in as; null means the user cancels.
-		public static string TestUserId;
+		static string testUserId;
+		// Test switch: the account the login dialog signs in as (null: the user cancels); setting it signs the current account out.
+		public static string TestUserId { get { return testUserId; } set { testUserId = value; AccessToken.CurrentAccessToken = null; } }
 		public static bool IsInitialized { get; private set; }
 		public static bool IsLoggedIn { get { return AccessToken.CurrentAccessToken != null; } }
 
@@ -36,11 +37,12 @@ namespace Facebook.Unity {
 			callback?.Invoke(new Result { AccessToken = AccessToken.CurrentAccessToken, Cancelled = TestUserId == null });
 		}
 
-		// The stand-in's graph knows the signed-in user and no friends or pictures.
+		// The stand-in's graph knows the signed-in user, no friends, and a blank picture for every user.
 		public static void API(string query, HttpMethod method, FacebookDelegate<IGraphResult> callback = null, IDictionary<string, string> formData = null) {
 			var r = new Result();
 			if (!IsLoggedIn) r.Error = "Not logged in";
 			else if (query == "/me/friends") r.RawResult = "{\"data\":[]}";
+			else if (query.EndsWith("/picture?type=large")) r.Texture = new Texture2D(200, 200);
 			else r.Error = "No data for " + query;
 			callback?.Invoke(r);
 		}
@@ -50,7 +52,7 @@ namespace Facebook.Unity {
 			public string RawResult { get; set; }
 			public bool Cancelled { get; set; }
 			public AccessToken AccessToken { get; set; }
-			public Texture2D Texture { get { return null; } }
+			public Texture2D Texture { get; set; }
 		}
 	}
 }

@@ -45,7 +45,10 @@ namespace UnityEngine {
 			waiting = null;
 			while (stack.Count > 0) {
 				IEnumerator top = stack.Peek();
-				if (!top.MoveNext()) { stack.Pop(); continue; }
+				bool more;
+				// As in the engine, an exception ends the coroutine and is logged; the frame goes on.
+				try { more = top.MoveNext(); } catch (Exception e) { Debug.LogException(e); break; }
+				if (!more) { stack.Pop(); continue; }
 				object y = top.Current;
 				if (y is WaitForSeconds w) { waiting = w; waitUntil = Time.time + w.seconds; return; }
 				if (y is IEnumerator nested) { stack.Push(nested); continue; }
@@ -171,6 +174,7 @@ namespace UnityEngine {
 			foreach (var b in behaviours.ToList().Where(b => !b.destroyed && b.gameObject.activeInHierarchy))
 				foreach (var c in b.coroutines.ToList()) { c.Step(null); if (c.done) b.coroutines.Remove(c); }
 			foreach (var b in Live()) b.Call("LateUpdate");
+			foreach (var b in Live()) b.Call("OnGUI");
 			foreach (var b in behaviours.ToList().Where(b => !b.destroyed && b.gameObject.activeInHierarchy))
 				foreach (var c in b.coroutines.ToList()) { c.Step(new WaitForEndOfFrame()); if (c.done) b.coroutines.Remove(c); }
 			foreach (var d in destroyQueue.Where(d => d.time <= Time.time).ToList()) { destroyQueue.Remove(d); Object.DestroyNow(d.obj); }

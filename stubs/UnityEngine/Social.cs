@@ -19,9 +19,11 @@ namespace UnityEngine.SocialPlatforms {
 
 namespace UnityEngine {
 	public static class Social {
-		// Test switch: the platform account that Authenticate signs in as; null means sign-in fails.
-		public static string TestUserId, TestUserName;
-		public static ILocalUser localUser { get; } = new LocalUser();
+		static string testUserId;
+		// Test switch: the platform account that Authenticate signs in as (null: sign-in fails); setting it signs the current user out.
+		public static string TestUserId { get { return testUserId; } set { testUserId = value; localUser = new LocalUser(); } }
+		public static string TestUserName;
+		public static ILocalUser localUser { get; private set; } = new LocalUser();
 
 		// The platform stand-in has no pictures: profiles come back without an image.
 		public static void LoadUsers(string[] userIds, Action<IUserProfile[]> callback) { callback(userIds.Select(id => (IUserProfile)new UserProfile { id = id }).ToArray()); }

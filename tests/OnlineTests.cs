@@ -1,0 +1,198 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using Facebook.Unity;
+using SimpleJson;
+using UnityEngine;
+using Xunit;
+
+// The online jobs through the start (GameSetup.Build) against the backend stand-in on a free loopback port.
+public class OnlineTests : GameTest
+{
+	readonly int port = BackendServer.FreePort();
+	BackendServer server;
+
+	public override void Dispose() {
+		base.Dispose();
+		server?.Stop();
+		FB.TestUserId = null;
+	}
+
+	void StartServer() {
+		server = new BackendServer();
+		server.Start(port);
+	}
+
+	// The online code counts its retries and timeout in real time, so frames run against the wall clock here.
+	static bool Wait(Func<bool> done, double seconds = 20) {
+		var clock = Stopwatch.StartNew();
+		do {
+			Engine.Frame();
+			Thread.Sleep(2);
+		} while (!done() && clock.Elapsed.TotalSeconds < seconds);
+		return done();
+	}
+
+	// A start of the game; a new save folder is a phone where it was just installed.
+	void Boot(string device = null, string folder = null) {
+		Engine.Reset();
+		Application.persistentDataPath = folder ?? Path.Combine(Path.GetTempPath(), "game-tests", Guid.NewGuid().ToString("N"));
+		Profile.Clear();
+		if (device != null)
+			PlayerPrefs.SetString("backend_device", device);
+		GameSetup.Build("http://127.0.0.1:" + port);
+	}
+
+	void BootAndLogin(string device = null) {
+		Boot(device);
+		Assert.True(Wait(() => Backend.HasLoggedIn && !ProfileHelper.HasChanged));
+	}
+
+	static T Result<T>(Action<Action<T>> request) where T : class {
+		T result = null;
+		request(r => result = r);
+		Assert.True(Wait(() => result != null));
+		return result;
+	}
+
+	static bool Ok(Action<Action<bool>> request) {
+		bool? ok = null;
+		request(r => ok = r);
+		Assert.True(Wait(() => ok != null));
+		return ok.Value;
+	}
+
+	static List<Highscore> Scores(string level) {
+		return Result<List<Highscore>>(cb => HighscoreHelper.FetchHighscores(level, "", 1, 100, 0, cb, true));
+	}
+
+	static HighscoreHelper.PostScoreCacheItem Run(string level, float time, int car, int skin, byte[] ghost) {
+		var meta = new JsonObject { ["car"] = GameSetup.CarNames[car], ["skin"] = GameSetup.CarNames[car] + "_" + skin, ["upgrades"] = Convert.ToBase64String(new byte[32]), ["ghost"] = Convert.ToBase64String(ghost) };
+		return new HighscoreHelper.PostScoreCacheItem(level, time, meta, car + 1);
+	}
+
+	[Fact]
+	public void StartupLogsInAndTheServerHoldsTheUploadedProfile() {
+		StartServer();
+		BootAndLogin();
+		var json = Result<Backend.JsonResponse>(cb => Backend.Instance.GetPlayerProfile(Backend.Instance.myDevice, cb)).json;
+		Assert.Equal("1.Mini", ((JsonObject)((JsonObject)json["profile"])["profile"])["car"]);
+		Assert.True(Wait(() => DailyChallengeHelper.Instance.FetchCompleted));
+		Assert.Contains(DailyChallengeHelper.Instance.LevelName, GameSetup.LevelNames);
+	}
+
+	[Fact]
+	public void RestartKeepsTheDeviceAndTheLocalSave() {
+		StartServer();
+		BootAndLogin("phone-A");
+		CloudPlayerPrefs.Instance.SetInt("coins", 42);
+		CloudPlayerPrefs.Instance.Save();
+		Application.Quit();
+
+		Boot(folder: Application.persistentDataPath);
+		Assert.True(Wait(() => Backend.Instance != null));
+		Assert.Equal("phone-A", Backend.Instance.myDevice);
+		Assert.Equal(42, CloudPlayerPrefs.Instance.GetInt("coins"));
+	}
+
+	[Fact]
+	public void CloudSaveComesBackIntoAFreshStartAndOnlyANewerCopyIsLoaded() {
+		StartServer();
+		BootAndLogin();
+		var prefs = CloudPlayerPrefs.Instance;
+		prefs.SetInt("coins", 1234);
+		prefs.SetStringList("cars", new List<string> { "1.Mini", "3.Muscle" });
+		Assert.True(Ok(prefs.SaveToBackend));
+		// The server's copy is the one this save just made: not newer, so the local change stays.
+		prefs.SetInt("coins", 9);
+		Assert.True(Ok(prefs.LoadFromBackend));
+		Assert.Equal(9, prefs.GetInt("coins"));
+
+		BootAndLogin();
+		Assert.True(Wait(() => CloudPlayerPrefs.Instance.GetInt("coins") == 1234));
+		Assert.Equal(new List<string> { "1.Mini", "3.Muscle" }, CloudPlayerPrefs.Instance.GetStringList("cars"));
+	}
+
+	[Fact]
+	public void PostedTimeTrialScoreComesBackInTheListAndAsTheGhost() {
+		StartServer();
+		BootAndLogin();
+		byte[] ghost = { 1, 2, 3, 4, 5 };
+		Assert.True(Result<Backend.JsonResponse>(cb => HighscoreHelper.PostScore(Run("Level2", 61.5f, 1, 1, ghost), cb)).success);
+		Assert.Equal(61.5f, HighscoreHelper.GetBestTime("Level2"));
+
+		var mine = Assert.Single(Scores("Level2"));
+		Assert.Equal(61.5f, mine.score);
+		Assert.Equal(2, mine.filterData);
+		var json = Result<Backend.JsonResponse>(cb => Backend.Instance.GetGhostScore("Level2", cb)).json;
+		var best = new Highscore((JsonObject)json["score"]);
+		Assert.Equal(ghost, best.metadata.ghost);
+		Assert.Equal("2.Buggy", best.metadata.car);
+		Assert.Equal(1, best.metadata.skin);
+	}
+
+	[Fact]
+	public void PostMadeWhileTheServerIsDownWaitsInTheQueueAndGoesOutOnTheNextLogin() {
+		Boot();
+		Assert.True(Wait(() => Backend.Instance != null));
+		Assert.False(Result<Backend.JsonResponse>(cb => HighscoreHelper.PostScore(Run("Level1", 55f, 0, 0, new byte[] { 9 }), cb)).success);
+		Assert.Single(HighscoreHelper.GetPostScoreCache());
+		Assert.False(Backend.HasLoggedIn);
+
+		StartServer();
+		Assert.True(Wait(() => Backend.HasLoggedIn && HighscoreHelper.GetPostScoreCache().Count == 0));
+		Assert.Equal(55f, Assert.Single(Scores("Level1")).score);
+	}
+
+	[Fact]
+	public void FacebookLoginOnAnotherPhoneSwitchesToTheLinkedAccountAndSyncsFriends() {
+		StartServer();
+		BootAndLogin("phone-A");
+		FB.TestUserId = "fb-1";
+		Assert.True(Ok(cb => StartupHelper.Instance.FacebookLogin(cb)));
+		CloudPlayerPrefs.Instance.SetInt("coins", 777);
+		Assert.True(Ok(CloudPlayerPrefs.Instance.SaveToBackend));
+
+		BootAndLogin("phone-B");
+		Assert.Equal("phone-B", Backend.Instance.myDevice);
+		FB.TestUserId = "fb-1";
+		StartupHelper.Instance.FacebookLogin();
+		Assert.True(Wait(() => PlayerPrefs.GetInt("first_fb_login", 1) == 0 && PlayerPrefs.GetString("friendCache") != ""));
+		Assert.True(Wait(() => CloudPlayerPrefs.Instance.GetInt("coins") == 777));
+	}
+
+	[Fact]
+	public void ProfilePictureComesFromThePlatformThenFromMemoryAndTheDiskCache() {
+		FB.TestUserId = "fb-7";
+		FB.LogInWithReadPermissions(new[] { "user_friends" }, null);
+		Sprite first = null, again = null;
+		Profile.GetProfilePic("fb-7", "", s => first = s);
+		Profile.GetProfilePic("fb-7", "", s => again = s);
+		Assert.Equal(200, first.rect.width);
+		Assert.Same(first, again);
+		// Signed out, the platform gives nothing: the picture saved on the first fetch comes from the disk.
+		FB.TestUserId = null;
+		Texture2D disk = null;
+		FacebookHelper.GetProfilePicture("fb-7", t => disk = t);
+		Assert.Equal(200, disk.width);
+	}
+
+	[Fact]
+	public void RequestThatGetsNoAnswerTimesOutAndCallsBackNullOnce() {
+		using var silent = new TcpListener(IPAddress.Loopback, 0);
+		silent.Start();
+		Boot();
+		Assert.True(Wait(() => HttpHelper.Instance != null));
+		int calls = 0;
+		var got = new JsonObject();
+		HttpHelper.Instance.WebRequestJson("http://127.0.0.1:" + ((IPEndPoint)silent.LocalEndpoint).Port + "/login", null, new Dictionary<string, string>(), json => { calls++; got = json; }, 1);
+		Assert.True(Wait(() => calls > 0, 10));
+		Assert.Null(got);
+		Wait(() => false, 1);
+		Assert.Equal(1, calls);
+	}
+}
