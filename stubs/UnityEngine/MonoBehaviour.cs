@@ -134,6 +134,7 @@ namespace UnityEngine {
 		internal static event Action fixedStep;
 		internal static event Action frameStart;
 		static float fixedAccumulator;
+		static double lastFrame;
 		static readonly System.Diagnostics.Stopwatch clock = System.Diagnostics.Stopwatch.StartNew();
 
 		// Seconds of game time one frame lasts; with realTime the loop also waits for the wall clock to catch up.
@@ -144,9 +145,10 @@ namespace UnityEngine {
 
 		public static void Frame() {
 			if (realTime) {
-				double wait = Time.unscaledTime + frameTime - clock.Elapsed.TotalSeconds;
+				double wait = lastFrame + frameTime - clock.Elapsed.TotalSeconds;
 				if (wait > 0) System.Threading.Thread.Sleep(TimeSpan.FromSeconds(wait));
 			}
+			lastFrame = clock.Elapsed.TotalSeconds;
 			Time.frameCount++;
 			Time.unscaledDeltaTime = frameTime;
 			Time.unscaledTime += frameTime;
