@@ -186,17 +186,21 @@ namespace UnityEngine {
 			RefreshActive(transform);
 		}
 
+		// As the engine does: the whole subtree takes its new state first, then its components hear of it (an Awake sees its children active).
 		internal static void RefreshActive(Transform t) {
+			var changed = new List<(GameObject go, bool active)>();
+			Mark(t, changed);
+			foreach (var (go, active) in changed)
+				foreach (var c in go.components.ToList())
+					if (go.activeFlag != active) break;
+					else if (c is MonoBehaviour mb) { if (active) mb.Activate(); else mb.Deactivate(); }
+					else if (c is Behaviour b && b.enabledFlag) b.OnEnabledChanged(active);
+		}
+		static void Mark(Transform t, List<(GameObject, bool)> changed) {
 			Transform p = t.parentT;
 			bool active = t.gameObject.activeSelfFlag && (p == null || p.gameObject.activeFlag);
-			GameObject go = t.gameObject;
-			if (go.activeFlag != active) {
-				go.activeFlag = active;
-				foreach (var c in go.components.ToList())
-					if (c is MonoBehaviour mb) { if (active) mb.Activate(); else mb.Deactivate(); }
-					else if (c is Behaviour b && b.enabledFlag) b.OnEnabledChanged(active);
-			}
-			foreach (var child in t.children.ToList()) RefreshActive(child);
+			if (t.gameObject.activeFlag != active) { t.gameObject.activeFlag = active; changed.Add((t.gameObject, active)); }
+			foreach (var child in t.children) Mark(child, changed);
 		}
 
 		public T AddComponent<T>() where T : Component { return (T)AddComponent(typeof(T)); }
