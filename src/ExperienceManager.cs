@@ -75,7 +75,7 @@ public class ExperienceManager : MonoBehaviour
 		RankSystem.OnPlacementConfirmed += OnMultiplayerFinished;
 	}
 
-	private void OnDestoy()
+	private void OnDestroy()
 	{
 		Race.OnRaceStart -= ResetGivenExp;
 		Race.OnPlayerFinished -= OnPlayerFinished;

@@ -427,7 +427,7 @@ public class GameManager : Photon.MonoBehaviour
             ResetCars();
         }
 
-        CameraController.Instance.SetTarget(PlayerCar, false);
+        CameraController.Instance.SetTarget(Settings.GhostViewMode ? ghostCar : PlayerCar, false);
     }
 
     private void OnDestroy()

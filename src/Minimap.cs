@@ -100,7 +100,7 @@ public class Minimap : MonoBehaviour {
 		}
 
 		void OnContinue () {
-				gameObject.SetActive (true);
+				gameObject.SetActive (SettingsManager.GetString ("minimap") == "On");
 		}
 
 		public void Init () {

@@ -163,7 +163,7 @@ namespace UnityEngine {
 				foreach (var b in Live()) foreach (var c in b.coroutines.ToList()) c.Step(new WaitForFixedUpdate());
 			}
 			StartPending();
-			foreach (var b in Live()) b.Call("Update");
+			foreach (var b in Live()) if (b.started) b.Call("Update");
 			foreach (var inv in invokes.Where(i => i.time <= Time.time).ToList()) {
 				if (inv.target.destroyed) { invokes.Remove(inv); continue; }
 				if (inv.repeat < 0) invokes.Remove(inv); else inv.time += Mathf.Max(inv.repeat, 0.0001f);
@@ -171,7 +171,7 @@ namespace UnityEngine {
 			}
 			foreach (var b in behaviours.ToList().Where(b => !b.destroyed && b.gameObject.activeInHierarchy))
 				foreach (var c in b.coroutines.ToList()) { c.Step(null); if (c.done) b.coroutines.Remove(c); }
-			foreach (var b in Live()) b.Call("LateUpdate");
+			foreach (var b in Live()) if (b.started) b.Call("LateUpdate");
 			foreach (var b in behaviours.ToList().Where(b => !b.destroyed && b.gameObject.activeInHierarchy))
 				foreach (var c in b.coroutines.ToList()) { c.Step(new WaitForEndOfFrame()); if (c.done) b.coroutines.Remove(c); }
 			foreach (var d in destroyQueue.Where(d => d.time <= Time.time).ToList()) { destroyQueue.Remove(d); Object.DestroyNow(d.obj); }
@@ -190,6 +190,7 @@ namespace UnityEngine {
 			foreach (var go in objects.ToList()) if (go.transform.parentT == null) Object.DestroyNow(go);
 			objects.Clear(); behaviours.Clear(); invokes.Clear(); destroyQueue.Clear();
 			Application.Reset();
+			Time.timeScale = 1f;
 		}
 
 		internal static void UnloadScene() {
