@@ -97,7 +97,7 @@ namespace UnityEngine {
 			quitRequested = true;
 		}
 		public static void OpenURL(string url) { Debug.Log("OpenURL: " + url); }
-		internal static void Reset() { pendingLevel = null; quitRequested = false; loadedLevelName = ""; PlayerPrefs.Reload(); }
+		internal static void Reset() { scenes.Clear(); pendingLevel = null; quitRequested = false; loadedLevelName = ""; PlayerPrefs.Reload(); }
 	}
 
 	public static class SystemInfo {

@@ -176,7 +176,7 @@ namespace UnityEngine {
 			}
 			foreach (var b in behaviours.ToList().Where(b => !b.destroyed && b.gameObject.activeInHierarchy))
 				foreach (var c in b.coroutines.ToList()) { c.Step(null); if (c.done) b.coroutines.Remove(c); }
-			foreach (var b in Live()) b.Call("LateUpdate");
+			foreach (var b in Live()) if (b.started) b.Call("LateUpdate");
 			foreach (var b in Live()) b.Call("OnGUI");
 			foreach (var b in behaviours.ToList().Where(b => !b.destroyed && b.gameObject.activeInHierarchy))
 				foreach (var c in b.coroutines.ToList()) { c.Step(new WaitForEndOfFrame()); if (c.done) b.coroutines.Remove(c); }
@@ -204,6 +204,7 @@ namespace UnityEngine {
 			foreach (var go in objects.ToList()) if (go.transform.parentT == null) Object.DestroyNow(go);
 			objects.Clear(); behaviours.Clear(); invokes.Clear(); destroyQueue.Clear();
 			Application.Reset();
+			Time.timeScale = 1f;
 		}
 
 		internal static void UnloadScene() {
