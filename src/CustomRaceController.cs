@@ -49,10 +49,9 @@ public class CustomRaceController : BaseMenuController {
         ExitGames.Client.Photon.Hashtable hash = PhotonNetwork.room.customProperties;
         // "random" is the marker SetRoomInfo checks for instead of a scene name.
         hash["scene"] = LevelManager.Instance.IsSelectedLevelRandom ? "random" : LevelManager.Instance.GetSelectedLevel ().SceneName;
-        // Prefs are stored as floats and cast to int. The defaults are 3 laps and 8 players.
-        hash["laps"] = (int) CloudPlayerPrefs.Instance.GetFloat ("customRaceLapCount", 3);
+        hash["laps"] = SettingsManager.GetInt ("customRaceLapCount");
         PhotonNetwork.room.SetCustomProperties (hash);
-        PhotonNetwork.room.maxPlayers = (int) CloudPlayerPrefs.Instance.GetFloat ("customRaceMaxPlayers", 8);
+        PhotonNetwork.room.maxPlayers = SettingsManager.GetInt ("customRaceMaxPlayers");
     }
 
     void OnSettingsClosed () {

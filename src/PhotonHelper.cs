@@ -127,7 +127,7 @@ public class PhotonHelper : Photon.MonoBehaviour {
 								RoomOptions roomOptions = new RoomOptions ();
 								roomOptions.isVisible = true;
 								roomOptions.isOpen = true;
-								roomOptions.maxPlayers = (byte)CloudPlayerPrefs.Instance.GetFloat ("customRaceMaxPlayers", 4);
+								roomOptions.maxPlayers = (byte)SettingsManager.GetInt ("customRaceMaxPlayers");
 								roomOptions.customRoomProperties = roomProperties;
 								roomOptions.customRoomPropertiesForLobby = new string[] { "name" };
 								Debug.Log ("Create custom race room: " + newRoom);
@@ -204,6 +204,7 @@ public class PhotonHelper : Photon.MonoBehaviour {
 
 		private void Reset () {
 				IsMatchmaking = false;
+				gameRoomJoined = false;
 				// Custom race mode stays set only while the client is still in a room.
 				IsCustomRace = IsCustomRace && PhotonNetwork.room != null;
 				CustomRaceRoom = null;

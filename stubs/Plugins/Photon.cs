@@ -54,10 +54,10 @@ public interface IPunObservable {
 	void OnPhotonSerializeView(PhotonStream stream, PhotonMessageInfo info);
 }
 
-public enum PhotonTargets { All, Others, MasterClient, AllBuffered, OthersBuffered, AllViaServer, AllBufferedViaServer }
+public enum PhotonTargets { All, Others, MasterClient, AllBuffered }
 public enum DisconnectCause { ExceptionOnConnect, TimeoutDisconnect, DisconnectByServer, DisconnectByServerLogic, Exception }
-public enum LobbyType { Default, SqlLobby, AsyncRandomLobby }
-public enum MatchmakingMode { FillRoom, SerialMatching, RandomMatching }
+public enum LobbyType { Default, SqlLobby }
+public enum MatchmakingMode { FillRoom }
 
 public class TypedLobby {
 	public string Name;
@@ -133,9 +133,9 @@ public class PhotonView : Photon.MonoBehaviour {
 	public PhotonPlayer owner { get; internal set; }
 	public bool isMine { get { return owner != null ? owner.Equals(PhotonNetwork.player) : PhotonNetwork.isMasterClient; } }
 
-	// With one client, All, AllBuffered, AllViaServer and MasterClient run here at once; Others reach nobody.
+	// With one client, All, AllBuffered and MasterClient run here at once; Others reach nobody.
 	public void RPC(string methodName, PhotonTargets target, params object[] parameters) {
-		if (!InRoom(methodName) || target == PhotonTargets.Others || target == PhotonTargets.OthersBuffered) return;
+		if (!InRoom(methodName) || target == PhotonTargets.Others) return;
 		if (target != PhotonTargets.MasterClient || PhotonNetwork.isMasterClient) Execute(methodName, parameters);
 	}
 	public void RPC(string methodName, PhotonPlayer targetPlayer, params object[] parameters) {
