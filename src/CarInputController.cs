@@ -295,6 +295,12 @@ public class CarInputController : MonoBehaviour
           carController.StartBoost();
         }
       }
+      // The on-screen boost button (UI.OnBoostButton) sets touchBoost.
+      if(touchBoost)
+      {
+        touchBoost = false;
+        carController.StartBoost();
+      }
     }
 
     if(controlType == ControlType.Gamepad){

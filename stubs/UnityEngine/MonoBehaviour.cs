@@ -151,6 +151,8 @@ namespace UnityEngine {
 			Time.time += Time.frameDelta;
 			frameStart?.Invoke();
 			Application.FinishLevelLoad();
+			// Start runs before a behaviour's first physics step and first Update, also for ones made during this frame.
+			StartPending();
 
 			fixedAccumulator += Time.frameDelta;
 			while (fixedAccumulator >= Time.fixedDeltaTime && Time.fixedDeltaTime > 0) {
@@ -161,8 +163,8 @@ namespace UnityEngine {
 				Time.inFixed = false;
 				foreach (var b in Live()) foreach (var c in b.coroutines.ToList()) c.Step(new WaitForFixedUpdate());
 			}
-			foreach (var b in Live()) if (!b.started) { b.started = true; b.Call("Start"); }
-			foreach (var b in Live()) b.Call("Update");
+			StartPending();
+			foreach (var b in Live()) if (b.started) b.Call("Update");
 			foreach (var inv in invokes.Where(i => i.time <= Time.time).ToList()) {
 				if (inv.target.destroyed) { invokes.Remove(inv); continue; }
 				if (inv.repeat < 0) invokes.Remove(inv); else inv.time += Mathf.Max(inv.repeat, 0.0001f);
@@ -170,12 +172,13 @@ namespace UnityEngine {
 			}
 			foreach (var b in behaviours.ToList().Where(b => !b.destroyed && b.gameObject.activeInHierarchy))
 				foreach (var c in b.coroutines.ToList()) { c.Step(null); if (c.done) b.coroutines.Remove(c); }
-			foreach (var b in Live()) b.Call("LateUpdate");
+			foreach (var b in Live()) if (b.started) b.Call("LateUpdate");
 			foreach (var b in behaviours.ToList().Where(b => !b.destroyed && b.gameObject.activeInHierarchy))
 				foreach (var c in b.coroutines.ToList()) { c.Step(new WaitForEndOfFrame()); if (c.done) b.coroutines.Remove(c); }
 			foreach (var d in destroyQueue.Where(d => d.time <= Time.time).ToList()) { destroyQueue.Remove(d); Object.DestroyNow(d.obj); }
 		}
 
+		static void StartPending() { foreach (var b in Live()) if (!b.started) { b.started = true; b.Call("Start"); } }
 		public static void Run(int frames) { for (int i = 0; i < frames; i++) Frame(); }
 		public static bool RunUntil(Func<bool> condition, float seconds) {
 			for (float end = Time.unscaledTime + seconds; Time.unscaledTime < end;) { if (condition()) return true; Frame(); }
