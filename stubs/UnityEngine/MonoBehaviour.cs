@@ -156,7 +156,7 @@ namespace UnityEngine {
 			Time.time += Time.frameDelta;
 			frameStart?.Invoke();
 			Application.FinishLevelLoad();
-
+			// Start runs before a behaviour's first physics step and first Update, also for ones made during this frame.
 			StartPending();
 			fixedAccumulator += Time.frameDelta;
 			while (fixedAccumulator >= Time.fixedDeltaTime && Time.fixedDeltaTime > 0) {
@@ -205,6 +205,7 @@ namespace UnityEngine {
 			objects.Clear(); behaviours.Clear(); invokes.Clear(); destroyQueue.Clear();
 			Application.Reset();
 			Time.timeScale = 1f;
+			Input.ResetInputAxes();
 		}
 
 		internal static void UnloadScene() {
