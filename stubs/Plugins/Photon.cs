@@ -357,10 +357,7 @@ public static class PhotonNetwork {
 	// Callbacks go by name to every MonoBehaviour of the active objects, private methods included.
 	internal static void Send(string callback, object arg = null) { Call(Object.FindObjectsOfType<UnityEngine.MonoBehaviour>(), callback, arg); }
 	static void Call(IEnumerable<UnityEngine.MonoBehaviour> targets, string callback, object arg) {
-		foreach (var mb in targets) {
-			MethodInfo m = mb == null ? null : Methods(mb.GetType(), callback).FirstOrDefault();
-			if (m != null) Invoke(mb, m, m.GetParameters().Length == 0 ? null : new[] { arg });
-		}
+		foreach (var mb in targets) if (mb != null) mb.CallMethod(callback, arg);
 	}
 
 	internal static IEnumerable<MethodInfo> Methods(Type type, string name) {
