@@ -162,25 +162,30 @@ namespace UnityEngine {
 			while (fixedAccumulator >= Time.fixedDeltaTime && Time.fixedDeltaTime > 0) {
 				fixedAccumulator -= Time.fixedDeltaTime;
 				Time.inFixed = true;
-				foreach (var b in Live()) if (b.started) b.Call("FixedUpdate");
+				CallStarted("FixedUpdate");
 				fixedStep?.Invoke();
 				Time.inFixed = false;
-				foreach (var b in Live()) foreach (var c in b.coroutines.ToList()) c.Step(new WaitForFixedUpdate());
+				StepCoroutines(new WaitForFixedUpdate());
 			}
 			StartPending();
-			foreach (var b in Live()) if (b.started) b.Call("Update");
+			CallStarted("Update");
 			foreach (var inv in invokes.Where(i => i.time <= Time.time).ToList()) {
 				if (inv.target.destroyed) { invokes.Remove(inv); continue; }
 				if (inv.repeat < 0) invokes.Remove(inv); else inv.time += Mathf.Max(inv.repeat, 0.0001f);
 				inv.target.Call(inv.method);
 			}
-			foreach (var b in behaviours.ToList().Where(b => !b.destroyed && b.gameObject.activeInHierarchy))
-				foreach (var c in b.coroutines.ToList()) { c.Step(null); if (c.done) b.coroutines.Remove(c); }
-			foreach (var b in Live()) if (b.started) b.Call("LateUpdate");
+			StepCoroutines(null);
+			CallStarted("LateUpdate");
 			foreach (var b in Live()) b.Call("OnGUI");
-			foreach (var b in behaviours.ToList().Where(b => !b.destroyed && b.gameObject.activeInHierarchy))
-				foreach (var c in b.coroutines.ToList()) { c.Step(new WaitForEndOfFrame()); if (c.done) b.coroutines.Remove(c); }
+			StepCoroutines(new WaitForEndOfFrame());
 			foreach (var d in destroyQueue.Where(d => d.time <= Time.time).ToList()) { destroyQueue.Remove(d); Object.DestroyNow(d.obj); }
+		}
+
+		static void CallStarted(string message) { foreach (var b in Live()) if (b.started) b.Call(message); }
+		// Coroutines run on every behaviour of an active object, enabled or not; phase is what they may be waiting for (null: the frame).
+		static void StepCoroutines(YieldInstruction phase) {
+			foreach (var b in behaviours.ToList().Where(b => !b.destroyed && b.gameObject.activeInHierarchy))
+				foreach (var c in b.coroutines.ToList()) { c.Step(phase); if (c.done) b.coroutines.Remove(c); }
 		}
 
 		// A behaviour whose object is destroyed this frame (e.g. by its own Awake) never starts.
