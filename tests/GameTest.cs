@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using UnityEngine;
 
@@ -13,5 +14,16 @@ public abstract class GameTest : IDisposable
 
 	public virtual void Dispose() {
 		Engine.Reset();
+	}
+
+	// Runs at least one frame, then frames until done, giving the backend stand-in and the online code's real-time retries
+	// and timeouts wall-clock time.
+	protected static bool Wait(Func<bool> done, double seconds = 20) {
+		var clock = Stopwatch.StartNew();
+		do {
+			Engine.Frame();
+			System.Threading.Thread.Sleep(2);
+		} while (!done() && clock.Elapsed.TotalSeconds < seconds);
+		return done();
 	}
 }

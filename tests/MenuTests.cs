@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
@@ -166,15 +165,6 @@ public class MenuTests : GameTest
 		var content = menu.GetComponent<BaseMenuController>().contentWindow;
 		return typeof(MenuStateController).GetFields().All(f => f.FieldType != typeof(GameObject) || f.Name == "topBar" || f.Name == "loading" || ((GameObject)f.GetValue(menus)).activeSelf == ((GameObject)f.GetValue(menus) == menu))
 			&& content.GetComponent<CanvasGroup>().alpha > 0.999f && content.GetComponent<CanvasGroup>().interactable && content.transform.localScale == Vector3.one;
-	}
-
-	// Runs frames until done, giving the backend stand-in real time to answer.
-	static bool Wait(Func<bool> done) {
-		for (var clock = Stopwatch.StartNew(); clock.Elapsed.TotalSeconds < 10; System.Threading.Thread.Sleep(5)) {
-			if (done()) return true;
-			Engine.Frame();
-		}
-		return done();
 	}
 
 	// Another player's request to the backend stand-in, as their game would send it.

@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.Linq;
 using System.Reflection;
 using TMPro;
@@ -31,7 +30,7 @@ public class MultiplayerTests : GameTest
 		Application.scenes["mainmenu"] = BuildMenus;
 		Application.LoadLevel("mainmenu");
 		Engine.Frame();
-		Wait(() => Backend.HasLoggedIn);
+		Assert.True(Wait(() => Backend.HasLoggedIn));
 	}
 
 	public override void Dispose() {
@@ -51,13 +50,6 @@ public class MultiplayerTests : GameTest
 		Application.scenes.Clear();
 		typeof(MenuStateController).GetField("MenuRoot", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
 		typeof(GameManager).GetField("_GlobalSettings", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
-	}
-
-	// Runs frames until the condition holds, giving the HTTP replies wall-clock time to arrive.
-	static void Wait(Func<bool> condition) {
-		var clock = Stopwatch.StartNew();
-		while (!condition() && clock.Elapsed.TotalSeconds < 20) { Engine.Frame(); System.Threading.Thread.Sleep(1); }
-		Assert.True(condition());
 	}
 
 	// A button press that opens another menu, then the frames the menu change takes.
@@ -362,7 +354,7 @@ public class MultiplayerTests : GameTest
 			}
 			Assert.Equal(3, Race.Instance.Scores[car].Count);
 			Assert.InRange(Race.Instance.GetTotalTime(car), 5.9f, 6.1f);
-			Wait(() => delta != null);
+			Assert.True(Wait(() => delta != null));
 			Assert.Equal(Race.State.FINISHED, Race.Instance.RaceState);
 			Assert.Equal(0, Props["rankDelta"]);
 			Assert.Equal(140, Props["rank"]);

@@ -1,10 +1,8 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
-using System.Threading;
 using Facebook.Unity;
 using SimpleJson;
 using UnityEngine;
@@ -25,16 +23,6 @@ public class OnlineTests : GameTest
 	void StartServer() {
 		server = new BackendServer();
 		server.Start(port);
-	}
-
-	// The online code counts its retries and timeout in real time, so frames run against the wall clock here.
-	static bool Wait(Func<bool> done, double seconds = 20) {
-		var clock = Stopwatch.StartNew();
-		do {
-			Engine.Frame();
-			Thread.Sleep(2);
-		} while (!done() && clock.Elapsed.TotalSeconds < seconds);
-		return done();
 	}
 
 	// A start of the game; a new save folder is a phone where it was just installed.
