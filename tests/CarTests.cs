@@ -217,8 +217,9 @@ public class CarTests : GameTest
 
 	[Fact]
 	public void CarStuckOffTheRoadIsPutBackOnIt() {
-		// On the off-road field, 200 m from the road.
-		var car = Spawn(null, new Vector3(-200, 0, 0));
+		// On the off-road field, 200 m from the road, while a bot of the same model drives on it (each car has its own tire contacts).
+		var bots = new List<AIDef> { new AIDef { car = GameSetup.CarNames[0], skin = GameSetup.CarNames[0] + "_1", difficulty = 0.5f } };
+		var car = Spawn(bots, new Vector3(0, 0, 5), new Vector3(-200, 0, 0));
 		Race.Instance.StartRace();
 		Assert.True(Engine.RunUntil(() => car.isSleeping, 4f), "never reset from " + car.transform.position);
 		Assert.True(Vector3.Distance(car.transform.position, new Vector3(0, 3, 0)) < 0.1f, "reset to " + car.transform.position);

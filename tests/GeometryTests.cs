@@ -175,12 +175,14 @@ public class GeometryTests : GameTest
 
 	[Fact]
 	public void LowShadowSamplesTheCarsCellOfTheShadowAtlas() {
-		CarShadow shadow = SpawnWithShadows("Low", GameSetup.CarNames[2])[0].shadow;
+		ArcadeCarController[] cars = SpawnWithShadows("Low", GameSetup.CarNames[0], GameSetup.CarNames[2]);
+		CarShadow shadow = cars[1].shadow;
 		var receiver = shadow.GetComponent<FastShadowReceiver.MeshShadowReceiver>();
 		Sprite sprite = GameSetup.Cars[2].shadowSprite;
-		// The third car's sprite is the third 64-px cell of a 4x1 atlas.
+		// The third car's sprite is the third 64-px cell of a 4x1 atlas, the one texture on the receivers' shared material.
 		Assert.Equal((2, 4, 1), (receiver.uvID, receiver.uvWidthCount, receiver.uvHeightCount));
 		Assert.Same(sprite.texture, shadow.GetComponent<Renderer>().sharedMaterial.mainTexture);
+		Assert.Same(GameSetup.Cars[0].shadowSprite.texture, cars[0].shadow.GetComponent<Renderer>().sharedMaterial.mainTexture);
 		Assert.Null(CarShadowRender.Instance.GetCamera().targetTexture);
 	}
 

@@ -83,7 +83,9 @@ public class MenuTests : GameTest
 		var cups = ctl.cupMenu.GetComponent<CupMenuController>();
 		cups.cups = GameSetup.Cups();
 		cups.levelItemPrefab = Wire(Node("CupLevelItem", prefabs, typeof(CupLevelItem), typeof(Button)).GetComponent<CupLevelItem>()).gameObject;
-		ctl.trackSelect.GetComponent<TrackSelectController>().TrackSelectorPrefab = Wire(Node("LevelButton", prefabs, typeof(LevelButton), typeof(Button)).GetComponent<LevelButton>()).gameObject;
+		var row = Wire(Node("LevelButton", prefabs, typeof(LevelButton), typeof(Button)).GetComponent<LevelButton>());
+		row.GetComponent<Button>().onClick.AddListener(row.Click);
+		ctl.trackSelect.GetComponent<TrackSelectController>().TrackSelectorPrefab = row.gameObject;
 		var board = ctl.leaderboards.GetComponent<LeaderboardController>();
 		board.itemPrefab = Wire(Node("LeaderboardItem", prefabs, typeof(LeaderboardItem), typeof(Image)).GetComponent<LeaderboardItem>()).gameObject;
 		board.defaultPlayerIcon = Sprite.Create(new Texture2D(64, 64), new Rect(0, 0, 64, 64), new Vector2(0.5f, 0.5f));
@@ -276,7 +278,8 @@ public class MenuTests : GameTest
 		Go(buttons[3].Click, menus.timeTrial);
 		Assert.Equal(1, PlayerPrefs.GetInt("selected_level_is_random"));
 		Go(trial.OnTrackButton, menus.trackSelect);
-		Go(buttons[1].Click, menus.timeTrial);
+		// A row's Button calls its own row's Click.
+		Go(buttons[1].GetComponent<Button>().onClick.Invoke, menus.timeTrial);
 		Assert.Equal((1, 0), (PlayerPrefs.GetInt("selected_level"), PlayerPrefs.GetInt("selected_level_is_random")));
 		trial.OnStartRaceButton();
 		Engine.Run(20);

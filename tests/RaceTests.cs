@@ -46,20 +46,34 @@ public class RaceTests : GameTest {
 		var player = scene.Manager.PlayerCar;
 		Assert.Equal(GhostRecorder.GhostMode.Record, player.ghost.mode);
 		Assert.Equal(Race.State.FINISHED, scene.Race.RaceState);
-		Assert.True(Engine.RunUntil(() => scene.Ranks.HighscorePosted, 5));
+		Assert.True(Wait(() => scene.Ranks.HighscorePosted));
 		Assert.Equal(finished, HighscoreHelper.GetBestTime(GameSetup.LevelNames[0]));
-		Assert.True(Engine.RunUntil(() => scene.Intro.personalBest.text == "New world record!", 4));
+		Assert.True(Wait(() => scene.Intro.personalBest.text == "New world record!"));
 		var recorded = player.ghost.positionData.Select(p => p.pos).ToList();
 		Assert.True(recorded.Count > 20);
 
 		scene.UI.Exit();
 		Engine.Run(2);
 		GameManager.TimeTrial();
-		Assert.True(Engine.RunUntil(() => scene.Manager != null && scene.Manager.ghostCar != null, 3));
+		Assert.True(Wait(() => scene.Manager != null && scene.Manager.ghostCar != null));
 		var ghost = scene.Manager.ghostCar.ghost;
 		Assert.Equal(GhostRecorder.GhostMode.Playback, ghost.mode);
 		Assert.Equal(recorded, ghost.positionData.Select(p => p.pos).ToList());
 		Assert.Equal("Player's ghost", scene.Manager.ghostCar.GetComponent<MultiplayerCar>().PlayerName.text);
+
+		// Driven again on the ghost's line, through it: neither car gets a contact from the other.
+		var contacts = scene.Manager.ghostCar.gameObject.AddComponent<Contacts>();
+		var playerContacts = scene.Manager.PlayerCar.gameObject.AddComponent<Contacts>();
+		float first = finished;
+		finished = 0;
+		Race.OnPlayerFinished += onFinished;
+		try {
+			scene.Manager.PlayerCar.gameObject.AddComponent<Driver>().speed = 60;
+			scene.Race.SkipIntro();
+			Assert.True(Engine.RunUntil(() => finished > 0, 15));
+		} finally { Race.OnPlayerFinished -= onFinished; }
+		Assert.Equal(0, contacts.count + playerContacts.count);
+		Assert.Equal(first, finished, 1);
 	}
 
 	[Fact]
@@ -236,4 +250,9 @@ public class Driver : MonoBehaviour {
 		GetComponent<Rigidbody>().velocity = RaceScene.Heading(a) * speed;
 		GetComponent<Rigidbody>().angularVelocity = Vector3.zero;
 	}
+}
+
+public class Contacts : MonoBehaviour {
+	public int count;
+	void OnCollisionEnter(Collision c) { count++; }
 }

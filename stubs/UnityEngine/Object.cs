@@ -84,16 +84,29 @@ namespace UnityEngine {
 			return go;
 		}
 
+		// The engine's own types keep all their state; a script's copy gets only the fields the engine serializes, the rest as its constructor leaves them.
 		static void CopyFields(object from, object to, Dictionary<object, object> map, Type stopAt = null) {
 			for (Type type = from.GetType(); type != null && type != stopAt && type != typeof(Component) && type != typeof(object); type = type.BaseType)
 				foreach (var f in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-					if (!f.IsInitOnly) f.SetValue(to, CopyValue(f.GetValue(from), map));
+					if (!f.IsInitOnly && (type.Assembly == typeof(Object).Assembly || Serialized(f))) f.SetValue(to, CopyValue(f.GetValue(from), map));
+		}
+
+		static bool Serialized(FieldInfo f) {
+			return (f.IsPublic || f.IsDefined(typeof(SerializeField), false)) && !f.IsNotSerialized && Serializable(f.FieldType);
+		}
+		static bool Serializable(Type t) {
+			if (t.IsArray) return Serializable(t.GetElementType());
+			if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>)) return Serializable(t.GetGenericArguments()[0]);
+			return t.IsPrimitive || t.IsEnum || t == typeof(string) || typeof(Object).IsAssignableFrom(t) || t.Assembly == typeof(Object).Assembly
+				|| t.IsDefined(typeof(SerializableAttribute), false);
 		}
 
 		static object CopyValue(object value, Dictionary<object, object> map) {
 			if (value == null || value is string || value.GetType().IsPrimitive || value.GetType().IsEnum) return value;
 			if (value is Object o) return map.TryGetValue(o, out var mapped) ? mapped : o;
-			if (value is Delegate) return value;
+			// A listener on an object of the copied tree calls the copy's object.
+			if (value is Delegate d) return Delegate.Combine(d.GetInvocationList().Select(c =>
+				c.Target is Object t && map.TryGetValue(t, out var target) ? Delegate.CreateDelegate(c.GetType(), target, c.Method) : c).ToArray());
 			Type type = value.GetType();
 			if (value is Array arr) {
 				var copy = Array.CreateInstance(type.GetElementType(), arr.Length);

@@ -249,7 +249,16 @@ namespace UnityEngine {
 		// Overlapping pairs of the last step (the first holds a rigidbody), true for a trigger pair.
 		static Dictionary<(Collider, Collider), bool> touching = new Dictionary<(Collider, Collider), bool>();
 
+		// The layer collision matrix: bit b of ignored[a] set when layers a and b never touch (contacts and triggers; raycasts take a mask).
+		static readonly int[] ignored = new int[32];
+
 		static Physics() { Engine.fixedStep += Step; }
+
+		public static void IgnoreLayerCollision(int layer1, int layer2, bool ignore = true) {
+			if (ignore) { ignored[layer1] |= 1 << layer2; ignored[layer2] |= 1 << layer1; }
+			else { ignored[layer1] &= ~(1 << layer2); ignored[layer2] &= ~(1 << layer1); }
+		}
+		public static bool GetIgnoreLayerCollision(int layer1, int layer2) { return (ignored[layer1] & (1 << layer2)) != 0; }
 
 		public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers) {
 			RaycastHit[] hits = RaycastAll(ray, maxDistance, layerMask);
@@ -276,7 +285,7 @@ namespace UnityEngine {
 				if (ra == null) continue;
 				foreach (var b in live) {
 					Rigidbody rb = b.attachedRigidbody;
-					if (b == a || rb == ra || (rb != null && b.GetInstanceID() < a.GetInstanceID())) continue;
+					if (b == a || rb == ra || (rb != null && b.GetInstanceID() < a.GetInstanceID()) || GetIgnoreLayerCollision(a.gameObject.layer, b.gameObject.layer)) continue;
 					bool trigger = a.isTrigger || b.isTrigger;
 					if ((trigger || !ra.isKinematic || (rb != null && !rb.isKinematic)) && Overlap(a, b)) now[(a, b)] = trigger;
 				}
