@@ -206,10 +206,11 @@ public class MultiplayerTests : GameTest
 		Assert.True(findMatch.interactable);
 	}
 
-	// Probe: counts the failed random joins the game's matchmaking makes.
+	// Probe: counts the failed random joins the game's matchmaking makes, and the failed joins by name.
 	class JoinFailures : MonoBehaviour {
-		public int count;
+		public int count, named;
 		void OnPhotonRandomJoinFailed(object[] codeAndMessage) { count++; }
+		void OnPhotonJoinRoomFailed(object[] codeAndMessage) { named++; }
 	}
 
 	[Fact]
@@ -287,6 +288,22 @@ public class MultiplayerTests : GameTest
 		Assert.True(lobby.gameObject.activeSelf);
 		Assert.Equal(name, PhotonNetwork.room.name);
 		Assert.Single(PhotonNetwork.GetRoomList());
+	}
+
+	[Fact]
+	public void JoiningARoomThatIsGoneFromTheBrowserMakesARoomOfTheirOwn() {
+		EnterNewCustomRoom();
+		Press(lobby.OnBackButton);
+		Press(multi.OnCustomButton);
+		var row = browser.itemRoot.GetComponentInChildren<RoomItemHelper>();
+		// The listed room has closed since.
+		row.roomName = "closed";
+		var failures = new GameObject("Probe").AddComponent<JoinFailures>();
+		Press(row.OnJoin);
+		Assert.Equal(1, failures.named);
+		Assert.True(lobby.gameObject.activeSelf);
+		Assert.True(PhotonNetwork.isMasterClient);
+		Assert.Equal(new[] { PhotonNetwork.player }, PhotonNetwork.playerList);
 	}
 
 	[Fact]

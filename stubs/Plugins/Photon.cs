@@ -180,13 +180,17 @@ public class PhotonView : Photon.MonoBehaviour {
 	}
 }
 
-// The client's service loop: the server's answers to each send (so BytesIn grows), OnPhotonSerializeView at
-// sendRateOnSerialize, and the disconnect callback on the frame after Disconnect.
+// The client's service loop: the answers to room operations asked on an earlier frame, the server's answers to each
+// send (so BytesIn grows), OnPhotonSerializeView at sendRateOnSerialize, and the disconnect callback on the frame after Disconnect.
 class PhotonService : UnityEngine.MonoBehaviour {
+	internal readonly List<Action> answers = new List<Action>();
 	internal bool disconnectPending;
 	float nextSend, nextSerialize;
 
 	void Update() {
+		var due = answers.ToList();
+		answers.Clear();
+		foreach (var answer in due) answer();
 		if (disconnectPending) { disconnectPending = false; PhotonNetwork.Send("OnDisconnectedFromPhoton"); }
 		if (!PhotonNetwork.connected) return;
 		if (Time.time >= nextSend) {
@@ -239,6 +243,7 @@ public static class PhotonNetwork {
 	public static void Disconnect() {
 		if (room != null) Leave();
 		rooms.Clear();
+		service?.answers.Clear();
 		if (!connected) return;
 		connected = false;
 		if (service != null) service.disconnectPending = true;
@@ -246,40 +251,44 @@ public static class PhotonNetwork {
 
 	public static RoomInfo[] GetRoomList() { return connected ? rooms.Where(r => r.visible && r.lobby == "").ToArray() : new RoomInfo[0]; }
 
+	// Room operations are sent now and answered by the service loop on the next frame.
 	public static bool JoinOrCreateRoom(string roomName, RoomOptions roomOptions, TypedLobby typedLobby) {
 		if (!Ready()) return false;
-		if (rooms.Any(r => r.name == roomName)) return JoinRoom(roomName);
-		var created = new Room(roomName, roomOptions ?? new RoomOptions(), typedLobby);
-		rooms.Add(created);
-		return Enter(created, true);
+		return Answer(() => {
+			if (rooms.Any(r => r.name == roomName)) { Join(roomName); return; }
+			var created = new Room(roomName, roomOptions ?? new RoomOptions(), typedLobby);
+			rooms.Add(created);
+			Enter(created, true);
+		});
 	}
 
 	public static bool JoinRoom(string roomName) {
-		if (!Ready()) return false;
+		return Ready() && Answer(() => Join(roomName));
+	}
+	static void Join(string roomName) {
 		Room r = rooms.Find(x => x.name == roomName);
-		if (r != null && r.open && !r.full) return Enter(r, false);
-		Send("OnPhotonJoinRoomFailed", new object[] { (short)(r == null ? 32758 : !r.open ? 32764 : 32765), r == null ? "Game does not exist" : !r.open ? "Game closed" : "Game full" });
-		return true;
+		if (r != null && r.open && !r.full) Enter(r, false);
+		else Send("OnPhotonJoinRoomFailed", new object[] { (short)(r == null ? 32758 : !r.open ? 32764 : 32765), r == null ? "Game does not exist" : !r.open ? "Game closed" : "Game full" });
 	}
 
 	// A room matches when it is open, not full, in the same lobby and fits the expected properties and the SQL filter.
 	public static bool JoinRandomRoom(Hashtable expectedCustomRoomProperties, byte expectedMaxPlayers, MatchmakingMode matchingType, TypedLobby typedLobby, string sqlLobbyFilter) {
 		if (!Ready()) return false;
-		Room r = rooms.FirstOrDefault(x => x.open && !x.full && x.lobby == (typedLobby?.Name ?? "")
-			&& (expectedMaxPlayers == 0 || x.maxPlayers == expectedMaxPlayers)
-			&& (expectedCustomRoomProperties == null || expectedCustomRoomProperties.Cast<DictionaryEntry>().All(e => Equals(x.customProperties[e.Key], e.Value)))
-			&& SqlMatches(x, sqlLobbyFilter));
-		if (r != null) return Enter(r, false);
-		Send("OnPhotonRandomJoinFailed", new object[] { (short)32760, "No match found" });
-		return true;
+		return Answer(() => {
+			Room r = rooms.FirstOrDefault(x => x.open && !x.full && x.lobby == (typedLobby?.Name ?? "")
+				&& (expectedMaxPlayers == 0 || x.maxPlayers == expectedMaxPlayers)
+				&& (expectedCustomRoomProperties == null || expectedCustomRoomProperties.Cast<DictionaryEntry>().All(e => Equals(x.customProperties[e.Key], e.Value)))
+				&& SqlMatches(x, sqlLobbyFilter));
+			if (r != null) Enter(r, false);
+			else Send("OnPhotonRandomJoinFailed", new object[] { (short)32760, "No match found" });
+		});
 	}
 
+	// The client is out of the room at once; OnLeftRoom and the lobby come with the answer.
 	public static bool LeaveRoom() {
 		if (room == null) return false;
 		Leave();
-		Send("OnLeftRoom");
-		InLobby();
-		return true;
+		return Answer(() => { Send("OnLeftRoom"); InLobby(); });
 	}
 
 	public static GameObject Instantiate(string prefabName, Vector3 position, Quaternion rotation, int group) {
@@ -304,14 +313,18 @@ public static class PhotonNetwork {
 		return false;
 	}
 
-	static bool Enter(Room r, bool created) {
+	static bool Answer(Action answer) {
+		EnsureService();
+		service.answers.Add(answer);
+		return true;
+	}
+
+	static void Enter(Room r, bool created) {
 		r.players.Add(player);
 		player.ID = ++r.lastActor;
 		room = r;
-		EnsureService();
 		if (created) Send("OnCreatedRoom");
 		Send("OnJoinedRoom");
-		return true;
 	}
 
 	// On leaving, the objects this client instantiated go with it.
