@@ -67,11 +67,11 @@ public class MenuTests : GameTest
 		ctl.rewardsController.chestRoot.AddComponent<ChestOpenController>();
 		ctl.rewardsController.chestRoot.SetActive(false);
 		Wire(Node("Popup", canvas.transform, typeof(VallaNex.ActionHandler), typeof(PopupController)).GetComponent<PopupController>()).stripe.SetActive(false);
-		// The screens of this issue and the multiplayer hub; the others (shop, upgrade, lobbies...) are plain menus here.
+		// The screens of these tests and the multiplayer hub; the others (shop, paint, lobbies...) are plain menus here.
 		Type[] types = { typeof(MainMenuController), typeof(SingleplayerMenuController), typeof(MultiplayerMenuController), typeof(GarageController), typeof(TimeTrialMenuController),
 			typeof(SingleRaceMenuController), typeof(SingleRaceOptionsController), typeof(ProfileMenuController), typeof(LeaderboardController), typeof(TrackSelectController),
-			typeof(DailyChallengeMenuController), typeof(GrandPrixMenuController), typeof(CupMenuController) };
-		string[] names = { "mainMenu", "singleMenu", "multiMenu", "garage", "timeTrial", "singleRace", "singleRaceOptions", "profile", "leaderboards", "trackSelect", "dailyChallenge", "grandPrix", "cupMenu" };
+			typeof(DailyChallengeMenuController), typeof(GrandPrixMenuController), typeof(CupMenuController), typeof(CarUpgradeController) };
+		string[] names = { "mainMenu", "singleMenu", "multiMenu", "garage", "timeTrial", "singleRace", "singleRaceOptions", "profile", "leaderboards", "trackSelect", "dailyChallenge", "grandPrix", "cupMenu", "upgrade" };
 		foreach (FieldInfo f in typeof(MenuStateController).GetFields())
 			if (f.FieldType == typeof(GameObject) && f.GetValue(ctl) == null) {
 				var menu = Node(f.Name, canvas.transform);
@@ -106,6 +106,12 @@ public class MenuTests : GameTest
 		slider.suffix = "%";
 		slider.slider.onValueChanged.AddListener(v => slider.OnValueUpdate());
 		foreach (var menu in canvas.GetComponentsInChildren<BaseMenuController>(true)) Wire(menu);
+		var upgrade = ctl.upgrade.GetComponent<CarUpgradeController>();
+		foreach (CarUpgradeManager.UpgradeType type in Enum.GetValues(typeof(CarUpgradeManager.UpgradeType))) {
+			var item = Wire(Node(type.ToString(), upgrade.contentWindow.transform, typeof(UpgradeItemController)).GetComponent<UpgradeItemController>());
+			item.upgradeType = type;
+			upgrade.upgradeItems.Add(item);
+		}
 		ctl.dailyChallenge.GetComponent<DailyChallengeMenuController>().levelButton.ShowSelectedLevel = false;
 		var garage = ctl.garage.GetComponent<GarageController>();
 		garage.carSelector.carUnlock.garage = garage;
@@ -264,6 +270,34 @@ public class MenuTests : GameTest
 		swap.carUnlock.OnPartButton(body.gameObject);
 		Assert.Equal("2.Buggy", PlayerPrefs.GetString("selected_car"));
 		Assert.True(garage.normalRoot.activeSelf);
+	}
+
+	[Fact]
+	public void UpgradeMenuSellsTheSelectedCarsUpgradesUntilMaxedOut() {
+		Go(Get<MainMenuController>(menus.mainMenu).OnGarageButton, menus.garage);
+		Go(Get<GarageController>(menus.garage).OpenUpgrade, menus.upgrade);
+		var menu = Get<CarUpgradeController>(menus.upgrade);
+		var upgrades = CarUpgradeManager.Instance;
+		StoredCar car = CarManager.Instance.GetSelectedCar();
+		Assert.Equal(menu.upgradeItems.Select(i => upgrades.GetUpgradePrice(car, i.upgradeType).ToString()), menu.upgradeItems.Select(i => i.priceLabel.text));
+		var speed = menu.upgradeItems[0];
+		int Soft() { return CurrencyManager.Instance.GetCurrencyAmount(CurrencyManager.CurrencyType.SOFT); }
+		CurrencyManager.Instance.UpdateCurrency(CurrencyManager.CurrencyType.SOFT, -Soft());
+		menu.OnUpgradeButton(speed.priceButton);
+		Assert.Equal("Not enough currency!", PopupController.Instance.text.text);
+		Assert.Equal((0, 0), (Soft(), upgrades.GetUpgradeData(car, speed.upgradeType).count));
+		Assert.True(Engine.RunUntil(() => Shown(menus.upgrade), 3));
+
+		CurrencyManager.Instance.UpdateCurrency(CurrencyManager.CurrencyType.SOFT, 10000);
+		int price = speed.price;
+		menu.OnUpgradeButton(speed.priceButton);
+		Assert.Equal((10000 - price, 1), (Soft(), upgrades.GetUpgradeData(car, speed.upgradeType).count));
+		Assert.True(speed.price > price);
+		Assert.Equal(speed.price.ToString(), speed.priceLabel.text);
+		for (int i = 1; i < car.speedCount; i++) menu.OnUpgradeButton(speed.priceButton);
+		Assert.Equal(car.speedCount, upgrades.GetUpgradeData(car, speed.upgradeType).count);
+		Assert.True(speed.maxedOut.activeSelf && !speed.priceButton.activeSelf);
+		Go(menu.OnBackButton, menus.garage);
 	}
 
 	[Fact]
