@@ -44,12 +44,11 @@ class AABB : object {
     }
 
     /// <summary>
-    /// Requires strict enclosure of the given box on all four sides; touching edges return false,
-    /// despite the comment's wording.
+    /// Requires strict enclosure by the given box on all four sides; touching edges return false.
     /// </summary>
     public bool FitsInside(AABB box) {
         // checks if we fit completely inside given aabb
-        if (minX < box.minX && maxX > box.maxX && minY < box.minY && maxY > box.maxY) {
+        if (box.minX < minX && box.maxX > maxX && box.minY < minY && box.maxY > maxY) {
             return true;
         }
         return false;

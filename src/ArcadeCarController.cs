@@ -155,7 +155,7 @@ public class ArcadeCarController : MonoBehaviour, System.IComparable<ArcadeCarCo
 
     void OnPlayerFinished(ArcadeCarController car, float totalTime)
     {
-        if(car.IsPlayer())
+        if(car == this && car.IsPlayer())
         {
             SwitchToAI();
         }
@@ -467,7 +467,7 @@ public class ArcadeCarController : MonoBehaviour, System.IComparable<ArcadeCarCo
     {
         Quaternion wheelRot = tires[2].transform.localRotation;
         Quaternion newDir = Quaternion.Slerp(wheelRot,
-            Quaternion.Euler(new Vector3(wheelRot.x, angle, wheelRot.z)),
+            Quaternion.Euler(new Vector3(wheelRot.eulerAngles.x, angle, wheelRot.eulerAngles.z)),
             Time.fixedDeltaTime * speed);
 
         this.tires[2].transform.localRotation = newDir;
@@ -1165,7 +1165,7 @@ public class ArcadeCarController : MonoBehaviour, System.IComparable<ArcadeCarCo
             this.stopping = false;
         }
 
-        this.boosting = false;
+        this.EndBoost();
         this.drifting = false;
     }
 
@@ -1209,7 +1209,7 @@ public class ArcadeCarController : MonoBehaviour, System.IComparable<ArcadeCarCo
         Spline spline = SceneReferences.Instance.DefaultSpline;
 
         this.drifting = false;
-        this.boosting = false;
+        this.EndBoost();
 
         int validated = spline.ValidateSplineIndex(this.lastSplineIndex);
 

@@ -106,7 +106,7 @@ public class CarEffectsController : MonoBehaviour
           {
             // A compression of 1.2 or more appears to mean the tire is off the ground, so no smoke
             // is drawn in the air.
-            if (rearLeft.GetCompression() < 1.2f)
+            if (rearLeft.GetCompression() < 1.2f && rearLeft.GetTrackData() != null)
             {
               p.position = rearLeft.contact.point + groundParticleOffset;
               p.velocity = carVelocity * 0.1f;
@@ -122,7 +122,7 @@ public class CarEffectsController : MonoBehaviour
               ParticleManager.ptr.smokeParticles.Emit(p);
             }
 
-            if (rearRight.GetCompression() < 1.2f)
+            if (rearRight.GetCompression() < 1.2f && rearRight.GetTrackData() != null)
             {
               p.position = rearRight.contact.point + groundParticleOffset;
               p.velocity = carVelocity * 0.1f;

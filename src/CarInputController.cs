@@ -41,8 +41,10 @@ public class CarInputController : MonoBehaviour
   /// <summary>
   /// Random per-car offset from the racing line, so bots don't stack on top of each other.
   /// System.Random.Next excludes the upper bound, so x ranges from -6 to 5 and z from 0 to 5.
+  /// One generator serves every car, so cars made at the same moment get their own offsets.
   /// </summary>
-  private Vector3 splinePositionOffset = new Vector3(new System.Random().Next(-6, 6), 0, new System.Random().Next(0, 6));
+  private static System.Random offsetRandom = new System.Random();
+  private Vector3 splinePositionOffset = new Vector3(offsetRandom.Next(-6, 6), 0, offsetRandom.Next(0, 6));
   private float botDifficultyModifier = 25;
   public float minOffsetModifier = 0.8f;
   public float maxOffsetModifier = 1.5f;

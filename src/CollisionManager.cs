@@ -52,8 +52,10 @@ public class CollisionManager : MonoBehaviour {
                     float mag = offset.magnitude * 10f;
                     float colDistance = (a.nodes[i].radius + b.nodes[j].radius) * 10f;
 
-                    // Equals colDistance divided by distance; this becomes infinite when the two
-                    // nodes coincide.
+                    // Nodes that coincide have no direction to push along.
+                    if (mag == 0f) continue;
+
+                    // Equals colDistance divided by distance.
                     float finalForce = 1f / (mag / colDistance);
 
 					// Squares the ratio and multiplies by 5; example: nodes at half their combined
@@ -65,7 +67,7 @@ public class CollisionManager : MonoBehaviour {
 
 					Vector3 force1 = Vector3.Project(offset.normalized, vel1) * 55.5f;
 
-					// Only pushes when the other node is moving away from this one along the
+					// Only pushes when the other node is moving toward this one along the
 					// offset.
 					if (Vector3.Dot (offset.normalized, vel1) < 0f) {
 						force1 = Vector3.zero;
@@ -79,8 +81,8 @@ public class CollisionManager : MonoBehaviour {
 					a.rbody.AddForceAtPosition(finalVector1 * b.nodes[j].transfer, pos1);
 
 					pos1 = b.nodes[j].transform.position;
-					// Both pushes use a's centre-of-mass height, including the one applied to b.
-					pos1.y = a.rbody.worldCenterOfMass.y;
+					// Each push is applied at its own body's centre-of-mass height.
+					pos1.y = b.rbody.worldCenterOfMass.y;
 					Vector3 force2 = Vector3.Project(-offset.normalized, vel2) * 55.5f;
 
 					if (Vector3.Dot (-offset.normalized, vel2) < 0f) {
@@ -96,8 +98,7 @@ public class CollisionManager : MonoBehaviour {
 	}
 
 	private bool Collide(PushCollider a, PushCollider b){
-        // Compares with the sum of squared radii, not the square of the summed radii.
-        if ((a.transform.position - b.transform.position).sqrMagnitude < (a.radius * a.radius) + (b.radius * b.radius))
+        if ((a.transform.position - b.transform.position).sqrMagnitude < (a.radius + b.radius) * (a.radius + b.radius))
         {
             return true;
         }
@@ -106,7 +107,7 @@ public class CollisionManager : MonoBehaviour {
     }
     
 	private bool Collide(PushColliderNode a, PushColliderNode b){
-        if ((a.pos - b.pos).sqrMagnitude < a.sqrRadius + b.sqrRadius)
+        if ((a.pos - b.pos).sqrMagnitude < (a.radius + b.radius) * (a.radius + b.radius))
         {
 			return true;
 		}

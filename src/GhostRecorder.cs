@@ -84,6 +84,7 @@ public class GhostRecorder : MonoBehaviour {
 
     void OnRaceReset() {
         latestInputIndex = 0;
+        previousInput = 0;
         frameNumber = 0;
         timer = 0;
         currentPosition = 0;
@@ -143,11 +144,10 @@ public class GhostRecorder : MonoBehaviour {
                 //Start ghost from where race is.
                 if (Race.Instance != null && Race.Instance.RaceState == Race.State.STARTED) {
                     // Joining a race already underway: snapshots fall every frameInterval+1 frames
-                    // because timer runs 0..frameInterval, but this uses frameInterval, so the
-                    // start index is approximate.
+                    // because timer runs 0..frameInterval.
                     frameNumber = Race.Instance.FrameNumber;
-                    currentPosition = frameNumber / frameInterval;
-                    timer = frameNumber % frameInterval;
+                    currentPosition = frameNumber / (frameInterval + 1);
+                    timer = frameNumber % (frameInterval + 1);
 
                     // Replays every input change up to the current frame so steering and boost
                     // state match, and stops at the first future change.
@@ -277,8 +277,9 @@ public class GhostRecorder : MonoBehaviour {
 
                 if (currentPosition < positionData.Count) {
                     // Captures the ghost's own state lerpDistance frames before the snapshot as
-                    // the start of the blend; with 15 and 3 that is timer 12.
-                    if (timer == frameInterval - lerpDistance) {
+                    // the start of the blend; with 15 and 3 that is timer 12. A ghost loaded later
+                    // in the blend starts it from where it is.
+                    if (timer == frameInterval - lerpDistance || startLerpPosition == null) {
                         startLerpPosition = new Position();
                         startLerpPosition.pos = transform.position;
                         startLerpPosition.rot = transform.rotation;

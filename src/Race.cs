@@ -469,7 +469,7 @@ public class Race : Photon.MonoBehaviour
 	[PunRPC]
 	public void StartAt(float time)
 	{
-		startAt = 10;
+		startAt = StartDelay + IntroTime;
 		RaceState = State.STARTING;
 		Timer = (StartDelay + IntroTime) - (time - Utils.Time());
 		Debug.Log("Start in " + startAt.ToString("0.00") + ", Timer: " + Timer.ToString("0.00"));

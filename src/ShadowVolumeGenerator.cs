@@ -75,6 +75,7 @@ public class ShadowVolumeGenerator : MonoBehaviour {
 		}
 
 		Mesh ret = new Mesh ();
+		ret.indexFormat = UnityEngine.Rendering.IndexFormat.UInt32;
 		ret.SetVertices (vertList);
 		ret.SetTriangles (indexList, 0);
 		return ret;
@@ -265,11 +266,11 @@ public class ShadowVolumeGenerator : MonoBehaviour {
 				// Rays start 100 units toward the light and reach 1000 units, so only surfaces
 				// within that span are found.
 				ray.origin = pointsOnPlane [s] [i] - lightSource.forward * 100;
-				debugVerts [s].Add (ray.origin);
 				if (Physics.Raycast (ray, out hit, 1000, hitMask)) {
+					debugVerts [s].Add (ray.origin);
 					// Hits are lifted 0.5 along the surface normal to keep the shadow mesh off the
-					// receiving surface. A point whose ray hits nothing is left out, so that
-					// path's list can be shorter than its plane points.
+					// receiving surface. A point whose ray hits nothing is left out of both lists,
+					// so the triangulation points and the mesh vertices stay in step.
 					raycastedPoints [s].Add (hit.point + hit.normal * tmp);
 				}
 			}
@@ -328,7 +329,7 @@ public class ShadowVolumeGenerator : MonoBehaviour {
 				aabb2.Calculate (plane1 [s]);
 				AABB aabb1 = new AABB ();
 				aabb1.Calculate (plane1 [0]);
-				if (aabb1.FitsInside (aabb2)) {
+				if (aabb2.FitsInside (aabb1)) {
 					foreach (TriangleNet.Data.Triangle tri in triangles) {
 						Vector3 raycastPoint = (raycastedPoints[s][tri.P0] + raycastedPoints[s][tri.P1] + raycastedPoints[s][tri.P2])/3;
 						RaycastHit colHit;

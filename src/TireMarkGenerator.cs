@@ -116,8 +116,8 @@ public class TireMarkGenerator : MonoBehaviour {
 			if (mesh.vertices.Count >= 6) {
 				var left_dir = (mesh.vertices [len - 1] - mesh.vertices [len - 5]).normalized;
 				var right_dir = (mesh.vertices [len - 2] - mesh.vertices [len - 6]).normalized;
-				mesh.vertices [len - 3] = vertexPositions[vertexPositions.Count - 1] - Vector3.Cross (left_dir, Vector3.up) * width;
-				mesh.vertices [len - 4] = vertexPositions[vertexPositions.Count - 1] + Vector3.Cross (right_dir, Vector3.up) * width;
+				mesh.vertices [len - 3] = vertexPositions[vertexPositions.Count - 2] - Vector3.Cross (left_dir, Vector3.up) * width;
+				mesh.vertices [len - 4] = vertexPositions[vertexPositions.Count - 2] + Vector3.Cross (right_dir, Vector3.up) * width;
 			}
 		}
 	}

@@ -205,6 +205,15 @@ public class CarTests : GameTest
 		Assert.True(car.carSounds.driftSource.volume > 0f);
 		Assert.True(ParticleManager.ptr.smokeParticles.particleCount > 0);
 		Assert.Contains(Object.FindObjectsOfType<DynamicMesh>(), m => m.indices.Count > 0);
+		// Every pair of a strip but the ends, which follow the tire until the next sample, stays centred on its own sample.
+		var flags = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance;
+		foreach (var marks in Object.FindObjectsOfType<TireMarkGenerator>()) {
+			var samples = (List<Vector3>)typeof(TireMarkGenerator).GetField("vertexPositions", flags).GetValue(marks);
+			var strip = (DynamicMesh)typeof(TireMarkGenerator).GetField("mesh", flags).GetValue(marks);
+			int pairs = strip.vertices.Count / 2;
+			for (int k = 1; k + 1 < pairs; k++)
+				Assert.True(Vector3.Distance((strip.vertices[2 * k] + strip.vertices[2 * k + 1]) / 2, samples[samples.Count - pairs + k]) < 0.2f, "pair " + k);
+		}
 		Input.SetKey(KeyCode.RightArrow, false);
 		Engine.Run(30);
 		UI.Instance.OnBoostButton();
@@ -274,9 +283,13 @@ public class CarTests : GameTest
 
 	[Fact]
 	public void OverlappingCarsArePushedApart() {
-		var bots = new List<AIDef> { new AIDef { car = GameSetup.CarNames[0], skin = GameSetup.CarNames[0] + "_0", difficulty = 0f } };
-		var player = Spawn(bots, new Vector3(1.2f, 0, 5), new Vector3(0, 0, 5));
+		// Side by side 1.2 m apart, and two more cars far off on one spot.
+		var def = new AIDef { car = GameSetup.CarNames[0], skin = GameSetup.CarNames[0] + "_0", difficulty = 0f };
+		var player = Spawn(new List<AIDef> { def, def, def }, new Vector3(1.2f, 0, 5), new Vector3(30, 0, 5), new Vector3(30, 0, 5), new Vector3(0, 0, 5));
 		Engine.Run(60);
-		Assert.True(Bot().transform.position.x - player.transform.position.x > 1.6f);
+		var bots = GameManager.Instance.Cars.FindAll(c => c.IsBot());
+		// Until their push circles (1.2 m each) no longer overlap.
+		Assert.True(bots[0].transform.position.x - player.transform.position.x > 2.3f, "apart " + (bots[0].transform.position.x - player.transform.position.x));
+		Assert.All(bots.GetRange(1, 2), c => Assert.False(float.IsNaN(c.transform.position.x)));
 	}
 }

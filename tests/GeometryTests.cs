@@ -135,6 +135,18 @@ public class GeometryTests : GameTest
 	}
 
 	[Fact]
+	public void ShadowBakeOverTheGroundsEdgeKeepsThePointsThatLandOnIt() {
+		// An L whose foot reaches past the ground's edge at x 10: the two outline points out there hit nothing.
+		ShadowVolumeGenerator generator = Caster((new Vector3(8, 2, 1), new Vector3(2, 1, 1)), (new Vector3(9.5f, 2, 1.7f), new Vector3(3, 1, 1)));
+		generator.FindSilhouetteEdges();
+		var (world, area) = Baked(generator);
+		Assert.Equal(6, world.Length);
+		Assert.All(world, w => Assert.True(w.x < 10 && Math.Abs(w.y - 0.5f) < 1e-4f, "vertex at " + w));
+		// The rest of the L, cut straight from (9, 1.2) to (8, 2.2).
+		Assert.Equal(2.2, area, 3);
+	}
+
+	[Fact]
 	public void ShadowBakeOfAFrameLeavesItsGapOut() {
 		// Four bars around the square x 1..2, z 1..2, their ends overlapping.
 		ShadowVolumeGenerator generator = Caster((new Vector3(1.5f, 2, 0.5f), new Vector3(3.4f, 1, 1)), (new Vector3(1.5f, 2, 2.5f), new Vector3(3.4f, 1, 1)),

@@ -61,15 +61,30 @@ public class RaceTests : GameTest {
 		Assert.Equal(recorded, ghost.positionData.Select(p => p.pos).ToList());
 		Assert.Equal("Player's ghost", scene.Manager.ghostCar.GetComponent<MultiplayerCar>().PlayerName.text);
 
-		// Driven again on the ghost's line, through it: neither car gets a contact from the other.
-		var contacts = scene.Manager.ghostCar.gameObject.AddComponent<Contacts>();
+		// Driven again on the ghost's line, through it: neither car gets a contact from the other. A ghost that comes in
+		// mid-race (a slow answer) takes over where its run is: on the player's line, at the player.
 		var playerContacts = scene.Manager.PlayerCar.gameObject.AddComponent<Contacts>();
+		Contacts contacts;
 		float first = finished;
 		finished = 0;
 		Race.OnPlayerFinished += onFinished;
 		try {
 			scene.Manager.PlayerCar.gameObject.AddComponent<Driver>().speed = 60;
 			scene.Race.SkipIntro();
+			// Asked for late in a snapshot's period, so the answer lands inside the blend toward the next snapshot.
+			Assert.True(Engine.RunUntil(() => scene.Race.FrameNumber > 200 && scene.Race.FrameNumber % 16 == 13, 15));
+			var early = scene.Manager.ghostCar;
+			scene.Manager.GetNewGhost();
+			Engine.Frame();
+			System.Threading.Thread.Sleep(500);
+			Assert.True(Wait(() => scene.Manager.ghostCar != early));
+			contacts = scene.Manager.ghostCar.gameObject.AddComponent<Contacts>();
+			float gap = float.MaxValue;
+			for (int i = 0; i < 48; i++) {
+				Engine.Frame();
+				gap = Math.Min(gap, Vector3.Distance(scene.Manager.ghostCar.transform.position, scene.Manager.PlayerCar.transform.position));
+			}
+			Assert.True(gap < 1, "closest " + gap);
 			Assert.True(Engine.RunUntil(() => finished > 0, 15));
 		} finally { Race.OnPlayerFinished -= onFinished; }
 		Assert.Equal(0, contacts.count + playerContacts.count);
@@ -98,6 +113,7 @@ public class RaceTests : GameTest {
 		Assert.True(Engine.RunUntil(() => player.lapCheck.CurrentLap == 2, 10));
 		scene.Pause.Show();
 		Assert.Equal(0f, Time.timeScale);
+		scene.Race.StartDelay = 3f;
 		scene.Pause.Restart();
 		Assert.Equal(1f, Time.timeScale);
 		Assert.False(scene.Pause.gameObject.activeSelf);
@@ -110,6 +126,10 @@ public class RaceTests : GameTest {
 			Assert.Empty(scene.Race.Scores[scene.Manager.Cars[i]]);
 		}
 		Assert.Same(player, scene.Manager.Cars[2]);
+		// The countdown lasts the start delay.
+		float restarted = Time.time;
+		Assert.True(Engine.RunUntil(() => scene.Race.RaceState == Race.State.STARTED, 5));
+		Assert.InRange(Time.time - restarted, 2.95f, 3.05f);
 		Assert.True(Engine.RunUntil(() => player.lapCheck.CurrentLap == 2, 10));
 		Assert.Single(scene.Race.Scores[player]);
 	}

@@ -9,6 +9,7 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine.Rendering {
 	public enum ShadowCastingMode { Off, On }
+	public enum IndexFormat { UInt16, UInt32 }
 }
 
 namespace UnityEngine {
@@ -126,6 +127,7 @@ namespace UnityEngine {
 		int[] tris = new int[0];
 		Color[] cols = new Color[0];
 		internal Bounds bounds;
+		public IndexFormat indexFormat;
 		public Vector3[] vertices { get { return (Vector3[])verts.Clone(); } set { verts = (Vector3[])value.Clone(); } }
 		public int[] triangles { get { return (int[])tris.Clone(); } set { tris = (int[])value.Clone(); RecalculateBounds(); } }
 		public Color[] colors { get { return (Color[])cols.Clone(); } set { cols = (Color[])value.Clone(); } }
