@@ -58,7 +58,7 @@ public class ChestRandomizationManager : MonoBehaviour {
             // GetPlacement is zero-based, so 1 is added to get 1st, 2nd, 3rd.
             int placement = Race.Instance.GetPlacement(GameManager.Instance.PlayerCar) + 1;
 
-            if(PhotonHelper.IsMatchmaking) {
+            if(PhotonHelper.IsMatchmaking && placement == 1) {
                 Profile profile = Profile.GetProfile();
                 profile.root["wins"] = profile.root.GetInt("wins", 0) + 1;
             }

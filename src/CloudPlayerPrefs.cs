@@ -104,6 +104,7 @@ public class CloudPlayerPrefs : MonoBehaviour
         intList.Remove(key);
         floatList.Remove(key);
         stringList.Remove(key);
+        jsonCache.Remove(key);
     }
 
     public float GetFloat(string key, float defaultValue = 0)
@@ -403,49 +404,60 @@ public class CloudPlayerPrefs : MonoBehaviour
         int dummy = 0;
         try
         {
-            floats.Clear();
+            // Read into new dictionaries, put in place only once all six are read, so data that is
+            // corrupted or cut off part-way leaves the current values as they were.
+            var readFloats = new Dictionary<string, float>();
             foreach (var kvDataPair in ByteConversions.GetDictionary(bytes, ref dummy))
             {
                 int dataOffset = 0;
                 float value = ByteConversions.ReadFloat(kvDataPair.Value, ref dataOffset);
-                floats.Add(kvDataPair.Key, value);
+                readFloats.Add(kvDataPair.Key, value);
             }
 
-            ints.Clear();
+            var readInts = new Dictionary<string, int>();
             foreach (var kvDataPair in ByteConversions.GetDictionary(bytes, ref dummy))
             {
                 int dataOffset = 0;
                 int value = ByteConversions.ReadInt(kvDataPair.Value, ref dataOffset);
-                ints.Add(kvDataPair.Key, value);
+                readInts.Add(kvDataPair.Key, value);
             }
 
-            strings.Clear();
+            var readStrings = new Dictionary<string, string>();
             foreach (var kvDataPair in ByteConversions.GetDictionary(bytes, ref dummy))
             {
                 string value = Encoding.UTF8.GetString(kvDataPair.Value, 0, kvDataPair.Value.Length);
-                strings.Add(kvDataPair.Key, value);
+                readStrings.Add(kvDataPair.Key, value);
             }
 
-            floatList.Clear();
+            var readFloatList = new Dictionary<string, List<float>>();
             foreach (var kvDataPair in ByteConversions.GetDictionary(bytes, ref dummy))
             {
                 int dataOffset = 0;
-                floatList.Add(kvDataPair.Key, ByteConversions.GetFloatListFromBytes(kvDataPair.Value, ref dataOffset));
+                readFloatList.Add(kvDataPair.Key, ByteConversions.GetFloatListFromBytes(kvDataPair.Value, ref dataOffset));
             }
 
-            intList.Clear();
+            var readIntList = new Dictionary<string, List<int>>();
             foreach (var kvDataPair in ByteConversions.GetDictionary(bytes, ref dummy))
             {
                 int dataOffset = 0;
-                intList.Add(kvDataPair.Key, ByteConversions.GetIntListFromBytes(kvDataPair.Value, ref dataOffset));
+                readIntList.Add(kvDataPair.Key, ByteConversions.GetIntListFromBytes(kvDataPair.Value, ref dataOffset));
             }
 
-            stringList.Clear();
+            var readStringList = new Dictionary<string, List<string>>();
             foreach (var kvDataPair in ByteConversions.GetDictionary(bytes, ref dummy))
             {
                 int dataOffset = 0;
-                stringList.Add(kvDataPair.Key, ByteConversions.GetStringListFromBytes(kvDataPair.Value, ref dataOffset));
+                readStringList.Add(kvDataPair.Key, ByteConversions.GetStringListFromBytes(kvDataPair.Value, ref dataOffset));
             }
+
+            floats = readFloats;
+            ints = readInts;
+            strings = readStrings;
+            floatList = readFloatList;
+            intList = readIntList;
+            stringList = readStringList;
+            // JSON read or set before now stands for strings this load has replaced.
+            jsonCache.Clear();
 
             if (!IsShared)
                 if (OnLoaded != null)
@@ -527,7 +539,7 @@ public class CloudPlayerPrefs : MonoBehaviour
 
                 if (loadResult.data == null || loadResult.data.Length < 5)
                 {
-                    Debug.Log("Cloud data was " + loadResult.data.Length + " bytes");
+                    Debug.Log("Cloud data was " + (loadResult.data == null ? 0 : loadResult.data.Length) + " bytes");
                     callback(true);
                     return;
                 }

@@ -194,10 +194,9 @@ public static class HighscoreHelper
     /// </summary>
     public static void FetchHighscores(string leaderboardName, string countryName, int rangeStart, int scoreCount, int filterData, Action<List<Highscore>> callback, bool force = false)
     {
-        // Concatenated without separators, so different parameter sets can build the same key;
-        // e.g. rangeStart 1 with scoreCount 10 and rangeStart 11 with scoreCount 0 both give
-        // "…110…".
-        var key = leaderboardName + rangeStart + scoreCount + countryName + filterData;
+        // Separated so that different parameter sets cannot build the same key, as rangeStart 1
+        // with scoreCount 110 and rangeStart 11 with scoreCount 10 would without.
+        var key = leaderboardName + "/" + rangeStart + "/" + scoreCount + "/" + countryName + "/" + filterData;
         var cached = GetCachedJsonResponse(key);
 
         if (force || !cached.IsOk())
@@ -292,7 +291,7 @@ public static class HighscoreHelper
     // Fetching rankings
     public static void FetchRanks(string range, string country, Action<JsonArray> callback, bool force = false)
     {
-        // Same separator-free key building as FetchHighscores.
+        // Range and country concatenated without a separator.
         string key = range + country + "ranks";
         var cached = GetCachedJsonResponse(key);
 

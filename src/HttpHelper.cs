@@ -254,10 +254,12 @@ public class HttpHelper : MonoBehaviour
 
         activeRequests.Add(req);
         WWW www = req.Run();
+        int attempt = req.runCount;
         yield return www;
 
-        // False when Update already timed this attempt out and took over retrying or failing it.
-        if (activeRequests.Contains(req))
+        // False when Update already timed this attempt out and took over retrying or failing it,
+        // also once that retry has started.
+        if (activeRequests.Contains(req) && req.runCount == attempt)
         {
             activeRequests.Remove(req);
 

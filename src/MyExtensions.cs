@@ -32,6 +32,7 @@ public static class MyExtensions
 			!Int32.TryParse(obj[key].ToString(), out result))
 		{
 			Debug.LogError("Could not parse " + obj[key].ToString() + " to int");
+			result = defaultVal;
 		}
 
 		return result;
@@ -45,6 +46,7 @@ public static class MyExtensions
 			!float.TryParse(obj[key].ToString(), out result))
 		{
 			Debug.LogError("Could not parse " + obj[key].ToString() + " to float");
+			result = defaultVal;
 		}
 
 		return result;

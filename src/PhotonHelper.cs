@@ -290,6 +290,7 @@ public class PhotonHelper : Photon.MonoBehaviour {
 								if (offlineTimer * 1000 >= PhotonNetwork.networkingPeer.DisconnectTimeout) {
 										Debug.LogError ("Custom disconnect because timeout");
 										PhotonNetwork.Disconnect ();	
+										offlineTimer = 0;
 								}
 
 						} else {

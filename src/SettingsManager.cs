@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using UnityEngine;
 using System.Collections.Generic;
  
@@ -140,8 +141,9 @@ public class SettingsManager : MonoBehaviour {
 
         public float GetFloat() {
             float val = 0;
-            // Commas become dots so values written with a decimal comma still parse.
-            float.TryParse(GetValue().Replace(",", "."), out val);
+            // Commas become dots so values written with a decimal comma still parse, and the dot is
+            // read as the decimal point whatever the device's locale.
+            float.TryParse(GetValue().Replace(",", "."), NumberStyles.Float, CultureInfo.InvariantCulture, out val);
             return val;
         }
     }

@@ -424,6 +424,7 @@ public class StartupHelper : MonoBehaviour
         if ((HasUsedFacebook && !FB.IsLoggedIn) || (HasUsedSocial && !Social.localUser.authenticated))
         {
             Debug.Log("Skipping friend update because not yet logged in on all social platforms");
+            callback(false);
             return;
         }
 
@@ -460,11 +461,13 @@ public class StartupHelper : MonoBehaviour
                     // retried on the next update.
                     PlayerPrefs.SetString("friendCache", current);
                 }
+                callback(ok);
             });
         }
         else
         {
             Debug.Log("Skipping friend update because same friends in cache");
+            callback(true);
         }
     }
 

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
@@ -248,6 +249,21 @@ public class EconomyTests : GameTest
 		// A value the setting does not list is refused.
 		SettingsManager.Instance.Find("minimap").SetValue("Maybe");
 		Assert.Equal("On", SettingsManager.GetString("minimap"));
+	}
+
+	// A phone set to a decimal comma reads the settings' fractional values, stored or chosen there, as they are.
+	[Fact]
+	public void FractionalSettingsReadTheSameOnADecimalCommaLocale() {
+		CultureInfo culture = CultureInfo.CurrentCulture;
+		CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+		try {
+			Start();
+			Assert.Equal(0.6f, SettingsManager.GetFloat("buttonAlpha"));
+			SettingsManager.Instance.Find("singleRaceDifficulty").SetValue(0.75f);
+			Assert.Equal(0.75f, SettingsManager.GetFloat("singleRaceDifficulty"));
+		} finally {
+			CultureInfo.CurrentCulture = culture;
+		}
 	}
 
 	// The game window back to the display's size for the tests that follow.

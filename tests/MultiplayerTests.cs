@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using TMPro;
@@ -353,8 +354,31 @@ public class MultiplayerTests : GameTest
 		Assert.True(Engine.RunUntil(() => Race.Instance != null, 20));
 	}
 
-	// The laps are driven by the checkpoint triggers the physics would report, two seconds apart. Alone in the game, the
-	// backend's rank change is 0.
+	// The laps are driven by the checkpoint triggers the physics would report, two seconds apart.
+	static void DriveThreeLaps(ArcadeCarController car) {
+		Collider[] gates = SceneReferences.Instance.Checkpoints.GetComponentsInChildren<Collider>();
+		for (int i = 0; i < 6; i++) {
+			Engine.Run(60);
+			car.lapCheck.OnTriggerEnter(gates[1 - i % 2]);
+		}
+	}
+
+	// Another racer's three laps have come in, faster than the player's: second place is no win. With one client, that
+	// racer is a score entry for a car that is never placed on the track.
+	[Fact]
+	public void FinishingARankedRaceBehindAnotherRacerCountsNoWin() {
+		StartRankedRace();
+		Assert.True(Engine.RunUntil(() => Race.Instance.RaceState == Race.State.STARTED, 11));
+		ArcadeCarController car = GameManager.Instance.PlayerCar;
+		var rival = new GameObject("Rival");
+		rival.SetActive(false);
+		Race.Instance.Scores[rival.AddComponent<ArcadeCarController>()] = new List<float> { 1, 1, 1 };
+		DriveThreeLaps(car);
+		Assert.Equal(1, Race.Instance.GetPlacement(car));
+		Assert.Equal(0, Profile.GetProfile().root.GetInt("wins", 0));
+	}
+
+	// Alone in the game, the backend's rank change is 0.
 	[Fact]
 	public void FinishingARankedRaceSendsTheLapsAndTakesTheRankChangeFromTheBackend() {
 		int? delta = null;
@@ -364,11 +388,7 @@ public class MultiplayerTests : GameTest
 			StartRankedRace();
 			Assert.True(Engine.RunUntil(() => Race.Instance.RaceState == Race.State.STARTED, 11));
 			ArcadeCarController car = GameManager.Instance.PlayerCar;
-			Collider[] gates = SceneReferences.Instance.Checkpoints.GetComponentsInChildren<Collider>();
-			for (int i = 0; i < 6; i++) {
-				Engine.Run(60);
-				car.lapCheck.OnTriggerEnter(gates[1 - i % 2]);
-			}
+			DriveThreeLaps(car);
 			Assert.Equal(3, Race.Instance.Scores[car].Count);
 			Assert.InRange(Race.Instance.GetTotalTime(car), 5.9f, 6.1f);
 			Assert.True(Wait(() => delta != null));

@@ -1,8 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
+using System.Threading.Tasks;
 using Facebook.Unity;
 using SimpleJson;
 using UnityEngine;
@@ -106,6 +109,37 @@ public class OnlineTests : GameTest
 	}
 
 	[Fact]
+	public void ACloudSaveCutOffPartWayFailsToLoadAndKeepsTheLocalData() {
+		StartServer();
+		BootAndLogin();
+		var prefs = CloudPlayerPrefs.Instance;
+		byte[] bytes = prefs.CreateBytes();
+		Assert.True(Result<Backend.JsonResponse>(cb => Backend.Instance.Save(bytes.Take(bytes.Length - 1).ToArray(), 5, new JsonObject(), cb)).success);
+		prefs.SetInt("coins", 1234);
+		Assert.False(Ok(prefs.LoadFromBackend));
+		Assert.Equal(1234, prefs.GetInt("coins"));
+	}
+
+	// A phone shows the chest of its own older save, then the start's cloud load brings another install's newer one.
+	[Fact]
+	public void ANewerCloudSaveReplacesTheChestReadBeforeTheLoad() {
+		StartServer();
+		BootAndLogin();
+		CloudPlayerPrefs.Instance.SetJson("raceChest", new JsonObject { ["chestType"] = 1 });
+		Assert.True(Ok(CloudPlayerPrefs.Instance.SaveToBackend));
+		string first = Application.persistentDataPath;
+		BootAndLogin();
+		Assert.True(Wait(() => CloudPlayerPrefs.Instance.GetInt("version") == 1));
+		CloudPlayerPrefs.Instance.SetJson("raceChest", new JsonObject { ["chestType"] = 2 });
+		Assert.True(Ok(CloudPlayerPrefs.Instance.SaveToBackend));
+
+		Boot(folder: first);
+		Assert.Equal("1", CloudPlayerPrefs.Instance.GetJson("raceChest")["chestType"].ToString());
+		Assert.True(Wait(() => Backend.HasLoggedIn && CloudPlayerPrefs.Instance.GetInt("version") == 2));
+		Assert.Equal("2", CloudPlayerPrefs.Instance.GetJson("raceChest")["chestType"].ToString());
+	}
+
+	[Fact]
 	public void PostedTimeTrialScoreComesBackInTheListAndAsTheGhost() {
 		StartServer();
 		BootAndLogin();
@@ -182,5 +216,34 @@ public class OnlineTests : GameTest
 		Assert.Null(got);
 		Wait(() => false, 1);
 		Assert.Equal(1, calls);
+	}
+
+	// The first attempt is answered after 7 s, when its retry has started (timeout 5 s, then 1 s); the retry after 2 s.
+	[Fact]
+	public void ATimedOutAttemptThatAnswersLateGivesWayToItsRetry() {
+		int slowPort = BackendServer.FreePort(), asked = 0;
+		using var slow = new HttpListener();
+		slow.Prefixes.Add("http://127.0.0.1:" + slowPort + "/");
+		slow.Start();
+		Task.Run(async () => {
+			while (slow.IsListening) {
+				var ctx = await slow.GetContextAsync();
+				int attempt = ++asked;
+				_ = Task.Delay(attempt == 1 ? 7000 : 2000).ContinueWith(_ => {
+					byte[] body = Encoding.UTF8.GetBytes("{\"attempt\":" + attempt + "}");
+					ctx.Response.OutputStream.Write(body, 0, body.Length);
+					ctx.Response.Close();
+				});
+			}
+		});
+		Boot();
+		Assert.True(Wait(() => HttpHelper.Instance != null));
+		int calls = 0;
+		JsonObject got = null;
+		HttpHelper.Instance.WebRequestJson("http://127.0.0.1:" + slowPort + "/login", null, new Dictionary<string, string>(), json => { calls++; got = json; });
+		Assert.True(Wait(() => calls > 0, 15));
+		Wait(() => false, 2.5);
+		Assert.Equal(1, calls);
+		Assert.Equal("2", got["attempt"].ToString());
 	}
 }
