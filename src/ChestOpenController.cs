@@ -107,6 +107,7 @@ public class ChestOpenController : MonoBehaviour {
     /// </summary>
     private void LoadChest() {
         chestItems.Clear();
+        currentItem = 0;
         SimpleJson.JsonObject data = CloudPlayerPrefs.Instance.GetJson("raceChest");
         
         ChestController.ChestType type = (ChestController.ChestType)data.GetInt("chestType", 3);
@@ -221,7 +222,7 @@ public class ChestOpenController : MonoBehaviour {
         }
     }
     /// <summary>
-    /// Not reset in LoadChest; the reveal index runs on from any earlier chest on this instance.
+    /// Reset in LoadChest, so each chest's reveal starts from its first item.
     /// </summary>
     private int currentItem = 0;
 

@@ -62,6 +62,7 @@ public class PopupController : MonoBehaviour {
 
 	public void Hide(bool returnToPreviousMenu = true) {
 		InputEater.SetActive(false);
+		FadeBackground.SetActive(false);
         
         enabled = false;
 

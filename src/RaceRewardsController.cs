@@ -98,7 +98,7 @@ public class RaceRewardsController : MonoBehaviour {
 		experienceGain.SetActive (true);
 		actionHandler.MoveTo (experienceGain, new Vector3(0, experienceGain.GetComponent<RectTransform> ().anchoredPosition.y, 0), 0.6f, Easing.EasingType.SINE_OUT);
 
-		actionHandler.Delay (0.5f).MoveTo (nextReward, new Vector3(0, nextReward.GetComponent<RectTransform> ().anchoredPosition.y, 0), 0.35f, Easing.EasingType.SINE_OUT);
+		actionHandler.Delay (0.5f).Enable (nextReward).MoveTo (nextReward, new Vector3(0, nextReward.GetComponent<RectTransform> ().anchoredPosition.y, 0), 0.35f, Easing.EasingType.SINE_OUT);
 	}
 
 	private void HideExperienceGain() {

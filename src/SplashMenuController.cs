@@ -41,6 +41,16 @@ public class SplashMenuController : BaseMenuController
 
     public void OnPlayButton()
     {
+        // Before login the press is held for Update to replay; a tap on the message goes on
+        // without waiting.
+        if (!Backend.HasLoggedIn)
+        {
+            playButtonPressed = true;
+            playButton.interactable = false;
+            PopupController.Instance.Show("Connecting...", false);
+            return;
+        }
+
         HideSplash();
         MenuStateController.Instance.InvokeMenu(MenuState.MAINMENU);
     }

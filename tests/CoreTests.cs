@@ -19,6 +19,17 @@ public class CoreTests : GameTest
 		Engine.Run(60);
 		Assert.Equal(new[] { "func at 10" }, log);
 		Assert.Equal(0, handler.GetCount());
+		// A move queued behind another starts where that one leaves the object.
+		handler.MoveTo(go, new Vector3(20, 0, 0), 0.25f).MoveTo(go, new Vector3(20, 5, 0), 0.25f);
+		Engine.Run(20);
+		Assert.Equal(20f, go.transform.localPosition.x, 3);
+		Assert.InRange(go.transform.localPosition.y, 0.1f, 4.9f);
+		// A sprite fades the tint it writes, from that tint's alpha, not from the sprite's own colour.
+		var shadow = new GameObject("shadow").AddComponent<SpriteRenderer>();
+		shadow.color = new Color(0, 0, 0, 0.35f);
+		handler.FadeTo(shadow.gameObject, 0f, 1f);
+		Engine.Frame();
+		Assert.Equal(1f, shadow.material.color.a, 3);
 	}
 
 	[Fact]

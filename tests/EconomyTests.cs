@@ -104,6 +104,14 @@ public class EconomyTests : GameTest
 		Assert.True(closed);
 		Assert.False(open.gameObject.activeSelf);
 		Assert.False(open.CheckChest());
+		// The next race's chest on the same screen is revealed from its first item on.
+		closed = false;
+		Finish(0);
+		open.gameObject.SetActive(true);
+		open.OnSkipUpgrade();
+		open.ShowItemAnimation();
+		Engine.Run(60);
+		Assert.False(closed);
 
 		// The charges are kept over a restart and one comes back per period.
 		Restart();

@@ -225,6 +225,8 @@ public class MenuTests : GameTest
 		Engine.Run(30);
 		Assert.True(menus.rewardsController.stripe.gameObject.activeSelf);
 		Assert.False(menus.timeTrial.activeSelf);
+		// The next-reward panel follows the experience panel in.
+		Assert.True(Engine.RunUntil(() => menus.rewardsController.nextReward.activeSelf, 2));
 		Assert.True(Engine.RunUntil(() => Shown(menus.timeTrial), 6));
 	}
 
@@ -232,16 +234,30 @@ public class MenuTests : GameTest
 	public void PopupHidesTheMenuUntilItClosesAndADisconnectReturnsToMulti() {
 		var popup = PopupController.Instance;
 		menus.ShowPopup("Not enough currency!");
-		Assert.True(popup.stripe.activeSelf);
+		Assert.True(popup.stripe.activeSelf && popup.FadeBackground.activeSelf);
 		Engine.Run(45);
 		Assert.False(menus.mainMenu.activeSelf);
 		Assert.False(menus.topBar.activeSelf);
 		Assert.True(Engine.RunUntil(() => Shown(menus.mainMenu) && menus.topBar.activeSelf, 3));
+		Assert.False(popup.FadeBackground.activeSelf);
 		Go(Get<MainMenuController>(menus.mainMenu).OnMultiplayerButton, menus.multiMenu);
 		PhotonNetwork.Disconnect();
 		Assert.True(Engine.RunUntil(() => popup.stripe.activeSelf, 1));
 		Assert.Equal("You were disconnected.", popup.text.text);
 		Assert.True(Engine.RunUntil(() => log.ToString().Split("open menu: MULTI").Length == 3 && Shown(menus.multiMenu), 1));
+	}
+
+	// Play pressed on the splash while the login is under way (here asked again) waits for it, then goes on to the main menu.
+	[Fact]
+	public void PlayPressedBeforeLoginWaitsForIt() {
+		menus.BackToSplash();
+		Backend.Instance.Login(null);
+		menus.splashController.OnPlayButton();
+		Assert.True(menus.splashController.gameObject.activeSelf);
+		Assert.False(menus.splashController.playButton.interactable);
+		Assert.Equal("Connecting...", PopupController.Instance.text.text);
+		Assert.True(Wait(() => Shown(menus.mainMenu)));
+		Assert.True(menus.splashController.playButton.interactable);
 	}
 
 	[Fact]

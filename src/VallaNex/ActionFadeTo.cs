@@ -106,7 +106,7 @@ namespace VallaNex
             }
             else if (sprite != null)
             {
-                return sprite.color.a;
+                return sprite.material.color.a;
             }
             else if (uiGraphic != null)
             {

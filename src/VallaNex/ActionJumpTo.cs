@@ -13,6 +13,7 @@ namespace VallaNex
         private Vector3 delta;
         private float height;
         RectTransform rectTransform;
+        private bool startGiven;
 
         public ActionJumpTo(GameObject target, Vector3 targetPosition, float height, float duration, Easing.EasingType easing = Easing.EasingType.LINEAR)
         {
@@ -37,6 +38,7 @@ namespace VallaNex
         {
             m_target = target;
             startPos = startPosition;
+            startGiven = true;
             rectTransform = m_target.GetComponent<RectTransform>();
             targetPos = targetPosition;
             m_duration = duration;
@@ -65,8 +67,17 @@ namespace VallaNex
             }
         }
 
+        /// <summary>
+        /// Without a given start, the jump starts where the target is when its turn in the queue
+        /// comes.
+        /// </summary>
         public override void Activate()
         {
+            if (!startGiven)
+            {
+                startPos = rectTransform != null ? rectTransform.anchoredPosition3D : m_target.transform.localPosition;
+                delta = targetPos - startPos;
+            }
         }
     }
 }

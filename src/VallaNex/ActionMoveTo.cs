@@ -10,6 +10,7 @@ namespace VallaNex
         private Vector3 startPos;
         public Vector3 targetPos;
         RectTransform rectTransform;
+        private bool startGiven;
 
         public ActionMoveTo(GameObject target, Vector3 targetPosition, float duration, Easing.EasingType easing = Easing.EasingType.LINEAR)
         {
@@ -34,6 +35,7 @@ namespace VallaNex
         {
             m_target = target;
             startPos = startPosition;
+            startGiven = true;
             rectTransform = m_target.GetComponent<RectTransform>();
             targetPos = targetPosition;
             m_duration = duration;
@@ -52,8 +54,16 @@ namespace VallaNex
             }
         }
 
+        /// <summary>
+        /// Without a given start, the move starts where the target is when its turn in the queue
+        /// comes.
+        /// </summary>
         public override void Activate()
         {
+            if (!startGiven)
+            {
+                startPos = rectTransform != null ? rectTransform.anchoredPosition3D : m_target.transform.localPosition;
+            }
         }
     }
 }
