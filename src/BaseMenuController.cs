@@ -11,6 +11,8 @@ public class BaseMenuController : Photon.MonoBehaviour {
 
     public void AnimateIn()
     {
+        // A Disable still pending from an AnimateOut would switch the menu off again.
+        CancelInvoke("Disable");
         contentWindow.GetComponent<BaseTransition>().AnimateIn();
         contentWindow.GetComponent<CanvasGroup>().interactable = true;
     }

@@ -62,6 +62,7 @@ public class CarPaintController : BaseMenuController {
                 if (!paintItemController.purchased) return;
                 car.SetSkin (index);
                 carPreview.UpdateCar (car.prefabName, index);
+                skinName.text = car.GetSkin (index).textureName;
                 UpdateButtons ();
             });
 

@@ -64,6 +64,7 @@ public class CarPreviewController : MonoBehaviour
             }
             else
             {
+                Destroy(previewCar.GetComponent<StoredCar>().CarMesh.GetComponent<MeshRenderer>().material);
                 Destroy(previewCar.gameObject);
             }
         }
@@ -83,7 +84,7 @@ public class CarPreviewController : MonoBehaviour
         MeshRenderer mr = temp.GetComponent<StoredCar>().CarMesh.GetComponent<MeshRenderer>();
         // Copies the material so changing its texture leaves the shared material of other cars as
         // it is.
-        Material mat = new Material(mr.material);
+        Material mat = new Material(mr.sharedMaterial);
         selectedSkin = skinID;
         mat.SetTexture("_MainTex", Resources.Load<Texture>("CarTextures/" + temp.GetComponent<StoredCar>().GetSkin(skinID).textureName));
         mr.material = mat;

@@ -46,6 +46,8 @@ public class CarSelectorSwap : MonoBehaviour, IBeginDragHandler, IDragHandler, I
             MeshRenderer mr = cars[i].GetComponent<StoredCar>().CarMesh.GetComponent<MeshRenderer>();
             Material mat = new Material(mr.material);
             mat.SetTexture("_MainTex", Resources.Load<Texture>("CarTextures/" + cars[i].GetComponent<StoredCar>().GetSelectedSkin().textureName));
+            // The copy made for the previous opening is this renderer's own and goes with it.
+            Destroy(mr.material);
             mr.material = mat;
         }
     }

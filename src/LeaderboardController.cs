@@ -137,6 +137,8 @@ public class LeaderboardController : BaseMenuController
 	private void UpdateLeaderboards()
 	{
 		Clear();
+		// An answer that comes after another tab was picked is dropped.
+		var filter = countryFilter;
 
 		if (!ShowRanks)
 		{
@@ -146,6 +148,10 @@ public class LeaderboardController : BaseMenuController
 
 			GetScores(countryFilter == "friends", (list) =>
 			{
+				if (filter != countryFilter)
+				{
+					return;
+				}
 				CreateItems(list.Count, false);
 				dataList.Clear();
 
@@ -202,6 +208,10 @@ public class LeaderboardController : BaseMenuController
 			var onlyFriends = countryFilter == "friends";
 			GetRanks(onlyFriends, (ranks) =>
 			{
+				if (filter != countryFilter)
+				{
+					return;
+				}
 				CreateItems(ranks.Count, true);
 				dataList.Clear();
 

@@ -65,13 +65,17 @@ public class MatchMakingItem : MonoBehaviour
 				steamId = player.customProperties["social"].ToString();
 			}
 
+			currentPlayer = player;
+
 			Profile.GetProfilePic(fbId, steamId, sprite =>
 			{
-				// A null picture falls back to the default icon.
-				icon.sprite = sprite == null ? defaultIcon : sprite;
+				// A null picture falls back to the default icon; a picture arriving after the
+				// player has left the slot is dropped.
+				if (currentPlayer == player)
+				{
+					icon.sprite = sprite == null ? defaultIcon : sprite;
+				}
 			});
-
-			currentPlayer = player;
 		}
 	}
 }
