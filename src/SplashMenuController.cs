@@ -41,8 +41,7 @@ public class SplashMenuController : BaseMenuController
 
     public void OnPlayButton()
     {
-        // Before login the press is held for Update to replay; a tap on the message goes on
-        // without waiting.
+        // Before login the press is held for Update to replay once logged in.
         if (!Backend.HasLoggedIn)
         {
             playButtonPressed = true;
