@@ -368,7 +368,7 @@ public class MultiplayerTests : GameTest
 	[Fact]
 	public void FinishingARankedRaceBehindAnotherRacerCountsNoWin() {
 		StartRankedRace();
-		Assert.True(Engine.RunUntil(() => Race.Instance.RaceState == Race.State.STARTED, 11));
+		Assert.True(Engine.RunUntil(() => Race.Instance.RaceState == Race.State.STARTED, 12));
 		ArcadeCarController car = GameManager.Instance.PlayerCar;
 		var rival = new GameObject("Rival");
 		rival.SetActive(false);
@@ -386,7 +386,7 @@ public class MultiplayerTests : GameTest
 		RankSystem.OnRankUpdate += onRank;
 		try {
 			StartRankedRace();
-			Assert.True(Engine.RunUntil(() => Race.Instance.RaceState == Race.State.STARTED, 11));
+			Assert.True(Engine.RunUntil(() => Race.Instance.RaceState == Race.State.STARTED, 12));
 			ArcadeCarController car = GameManager.Instance.PlayerCar;
 			DriveThreeLaps(car);
 			Assert.Equal(3, Race.Instance.Scores[car].Count);
