@@ -113,12 +113,12 @@ public class EngineSoundController : MonoBehaviour
 			}
 		}
 		randomTimer += Time.deltaTime * 10f;
-		float value = 1f + Mathf.Sin(randomTimer) * 0.01f;
+		float wobble = 1f + Mathf.Sin(randomTimer) * 0.01f;
 		GearData gearData = gears[currentGear];
-		bool flag = false;
+		bool revvingUp = false;
 		if (gearTimer > gearTimerPrevious)
 		{
-			flag = true;
+			revvingUp = true;
 		}
 		gearTimerPrevious = gearTimer;
 		// Clamp after recording previous so a rising timer still counts as revving up this frame.
@@ -130,32 +130,32 @@ public class EngineSoundController : MonoBehaviour
 			{
 				// Pitch is 1 at the sample's own rpm and reaches rpmEnd/rpm at rpmEnd; e.g. rpm
 				// 3000, rpmEnd 4000 gives pitch 1.33 at 4000.
-				float num = engineSamples[j].rpmEnd / engineSamples[j].rpm;
-				float num2 = engineSamples[j].rpmEnd - engineSamples[j].rpm;
-				float num3 = rpm - engineSamples[j].rpm;
-				engineSources[j].pitch = Mathf.LerpUnclamped(1f, num, num3 / num2) * value * pitchFactor;
-				float num4 = 0.5f;
-				float num5 = 1000f;
+				float endPitch = engineSamples[j].rpmEnd / engineSamples[j].rpm;
+				float sampleToEnd = engineSamples[j].rpmEnd - engineSamples[j].rpm;
+				float sampleToRpm = rpm - engineSamples[j].rpm;
+				engineSources[j].pitch = Mathf.LerpUnclamped(1f, endPitch, sampleToRpm / sampleToEnd) * wobble * pitchFactor;
+				float volume = 0.5f;
+				float fadeRange = 1000f;
 				// Except for the lowest sample, volume rises from 0 over the first 1000 RPM of the
 				// band.
-				if (rpm < engineSamples[j].rpmStart + num5 && j > 0)
+				if (rpm < engineSamples[j].rpmStart + fadeRange && j > 0)
 				{
-					num4 = Mathf.Lerp(0f, num4, (rpm - engineSamples[j].rpmStart) / num5);
+					volume = Mathf.Lerp(0f, volume, (rpm - engineSamples[j].rpmStart) / fadeRange);
 				}
 				// Except for the highest sample, the last 250 RPM of the band are shaped by
 				// direction: revving up or down picks which way the lerp runs.
-				if (rpm > engineSamples[j].rpmEnd - num5 * 0.25f && j < engineSamples.Count - 1)
+				if (rpm > engineSamples[j].rpmEnd - fadeRange * 0.25f && j < engineSamples.Count - 1)
 				{
-					if (flag)
+					if (revvingUp)
 					{
-						num4 = Mathf.Lerp(num4, 0f, (engineSamples[j].rpmEnd - rpm) / (num5 * 0.25f));
+						volume = Mathf.Lerp(volume, 0f, (engineSamples[j].rpmEnd - rpm) / (fadeRange * 0.25f));
 					}
 					else
 					{
-						num4 = Mathf.Lerp(0f, num4, (engineSamples[j].rpmEnd - rpm) / (num5 * 0.25f));
+						volume = Mathf.Lerp(0f, volume, (engineSamples[j].rpmEnd - rpm) / (fadeRange * 0.25f));
 					}
 				}
-				engineSources[j].volume = num4 * volumeFactor;
+				engineSources[j].volume = volume * volumeFactor;
 			}
 			else
 			{
