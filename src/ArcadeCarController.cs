@@ -336,10 +336,8 @@ public class ArcadeCarController : MonoBehaviour, System.IComparable<ArcadeCarCo
             if (useMinimum && Mathf.Abs(distance) <= RubberBandMinimum)
                 return 0f;
 
-            int dd = RubberBandThreshold - rubberBandMinimum;
-            float value = Mathf.Clamp01((Mathf.Abs(distance) - rubberBandMinimum) / dd) * Mathf.Sign(distance);
-
-            return value;
+            int range = RubberBandThreshold - rubberBandMinimum;
+            return Mathf.Clamp01((Mathf.Abs(distance) - rubberBandMinimum) / range) * Mathf.Sign(distance);
         }
 
         return 0f;
@@ -436,8 +434,8 @@ public class ArcadeCarController : MonoBehaviour, System.IComparable<ArcadeCarCo
         else
         {
             const float max = 45f;
-            float diff = Mathf.Clamp(this.steeringInput * max, -45f, 45f);
-            this.FrontWheelSteeringRotation(diff, 3f);
+            float steer = Mathf.Clamp(this.steeringInput * max, -max, max);
+            this.FrontWheelSteeringRotation(steer, 3f);
         }
 
         this.frictionMultiplier = Mathf.Lerp(this.frictionMultiplier, 1f, Time.fixedDeltaTime * 1f);
@@ -454,9 +452,9 @@ public class ArcadeCarController : MonoBehaviour, System.IComparable<ArcadeCarCo
     private float GetSteeringAngle()
     {
         Vector3 vel = this.velocityXZNormalized;
-        Vector3 localVel = this.transform.forward;
-        localVel.y = 0f;
-        float angle = Vector3.Angle(vel, localVel) * 0.70f;
+        Vector3 forward = this.transform.forward;
+        forward.y = 0f;
+        float angle = Vector3.Angle(vel, forward) * 0.70f;
 
         float isLeft = Mathf.Sign(Vector3.Dot(this.transform.right, vel));
         return angle * isLeft;
