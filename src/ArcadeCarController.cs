@@ -27,8 +27,8 @@ public class ArcadeCarController : MonoBehaviour, System.IComparable<ArcadeCarCo
             tyreMaterial.SetColor("_Color", new Color(defaultTyreColor.r, defaultTyreColor.g, defaultTyreColor.b, defaultTyreColor.a * a));
         }
 
-        base.GetComponent<MultiplayerCar>().SetAlpha(a);
-        base.GetComponent<CarEffectsController>().SetAlpha(a * 0.5f);
+        GetComponent<MultiplayerCar>().SetAlpha(a);
+        GetComponent<CarEffectsController>().SetAlpha(a * 0.5f);
     }
 
     public enum CarType

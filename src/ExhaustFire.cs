@@ -11,7 +11,7 @@ public class ExhaustFire : MonoBehaviour
 	private void Update()
 	{
 		// Outer and inner flames spin opposite ways at different speeds.
-		base.transform.Rotate(new Vector3(0f, 0f, Time.deltaTime * 1500f));
-		innerFire.Rotate(new Vector3(0f, 0f, (0f - Time.deltaTime) * 1000f));
+		transform.Rotate(new Vector3(0f, 0f, Time.deltaTime * 1500f));
+		innerFire.Rotate(new Vector3(0f, 0f, -Time.deltaTime * 1000f));
 	}
 }

@@ -16,6 +16,6 @@ public class FaceCamera : MonoBehaviour
 	{
 		// Copies the camera's forward direction, so the sprite stays parallel to the view plane
 		// instead of turning toward the camera position.
-		base.transform.rotation = Quaternion.LookRotation(targetTransform.forward);
+		transform.rotation = Quaternion.LookRotation(targetTransform.forward);
 	}
 }
