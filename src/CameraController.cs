@@ -56,9 +56,9 @@ public class CameraController : MonoBehaviour
     SetTarget(car, true);
   }
 
-  private void OnCarReset(ArcadeCarController obj)
+  private void OnCarReset(ArcadeCarController resetCar)
   {
-    if(obj.transform == target)
+    if(resetCar.transform == target)
     {
       hitOffset = Vector3.zero;
     }
