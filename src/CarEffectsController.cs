@@ -155,7 +155,7 @@ public class CarEffectsController : MonoBehaviour
             tire = car.tires[i];
             if (tire.GetCompression() < 1.2f && trackData[i] != null)
             {
-              // On surfaces other than the DirtShit type, 4 in 10 candidate emissions are dropped,
+              // On surfaces other than OFFROAD, 4 in 10 candidate emissions are dropped,
               // so only that surface throws the full amount of dust.
               if(trackData[i].type != TrackType.OFFROAD && Random.Range(0, 10) > 5) continue;
               p.position = tire.contact.point + groundParticleOffset;
@@ -181,7 +181,7 @@ public class CarEffectsController : MonoBehaviour
         // every step.
         if(frameCount % 2 == 1){
 
-          var emitParticle = Random.Range(0.15f, 0.35f);
+          var smokeGrey = Random.Range(0.15f, 0.35f);
           var particleAlpha = Random.Range(0.4f, 0.9f);
 
           p.position = fireLeft.position;
@@ -192,7 +192,7 @@ public class CarEffectsController : MonoBehaviour
           p.startSize = Random.Range(2f, 2.5f);
           p.rotation = Random.Range(0f, 360f);
           p.angularVelocity = Random.Range(0f, 180f);
-          p.startColor = ColorAlpha(new Color(emitParticle, emitParticle, emitParticle, particleAlpha));
+          p.startColor = ColorAlpha(new Color(smokeGrey, smokeGrey, smokeGrey, particleAlpha));
 
           ParticleManager.ptr.smokeParticles.Emit(p);
 
@@ -204,10 +204,10 @@ public class CarEffectsController : MonoBehaviour
           p.startSize = Random.Range(2f, 2.5f);
           p.rotation = Random.Range(0f, 360f);
           p.angularVelocity = Random.Range(0f, 180f);
-          emitParticle = Random.Range(0.15f, 0.35f);
+          smokeGrey = Random.Range(0.15f, 0.35f);
           particleAlpha = Random.Range(0.4f, 0.9f);
 
-          p.startColor = ColorAlpha(new Color(emitParticle, emitParticle, emitParticle, particleAlpha));
+          p.startColor = ColorAlpha(new Color(smokeGrey, smokeGrey, smokeGrey, particleAlpha));
 
           ParticleManager.ptr.smokeParticles.Emit(p);
         }
@@ -251,9 +251,9 @@ public class CarEffectsController : MonoBehaviour
     }
   }
 
-  public void OnLand(float value)
+  public void OnLand(float airTime)
   {
-    car.carSounds.PlayLandingHit(Mathf.Clamp01(value));
+    car.carSounds.PlayLandingHit(Mathf.Clamp01(airTime));
   }
 
   public void OnCollisionEnter(Collision col)
