@@ -90,27 +90,27 @@ public class CarShadowRender : MonoBehaviour {
             items[i].shadowRenderer.GetComponent<FastShadowReceiver.MeshShadowReceiver>().uvID = i;
             items[i].shadowRenderer.GetComponent<FastShadowReceiver.MeshShadowReceiver>().uvWidthCount = size;
             items[i].shadowRenderer.GetComponent<FastShadowReceiver.MeshShadowReceiver>().uvHeightCount = size;
-            float tmpScale = 1f / size;
+            float cellScale = 1f / size;
             // Cell column is i / size and row i % size; each cell spans twice the orthographic
             // size over size, so 3.4 with size 2 gives 3.4 units.
-            float tmpX = ((i / size) * (m_camera.orthographicSize) * tmpScale * 2);
-            float tmpY = ((i % size) * (m_camera.orthographicSize) * tmpScale * 2);
+            float cellX = ((i / size) * (m_camera.orthographicSize) * cellScale * 2);
+            float cellY = ((i % size) * (m_camera.orthographicSize) * cellScale * 2);
             float zOffset = 4f;
 
             // fix for edges clipping uv. I dont know how to use UV clamp to texture in Unity3.4
-            Vector2 offsetFix = new Vector2(-m_camera.orthographicSize * tmpScale, -m_camera.orthographicSize * tmpScale);
+            Vector2 offsetFix = new Vector2(-m_camera.orthographicSize * cellScale, -m_camera.orthographicSize * cellScale);
             // The shift recentres cells; one cell needs none, odd sides shift a full cell rather
             // than half.
             if (size == 1) {
                 offsetFix = Vector2.zero;
             }
             else if (size == 3 || size == 5) {
-                offsetFix = new Vector2(-m_camera.orthographicSize * tmpScale * 2, -m_camera.orthographicSize * tmpScale * 2);
+                offsetFix = new Vector2(-m_camera.orthographicSize * cellScale * 2, -m_camera.orthographicSize * cellScale * 2);
             }
 
-            items[i].shadowMesh.localPosition = new Vector3(tmpX + offsetFix.x, tmpY + offsetFix.y, zOffset);
+            items[i].shadowMesh.localPosition = new Vector3(cellX + offsetFix.x, cellY + offsetFix.y, zOffset);
             items[i].shadowMesh.localScale = 
-            Vector3.one*tmpScale;
+            Vector3.one*cellScale;
         }
     }
 
@@ -155,10 +155,10 @@ public class CarShadowRender : MonoBehaviour {
                 if (items[i].shadowTarget != null) {
                     // Turns each shadow mesh so the car is seen from the light's direction,
                     // keeping the car's forward as up.
-                    var meq = Quaternion.LookRotation(light.forward, items[i].shadowTarget.forward);
+                    var lightRotation = Quaternion.LookRotation(light.forward, items[i].shadowTarget.forward);
 
                     if (items[i].shadowMesh != null) {
-                        items[i].shadowMesh.rotation = Quaternion.Inverse(meq) * items[i].shadowTarget.rotation;
+                        items[i].shadowMesh.rotation = Quaternion.Inverse(lightRotation) * items[i].shadowTarget.rotation;
                     }
                 }
             }
