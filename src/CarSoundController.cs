@@ -146,7 +146,7 @@ public class CarSoundController : MonoBehaviour {
 
 		if (car.IsGrounded() && car.IsDrifting()) {
 			// The drift target is speed as a fraction of max speed.
-			SetDrift(1f * (car.carRigidBody.velocity.magnitude / car.GetMaxSpeed()));
+			SetDrift(car.carRigidBody.velocity.magnitude / car.GetMaxSpeed());
 		} else {
 			SetDrift(0f);
 		}
