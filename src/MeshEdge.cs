@@ -24,22 +24,22 @@ public class MeshEdge {
     /// either order, though a very short edge can match one point twice.
     /// </summary>
     public bool Compare(Vector3 v1, Vector3 v2) {
-        int ai = 0;
+        int matches = 0;
 
         if ((v1-A).sqrMagnitude < 0.0001f) {
-            ai++;
+            matches++;
         }
         if ((v1-B).sqrMagnitude < 0.0001f) {
-            ai++;
+            matches++;
         }
         if ((v2-A).sqrMagnitude < 0.0001f) {
-            ai++;
+            matches++;
         }
         if ((v2-B).sqrMagnitude < 0.0001f) {
-            ai++;
+            matches++;
         }
 
-        if (ai >= 2) {
+        if (matches >= 2) {
             return true;
         }
         return false;
