@@ -197,11 +197,11 @@ public class Minimap : MonoBehaviour {
 
 						var normal = Vector3.Cross (point.dir, -Vector3.forward);
 
-						Vector3 pn2 = point.pos + normal * this.width;
-						Vector3 pn3 = point.pos - normal * this.width;
+						Vector3 leftPoint = point.pos + normal * this.width;
+						Vector3 rightPoint = point.pos - normal * this.width;
 
-						leftVertices.Add (pn2);
-						rightVertices.Add (pn3);
+						leftVertices.Add (leftPoint);
+						rightVertices.Add (rightPoint);
 
 						roadProcess += 0.001f;
 				}
