@@ -141,33 +141,33 @@ public class MultiplayerCar : Photon.MonoBehaviour, IPunObservable
 	private void DeserializeData(PhotonStream stream, PhotonMessageInfo info)
 	{
 		int c = 0;
-		byte[] obj = (byte[])stream.ReceiveNext();
+		byte[] received = (byte[])stream.ReceiveNext();
 
 		byte[] position = new byte[6];
 		for (int i = 0; i < 6; i++)
 		{
-			position[i] = obj[c++];
+			position[i] = received[c++];
 		}
 
 		byte[] rotation = new byte[6];
 		for (int i = 0; i < 6; i++)
 		{
-			rotation[i] = obj[c++];
+			rotation[i] = received[c++];
 		}
 
 		byte[] velocity = new byte[6];
 		for (int i = 0; i < 6; i++)
 		{
-			velocity[i] = obj[c++];
+			velocity[i] = received[c++];
 		}
 
 		byte[] angularVelocity = new byte[6];
 		for (int i = 0; i < 6; i++)
 		{
-			angularVelocity[i] = obj[c++];
+			angularVelocity[i] = received[c++];
 		}
 
-		byte steering = obj[c++];
+		byte steering = received[c++];
 
 		c = 0;
 		latestMessage.position = CompressedVector.GetWorldPosition(CompressedVector.DeSerialize(position, ref c));
