@@ -96,7 +96,7 @@ public class CarEffectsController : MonoBehaviour
     {
       // The local player's car always smokes, even when the shared particle budget refuses other
       // cars.
-      if(ParticleManager.ptr.CanEmitSmoke() || (car.IsPlayer() && car.IsLocal()))
+      if(ParticleManager.Instance.CanEmitSmoke() || (car.IsPlayer() && car.IsLocal()))
       {
         if(car.IsDrifting())
         {
@@ -119,7 +119,7 @@ public class CarEffectsController : MonoBehaviour
               p.randomSeed = 0;
               p.startColor = ColorAlpha(Color.Lerp(rearLeft.GetTrackData().driftColor1, rearLeft.GetTrackData().driftColor2, Random.Range(0f, 1f)));
 
-              ParticleManager.ptr.smokeParticles.Emit(p);
+              ParticleManager.Instance.smokeParticles.Emit(p);
             }
 
             if (rearRight.GetCompression() < 1.2f && rearRight.GetTrackData() != null)
@@ -135,7 +135,7 @@ public class CarEffectsController : MonoBehaviour
               p.randomSeed = 0;
               p.startColor = ColorAlpha(Color.Lerp(rearRight.GetTrackData().driftColor1, rearRight.GetTrackData().driftColor2, Random.Range(0f, 1f)));
 
-              ParticleManager.ptr.smokeParticles.Emit(p);
+              ParticleManager.Instance.smokeParticles.Emit(p);
             }
           }
         }
@@ -169,7 +169,7 @@ public class CarEffectsController : MonoBehaviour
               p.randomSeed = 0;
               p.startColor = ColorAlpha(trackData[i].normalColor);
 
-              ParticleManager.ptr.smokeParticles.Emit(p);
+              ParticleManager.Instance.smokeParticles.Emit(p);
             }
           }
         }
@@ -194,7 +194,7 @@ public class CarEffectsController : MonoBehaviour
           p.angularVelocity = Random.Range(0f, 180f);
           p.startColor = ColorAlpha(new Color(smokeGrey, smokeGrey, smokeGrey, particleAlpha));
 
-          ParticleManager.ptr.smokeParticles.Emit(p);
+          ParticleManager.Instance.smokeParticles.Emit(p);
 
           p.position = fireRight.position;
           p.velocity = transform.right * Random.Range(-5f, 5f);
@@ -209,7 +209,7 @@ public class CarEffectsController : MonoBehaviour
 
           p.startColor = ColorAlpha(new Color(smokeGrey, smokeGrey, smokeGrey, particleAlpha));
 
-          ParticleManager.ptr.smokeParticles.Emit(p);
+          ParticleManager.Instance.smokeParticles.Emit(p);
         }
 
         //orange particles
@@ -225,7 +225,7 @@ public class CarEffectsController : MonoBehaviour
         // spin, at 60% speed.
         emit.velocity = car.carRigidBody.GetPointVelocity(fireLeft.position) * 0.6f;
         emit.ResetAxisOfRotation();
-        ParticleManager.ptr.turboParticles.Emit(emit, 1);
+        ParticleManager.Instance.turboParticles.Emit(emit, 1);
 
         eulerAngles = fireRight.rotation.eulerAngles;
         emit.position = fireRight.transform.position;
@@ -234,7 +234,7 @@ public class CarEffectsController : MonoBehaviour
         r = UnityEngine.Random.Range(5f, 8f);
         emit.velocity = car.carRigidBody.GetPointVelocity(fireRight.position) * 0.6f;
 
-        ParticleManager.ptr.turboParticles.Emit(emit, 1);
+        ParticleManager.Instance.turboParticles.Emit(emit, 1);
       }
     }
   }
@@ -283,7 +283,7 @@ public class CarEffectsController : MonoBehaviour
     // The particle direction is 80% the surface normal and 20% opposed to the car's motion.
     Vector3 dir = Vector3.Lerp(-velocity.normalized, col.contacts[0].normal, 0.8f);
 
-    ParticleManager.ptr.HitParticles(col.contacts[0].point, dir, velocity);
+    ParticleManager.Instance.HitParticles(col.contacts[0].point, dir, velocity);
   }
 
   public void OnCollisionStay(Collision col)
@@ -301,6 +301,6 @@ public class CarEffectsController : MonoBehaviour
 
     Vector3 dir = Vector3.Lerp(-velocity.normalized, col.contacts[0].normal, 0.8f);
 
-    ParticleManager.ptr.HitParticles(col.contacts[0].point, dir, velocity);
+    ParticleManager.Instance.HitParticles(col.contacts[0].point, dir, velocity);
   }
 }

@@ -7,10 +7,10 @@ public class ParticleManager : MonoBehaviour {
     public ParticleSystem turboParticles;
     public int maxSmokeCount = 150; 
 
-    public static ParticleManager ptr = null;
+    public static ParticleManager Instance = null;
 
     void Awake() {
-        ptr = this;
+        Instance = this;
     }
 
 	// Use this for initialization

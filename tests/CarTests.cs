@@ -203,7 +203,7 @@ public class CarTests : GameTest
 		Assert.True(Engine.RunUntil(() => car.IsDrifting(), 2f), "no drift");
 		Assert.True(Engine.RunUntil(() => car.boostAmount >= car.boostBar, 6f), "boost " + car.boostAmount);
 		Assert.True(car.carSounds.driftSource.volume > 0f);
-		Assert.True(ParticleManager.ptr.smokeParticles.particleCount > 0);
+		Assert.True(ParticleManager.Instance.smokeParticles.particleCount > 0);
 		Assert.Contains(Object.FindObjectsOfType<DynamicMesh>(), m => m.indices.Count > 0);
 		// Every pair of a strip but the ends, which follow the tire until the next sample, stays centred on its own sample.
 		var flags = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance;
