@@ -47,9 +47,9 @@ public class Race : Photon.MonoBehaviour
 
 
 		// Subscribe to events
-		GameManager.OnCarInstantiated += new Action<ArcadeCarController>(OnCarInstantiated);
-		LapCheck.OnFinishedLap += new Action<ArcadeCarController, int, float>(OnFinishedLap);
-		ArcadeCarController.CarDestroyed += new Action<ArcadeCarController>(OnCarDestroyed);
+		GameManager.OnCarInstantiated += OnCarInstantiated;
+		LapCheck.OnFinishedLap += OnFinishedLap;
+		ArcadeCarController.CarDestroyed += OnCarDestroyed;
 		
 		ImReady();	// Tell the Master client that you're ready to start the race
 	}
@@ -57,9 +57,9 @@ public class Race : Photon.MonoBehaviour
 	void OnDestroy()
 	{
 		// Unsubscribe from events
-		LapCheck.OnFinishedLap -= new Action<ArcadeCarController, int, float>(OnFinishedLap);
-		GameManager.OnCarInstantiated -= new Action<ArcadeCarController>(OnCarInstantiated);
-		ArcadeCarController.CarDestroyed -= new Action<ArcadeCarController>(OnCarDestroyed);
+		LapCheck.OnFinishedLap -= OnFinishedLap;
+		GameManager.OnCarInstantiated -= OnCarInstantiated;
+		ArcadeCarController.CarDestroyed -= OnCarDestroyed;
 
 		// Ranked games
 		if (PhotonHelper.IsMatchmaking && IsRaceInProgress())
@@ -101,9 +101,9 @@ public class Race : Photon.MonoBehaviour
 		}
 	}
 
-	void OnCarDestroyed(ArcadeCarController obj)
+	void OnCarDestroyed(ArcadeCarController car)
 	{
-		Scores.Remove(obj);
+		Scores.Remove(car);
 	}
 
 	public bool IsRaceInProgress()
@@ -395,10 +395,10 @@ public class Race : Photon.MonoBehaviour
 	{
 		// Add non spectators to player list
 		Players.Clear();
-		List<PhotonPlayer> spectators = new List<PhotonPlayer>(players);
+		List<PhotonPlayer> racing = new List<PhotonPlayer>(players);
 		foreach (PhotonPlayer player in PhotonNetwork.playerList)
 		{
-			if (spectators.Contains(player))
+			if (racing.Contains(player))
 			{
 				Players.Add(player);
 			}
