@@ -138,10 +138,7 @@ public class RenderImage : Graphic {
         return new Rect(xMin, yMin, xMax - xMin, yMax - yMin);
     }
     private Canvas GetCanvas() {
-        var tmp = transform;
-        Canvas canvas = null;
-        canvas = tmp.GetComponentInParent<Canvas>();
-        return canvas;
+        return transform.GetComponentInParent<Canvas>();
     }
     public override Texture mainTexture {
         get {
