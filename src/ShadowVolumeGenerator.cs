@@ -94,15 +94,15 @@ public class ShadowVolumeGenerator : MonoBehaviour {
 		int[] indices = casterMesh.triangles;
 
 		for (int i = 0; i < indices.GetLength (0); i+=3) {
-			MeshEdge ee = new MeshEdge (vertices [indices [i]], vertices[indices[i+1]]);
-			ee.triA = i;
-			AddEdge (ee);
-			ee = new MeshEdge (vertices [indices [i + 1]], vertices [indices [i + 2]]);
-			ee.triA = i;
-			AddEdge (ee);
-			ee = new MeshEdge (vertices [indices [i + 2]], vertices[indices[i]]);
-			ee.triA = i;
-			AddEdge (ee);
+			MeshEdge edge = new MeshEdge (vertices [indices [i]], vertices[indices[i+1]]);
+			edge.triA = i;
+			AddEdge (edge);
+			edge = new MeshEdge (vertices [indices [i + 1]], vertices [indices [i + 2]]);
+			edge.triA = i;
+			AddEdge (edge);
+			edge = new MeshEdge (vertices [indices [i + 2]], vertices[indices[i]]);
+			edge.triA = i;
+			AddEdge (edge);
 		}
 		Debug.Log ("total edges: " + edges.Count);
 		for (int i = 0; i < edges.Count; i++) {
@@ -122,15 +122,15 @@ public class ShadowVolumeGenerator : MonoBehaviour {
 			}
 			int sign = 0;
 			int tria = edges [i].triA;
-			Vector3 fnormal = vertices [indices [tria + 1]] - vertices [indices [tria]];
-			Vector3 snormal = vertices [indices [tria + 2]] - vertices [indices [tria]];
-			Vector3 normal = Vector3.Cross(fnormal, snormal).normalized;
+			Vector3 firstSide = vertices [indices [tria + 1]] - vertices [indices [tria]];
+			Vector3 secondSide = vertices [indices [tria + 2]] - vertices [indices [tria]];
+			Vector3 normal = Vector3.Cross(firstSide, secondSide).normalized;
 			sign += (int)Mathf.Sign(Vector3.Dot(lightSource.forward, normal));
 			if (edges [i].triB >= 0) {
 				tria = edges [i].triB;
-				fnormal = vertices [indices [tria + 1]] - vertices [indices [tria]];
-				snormal = vertices [indices [tria + 2]] - vertices [indices [tria]];
-				normal = Vector3.Cross(fnormal, snormal).normalized;
+				firstSide = vertices [indices [tria + 1]] - vertices [indices [tria]];
+				secondSide = vertices [indices [tria + 2]] - vertices [indices [tria]];
+				normal = Vector3.Cross(firstSide, secondSide).normalized;
 				sign += (int)Mathf.Sign(Vector3.Dot(lightSource.forward, normal));
 			}
 			// Each facing term is +1 or -1, and Mathf.Sign gives +1 for a zero dot. Two faces sum
@@ -257,33 +257,33 @@ public class ShadowVolumeGenerator : MonoBehaviour {
 		Ray ray = new Ray ();
 		ray.direction = lightSource.forward;
 		RaycastHit hit;
-		float tmp = 0.5f;
-		List<List<Vector3>> debugVerts = new List<List<Vector3>> ();
+		float lift = 0.5f;
+		List<List<Vector3>> hitOrigins = new List<List<Vector3>> ();
 		for (int s = 0; s < pointsOnPlane.Count; s++) {
 			raycastedPoints.Add (new List<Vector3> ());
-			debugVerts.Add (new List<Vector3> ());
+			hitOrigins.Add (new List<Vector3> ());
 			for (int i = 0; i < pointsOnPlane [s].Count; i++) {
 				// Rays start 100 units toward the light and reach 1000 units, so only surfaces
 				// within that span are found.
 				ray.origin = pointsOnPlane [s] [i] - lightSource.forward * 100;
 				if (Physics.Raycast (ray, out hit, 1000, hitMask)) {
-					debugVerts [s].Add (ray.origin);
+					hitOrigins [s].Add (ray.origin);
 					// Hits are lifted 0.5 along the surface normal to keep the shadow mesh off the
 					// receiving surface. A point whose ray hits nothing is left out of both lists,
 					// so the triangulation points and the mesh vertices stay in step.
-					raycastedPoints [s].Add (hit.point + hit.normal * tmp);
+					raycastedPoints [s].Add (hit.point + hit.normal * lift);
 				}
 			}
 		}
 		Matrix4x4 mtx = new Matrix4x4 ();
 		mtx.SetTRS (transform.position, Quaternion.LookRotation (-lightSource.forward), Vector3.one);
-		List<List<Vector2>> plane1 = new List<List<Vector2>> ();
-		for (int s = 0; s < debugVerts.Count; s++) {
-			plane1.Add (new List<Vector2> ());
-			for (int i = 0; i < debugVerts [s].Count; i++) {
+		List<List<Vector2>> planePaths = new List<List<Vector2>> ();
+		for (int s = 0; s < hitOrigins.Count; s++) {
+			planePaths.Add (new List<Vector2> ());
+			for (int i = 0; i < hitOrigins [s].Count; i++) {
 				// Origins are mapped back into the light-facing frame and z is dropped, giving 2D
 				// input for triangulation.
-				plane1 [s].Add ((Vector2)mtx.inverse.MultiplyPoint (debugVerts [s] [i]));
+				planePaths [s].Add ((Vector2)mtx.inverse.MultiplyPoint (hitOrigins [s] [i]));
 			}
 		}
 
@@ -296,12 +296,12 @@ public class ShadowVolumeGenerator : MonoBehaviour {
 		debugLines.Clear ();
 		InputGeometry inputG = new InputGeometry (100);
 		int previousVertices = 0;
-		for (int s = 0; s < plane1.Count; s++) {
-			for (int i = 0; i < plane1 [s].Count; i++) {
-				inputG.AddPoint (plane1 [s] [i].x, plane1 [s] [i].y);
+		for (int s = 0; s < planePaths.Count; s++) {
+			for (int i = 0; i < planePaths [s].Count; i++) {
+				inputG.AddPoint (planePaths [s] [i].x, planePaths [s] [i].y);
 			}
-			for ( int i = 0; i < plane1[s].Count; i++ ) {
-				if (i + 1 < plane1[s].Count) {
+			for ( int i = 0; i < planePaths[s].Count; i++ ) {
+				if (i + 1 < planePaths[s].Count) {
 					// Points from all paths share one index space, so segment indices are offset.
 					// For example, with a first path of 4 points, the second path starts at index
 					// 4 and its last segment links back to 4.
@@ -312,31 +312,31 @@ public class ShadowVolumeGenerator : MonoBehaviour {
 			}
 
 
-			previousVertices += plane1[s].Count;
+			previousVertices += planePaths[s].Count;
 			// Path 0 is treated as the outer boundary. Each later path with at least three points
 			// is triangulated alone so that a point inside it can be found.
-			if (s > 0 && plane1 [s].Count > 2) {
-				TriangleNet.Mesh tmpMesh = CreateTriangleMesh (plane1 [s]);
+			if (s > 0 && planePaths [s].Count > 2) {
+				TriangleNet.Mesh tmpMesh = CreateTriangleMesh (planePaths [s]);
 				ICollection<TriangleNet.Data.Triangle> triangles = tmpMesh.Triangles; 
 				IEnumerator<TriangleNet.Data.Triangle> triEnum = triangles.GetEnumerator ();
 				triEnum.MoveNext ();
 				TriangleNet.Data.Triangle firstTri = triEnum.Current;
 				// The centroid of one triangle lies inside the path and serves as the seed for
 				// removing that region.
-				Vector2 p1 = plane1 [s] [firstTri.P0] + plane1[s] [firstTri.P1] + plane1[s] [firstTri.P2];
-				p1 /= 3;
-				AABB aabb2 = new AABB ();
-				aabb2.Calculate (plane1 [s]);
-				AABB aabb1 = new AABB ();
-				aabb1.Calculate (plane1 [0]);
-				if (aabb2.FitsInside (aabb1)) {
+				Vector2 centroid = planePaths [s] [firstTri.P0] + planePaths[s] [firstTri.P1] + planePaths[s] [firstTri.P2];
+				centroid /= 3;
+				AABB pathBounds = new AABB ();
+				pathBounds.Calculate (planePaths [s]);
+				AABB outerBounds = new AABB ();
+				outerBounds.Calculate (planePaths [0]);
+				if (pathBounds.FitsInside (outerBounds)) {
 					foreach (TriangleNet.Data.Triangle tri in triangles) {
 						Vector3 raycastPoint = (raycastedPoints[s][tri.P0] + raycastedPoints[s][tri.P1] + raycastedPoints[s][tri.P2])/3;
 						RaycastHit colHit;
 						// If any triangle's surface point, cast back toward the light, misses the
 						// caster, the region is not shadowed by it and is marked as a hole.
 						if ( !col.Raycast ( new Ray( raycastPoint, -lightSource.forward ), out colHit, 10000 ) ) {
-							inputG.AddHole (p1.x, p1.y);
+							inputG.AddHole (centroid.x, centroid.y);
 							break;
 						}
 					}
@@ -352,8 +352,8 @@ public class ShadowVolumeGenerator : MonoBehaviour {
 
 	public void SetColliders( bool enable ) {
 		Collider[] cols = GetComponentsInChildren<Collider> ();
-		foreach (Collider ccc in cols) {
-			ccc.enabled = enable;
+		foreach (Collider childCollider in cols) {
+			childCollider.enabled = enable;
 		}
 	}
 
