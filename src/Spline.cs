@@ -64,8 +64,7 @@ public class Spline : MonoBehaviour
         {
             if (lastSplineIndex >= NoGoPoints[i] && lastSplineIndex <= NoGoPoints[i + 1])
             {
-                int diff = NoGoPoints[i] - 1;
-                return diff;
+                return NoGoPoints[i] - 1;
             }
         }
 
