@@ -93,16 +93,16 @@ public class TireController : MonoBehaviour {
 
 			contact.normal = hit.normal;
 
-			float a = hit.distance - suspensionDistance;
+			float hitBeyondRest = hit.distance - suspensionDistance;
 
 			// 0 means the hit lies exactly one suspensionDistance below the ray origin; negative
 			// means deeper compression, and 1 means the far end of the range.
-			compression = a / suspensionDistance;
+			compression = hitBeyondRest / suspensionDistance;
 
 			// Example: suspensionDistance 1 and compression 0.5 give -1 + 0.5 + 0.4 = -0.1.
-			float dist2 = -suspensionDistance + ((1f - Mathf.Clamp(compression, 0f, 1f)) * suspensionDistance) + 0.4f;
+			float tireHeight = -suspensionDistance + ((1f - Mathf.Clamp(compression, 0f, 1f)) * suspensionDistance) + 0.4f;
 
-			tireModel.transform.localPosition = new Vector3(0f, Mathf.Clamp(dist2, -suspensionDistance + 0.4f, 0.1f), 0f);
+			tireModel.transform.localPosition = new Vector3(0f, Mathf.Clamp(tireHeight, -suspensionDistance + 0.4f, 0.1f), 0f);
 
 			if(car.engineRunning)
 				tireModel.transform.localRotation *= Quaternion.Euler(new Vector3(0f, 0f, 30f));
@@ -119,11 +119,11 @@ public class TireController : MonoBehaviour {
 
 			}
 
-			float dist2 =  Mathf.Clamp(-suspensionDistance + 0.4f, -suspensionDistance + 0.4f, 0.1f);
+			float tireHeight =  Mathf.Clamp(-suspensionDistance + 0.4f, -suspensionDistance + 0.4f, 0.1f);
 
 			compression = 1.3f;
 
-			tireModel.transform.localPosition = new Vector3(0f, dist2, 0f);
+			tireModel.transform.localPosition = new Vector3(0f, tireHeight, 0f);
 		}
 
 
@@ -131,17 +131,17 @@ public class TireController : MonoBehaviour {
 	}
 
 	public float GetSuspensionAmount(){
-		float a = -suspensionDistance + ((1f - Mathf.Clamp(compression, 0f, 1f)) * suspensionDistance) + 0.4f;
+		float amount = -suspensionDistance + ((1f - Mathf.Clamp(compression, 0f, 1f)) * suspensionDistance) + 0.4f;
 
-		return Mathf.Clamp(a, -suspensionDistance + 0.4f, 0.1f); 
+		return Mathf.Clamp(amount, -suspensionDistance + 0.4f, 0.1f); 
 	}
 
 	public void ApplyCompressionForce(){
 		float mass = rigidbody.mass;
 		Vector3 position = transform.position;
 
-		Vector3 vel = transform.up;
-		Vector3 upVel = Vector3.Project (rigidbody.GetPointVelocity (contact.point), -vel) * mass;
+		Vector3 up = transform.up;
+		Vector3 upVel = Vector3.Project (rigidbody.GetPointVelocity (contact.point), -up) * mass;
 
 		Vector3 pushForce = contact.normal * mass * 3f;
 
@@ -154,7 +154,7 @@ public class TireController : MonoBehaviour {
 			magnitude *= 1.5f;
 		}
 
-		force = vel * magnitude;
+		force = up * magnitude;
 
 		// Subtracting the scaled point velocity along the up axis damps bounce. pushForce is
 		// weighted by how flat the ground is, clamped between 0.5 and 1.
