@@ -489,14 +489,14 @@ public class GameManager : Photon.MonoBehaviour
     /// <summary>
     /// need to store the sender
     /// </summary>
-    void OnMultiplayerCarInstantiate(PhotonPlayer player, ArcadeCarController obj)
+    void OnMultiplayerCarInstantiate(PhotonPlayer player, ArcadeCarController car)
     {
         Debug.Log("OnMultiplayerCarInstantiate");
 
         // A remote player's car can appear after its RemoteSpawn RPC arrived; the queued name and
         // skin are replayed here through a synthetic PhotonMessageInfo so the car gets its model
         // before use.
-        MultiplayerCars[player] = obj;
+        MultiplayerCars[player] = car;
 
         //sometimes the RPC remote spawn message will arrive too early, hence we keep track and call it when this function is called
         if (CarsToSpawn.ContainsKey(player))
@@ -507,7 +507,7 @@ public class GameManager : Photon.MonoBehaviour
         //deactivate player cars, they will be activated by remote spawn
         else if (player != PhotonNetwork.player)
         {
-            obj.gameObject.SetActive(false);
+            car.gameObject.SetActive(false);
         }
     }
 
@@ -602,12 +602,12 @@ public class GameManager : Photon.MonoBehaviour
             else
             {
                 Debug.LogError("fetch ghost error, trying to load from resources");
-                TextAsset ghostData = Resources.Load<TextAsset>("Ghosts/" + Application.loadedLevelName);
-                if (ghostData != null)
+                TextAsset ghostFile = Resources.Load<TextAsset>("Ghosts/" + Application.loadedLevelName);
+                if (ghostFile != null)
                 {
                     try
                     {
-                        Highscore ghost = new Highscore(SimpleJson.SimpleJson.DeserializeObject<JsonObject>(ghostData.text));
+                        Highscore ghost = new Highscore(SimpleJson.SimpleJson.DeserializeObject<JsonObject>(ghostFile.text));
                         SpawnGhost(ghost);
                     }
                     catch (Exception e)
