@@ -113,42 +113,42 @@ public class ExperienceManager : MonoBehaviour
 
 	public void GiveRaceExperience(int placement, bool multiplayer)
 	{
-		int num = values.raceBase;
+		int experience = values.raceBase;
 		if (placement == 1)
 		{
-			num += values.firstPlace;
+			experience += values.firstPlace;
 		}
 		else if (placement == 2)
 		{
-			num += values.secondPlace;
+			experience += values.secondPlace;
 		}
 		else if (placement == 3)
 		{
-			num += values.thirdPlace;
+			experience += values.thirdPlace;
 		}
 		if (multiplayer)
 		{
 			// Multiplayer scaling happens before rounding, and the int cast truncates.
-			num = (int)((float)num * values.multiplayerMultiplier);
+			experience = (int)(experience * values.multiplayerMultiplier);
 		}
 		// Rounds up to a multiple of multiplier; e.g. 1230 with multiplier 50 becomes 1250. A
 		// multiplier of 0 gives NaN.
-		num = (int)(Mathf.Ceil((float)num / values.multiplier) * values.multiplier);
-		UpdateExperience(num);
+		experience = (int)(Mathf.Ceil(experience / values.multiplier) * values.multiplier);
+		UpdateExperience(experience);
 	}
 
 	public void GiveCoinExperience(int coinsUsed)
 	{
-		int num = coinsUsed * values.experiencePerUsedCoins;
-		num = (int)(Mathf.Ceil((float)num / values.multiplier) * values.multiplier);
-		UpdateExperience(num);
+		int experience = coinsUsed * values.experiencePerUsedCoins;
+		experience = (int)(Mathf.Ceil(experience / values.multiplier) * values.multiplier);
+		UpdateExperience(experience);
 	}
 
 	public void GivePremiumExperience(int premiumUsed)
 	{
-		int num = premiumUsed * values.experiencePerUsedPremium;
-		num = (int)(Mathf.Ceil((float)num / values.multiplier) * values.multiplier);
-		UpdateExperience(num);
+		int experience = premiumUsed * values.experiencePerUsedPremium;
+		experience = (int)(Mathf.Ceil(experience / values.multiplier) * values.multiplier);
+		UpdateExperience(experience);
 	}
 
 	/// <summary>
@@ -157,10 +157,10 @@ public class ExperienceManager : MonoBehaviour
 	private void UpdateExperience(int expAdd)
 	{
 		Debug.Log("give player experience: +" + expAdd);
-		int @int = CloudPlayerPrefs.Instance.GetInt("totalExperience", 0);
-		CloudPlayerPrefs.Instance.SetInt("totalExperience", @int + expAdd);
+		int total = CloudPlayerPrefs.Instance.GetInt("totalExperience", 0);
+		CloudPlayerPrefs.Instance.SetInt("totalExperience", total + expAdd);
 		CloudPlayerPrefs.Instance.Save();
-		ProfileHelper.SetObject("xp", @int + expAdd, false);
+		ProfileHelper.SetObject("xp", total + expAdd, false);
 		lastGivenExperience = expAdd;
 	}
 
@@ -190,20 +190,20 @@ public class ExperienceManager : MonoBehaviour
 	{
 		ExperienceLevel experienceLevel = new ExperienceLevel();
 		experienceLevel.totalExperience = totalXP;
-		int num = experienceLevel.totalExperience;
-		int num2 = 1;
+		int remaining = experienceLevel.totalExperience;
+		int currentLevel = 1;
 		int level = 2;
-		int num3 = ExperienceForLevel(level);
-		while (num >= num3)
+		int levelCost = ExperienceForLevel(level);
+		while (remaining >= levelCost)
 		{
-			num2++;
-			num -= num3;
+			currentLevel++;
+			remaining -= levelCost;
 			level++;
-			num3 = ExperienceForLevel(level);
+			levelCost = ExperienceForLevel(level);
 		}
-		experienceLevel.currentExperience = num;
-		experienceLevel.currentLevel = num2;
-		experienceLevel.nextLevelExperience = num3;
+		experienceLevel.currentExperience = remaining;
+		experienceLevel.currentLevel = currentLevel;
+		experienceLevel.nextLevelExperience = levelCost;
 		// progress is the fraction of the way to the next level, 0 up to below 1.
 		experienceLevel.progress = (float)experienceLevel.currentExperience / (float)experienceLevel.nextLevelExperience;
 		experienceLevel.lastExpGiven = lastGivenExperience;
@@ -212,17 +212,16 @@ public class ExperienceManager : MonoBehaviour
 
 	public int ExperienceForLevel(int level)
 	{
-		int num = 1000;
-		int num2 = 50000;
-		int num3 = 28;
+		int minCost = 1000;
+		int maxCost = 50000;
+		int maxStep = 28;
 		// Level 2 costs 1000 and the cost grows to 50000 at level 30, then stays flat.
-		level = Mathf.Clamp(level - 2, 0, num3);
-		float num4 = (float)(num2 - num) / Mathf.Pow(num3, 2f) * Mathf.Pow(level, 2f) + (float)num;
-		float num5 = (float)((num2 - num) / num3 * level + num);
+		level = Mathf.Clamp(level - 2, 0, maxStep);
+		float quadraticCost = (maxCost - minCost) / Mathf.Pow(maxStep, 2f) * Mathf.Pow(level, 2f) + minCost;
+		float linearCost = (maxCost - minCost) / maxStep * level + minCost;
 		// Mixes 75% quadratic and 25% linear growth, rounded up to a whole thousand; e.g. level 3
 		// gives 1264 then 2000.
-		float num6 = num4 * 0.75f + num5 * 0.25f;
-		int num7 = (int)Mathf.Ceil(num6 / 1000f) * 1000;
-		return num7;
+		float cost = quadraticCost * 0.75f + linearCost * 0.25f;
+		return (int)Mathf.Ceil(cost / 1000f) * 1000;
 	}
 }
