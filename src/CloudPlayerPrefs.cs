@@ -401,13 +401,13 @@ public class CloudPlayerPrefs : MonoBehaviour
 
     public bool LoadFromBytes(byte[] bytes)
     {
-        int dummy = 0;
+        int offset = 0;
         try
         {
             // Read into new dictionaries, put in place only once all six are read, so data that is
             // corrupted or cut off part-way leaves the current values as they were.
             var readFloats = new Dictionary<string, float>();
-            foreach (var kvDataPair in ByteConversions.GetDictionary(bytes, ref dummy))
+            foreach (var kvDataPair in ByteConversions.GetDictionary(bytes, ref offset))
             {
                 int dataOffset = 0;
                 float value = ByteConversions.ReadFloat(kvDataPair.Value, ref dataOffset);
@@ -415,7 +415,7 @@ public class CloudPlayerPrefs : MonoBehaviour
             }
 
             var readInts = new Dictionary<string, int>();
-            foreach (var kvDataPair in ByteConversions.GetDictionary(bytes, ref dummy))
+            foreach (var kvDataPair in ByteConversions.GetDictionary(bytes, ref offset))
             {
                 int dataOffset = 0;
                 int value = ByteConversions.ReadInt(kvDataPair.Value, ref dataOffset);
@@ -423,28 +423,28 @@ public class CloudPlayerPrefs : MonoBehaviour
             }
 
             var readStrings = new Dictionary<string, string>();
-            foreach (var kvDataPair in ByteConversions.GetDictionary(bytes, ref dummy))
+            foreach (var kvDataPair in ByteConversions.GetDictionary(bytes, ref offset))
             {
                 string value = Encoding.UTF8.GetString(kvDataPair.Value, 0, kvDataPair.Value.Length);
                 readStrings.Add(kvDataPair.Key, value);
             }
 
             var readFloatList = new Dictionary<string, List<float>>();
-            foreach (var kvDataPair in ByteConversions.GetDictionary(bytes, ref dummy))
+            foreach (var kvDataPair in ByteConversions.GetDictionary(bytes, ref offset))
             {
                 int dataOffset = 0;
                 readFloatList.Add(kvDataPair.Key, ByteConversions.GetFloatListFromBytes(kvDataPair.Value, ref dataOffset));
             }
 
             var readIntList = new Dictionary<string, List<int>>();
-            foreach (var kvDataPair in ByteConversions.GetDictionary(bytes, ref dummy))
+            foreach (var kvDataPair in ByteConversions.GetDictionary(bytes, ref offset))
             {
                 int dataOffset = 0;
                 readIntList.Add(kvDataPair.Key, ByteConversions.GetIntListFromBytes(kvDataPair.Value, ref dataOffset));
             }
 
             var readStringList = new Dictionary<string, List<string>>();
-            foreach (var kvDataPair in ByteConversions.GetDictionary(bytes, ref dummy))
+            foreach (var kvDataPair in ByteConversions.GetDictionary(bytes, ref offset))
             {
                 int dataOffset = 0;
                 readStringList.Add(kvDataPair.Key, ByteConversions.GetStringListFromBytes(kvDataPair.Value, ref dataOffset));
