@@ -123,9 +123,9 @@ public class ChestRandomizationManager : MonoBehaviour {
             json["carUnlocked"] = (newPart.carUnlocked) ? 1 : 0;
         }else{
             // Random.Range with int bounds excludes max, so +1 makes premiumMax reachable.
-            int max = Random.Range(def.premiumMin, def.premiumMax+1);
-            CurrencyManager.Instance.UpdateCurrency(CurrencyManager.CurrencyType.HARD, max);
-            json["premiumGiven"] = max;
+            int premium = Random.Range(def.premiumMin, def.premiumMax+1);
+            CurrencyManager.Instance.UpdateCurrency(CurrencyManager.CurrencyType.HARD, premium);
+            json["premiumGiven"] = premium;
         }
         json["boosted"] = (boosted) ? 1 : 0;
 
@@ -154,11 +154,11 @@ public class ChestRandomizationManager : MonoBehaviour {
         
         // As with partChance, a roll above duplicateChance means looking for missing parts; 25
         // gives about 74%.
-        bool duplicate = (Random.Range(0, 100) > duplicateChance);
+        bool lookForMissing = (Random.Range(0, 100) > duplicateChance);
 
         int currentCarIndex = CarManager.Instance.GetLatestCar();
 
-        if(duplicate) {
+        if(lookForMissing) {
             //create a list of all missing parts
             List<StoredCar> cars = CarManager.Instance.Cars;
             for(int i=0; i < cars.Count; i++) {
@@ -197,7 +197,7 @@ public class ChestRandomizationManager : MonoBehaviour {
 
         // Falls back to parts already owned when no part is missing or the duplicate roll chose
         // this path.
-        if(!duplicate || partDefs.Count == 0) { //player has all the cars, give him a duplicate then
+        if(!lookForMissing || partDefs.Count == 0) { //player has all the cars, give him a duplicate then
             foreach(StoredCar car in CarManager.Instance.Cars) {
 
                 if(experience.currentLevel >= car.requiredLevel) {
@@ -210,12 +210,12 @@ public class ChestRandomizationManager : MonoBehaviour {
         }
 
         // If no car is unlocked at the current level the list is empty and indexing fails.
-        int carPart = Random.Range(0, partDefs.Count);
+        int pick = Random.Range(0, partDefs.Count);
 
-        CarManager.Instance.UnlockCarPart(partDefs[carPart].car, partDefs[carPart].part);
+        CarManager.Instance.UnlockCarPart(partDefs[pick].car, partDefs[pick].part);
 
-        Debug.Log("got a part from a chest: " + partDefs[carPart].car + ": " + partDefs[carPart].part);
+        Debug.Log("got a part from a chest: " + partDefs[pick].car + ": " + partDefs[pick].part);
 
-        return partDefs[carPart];
+        return partDefs[pick];
     }
 }
