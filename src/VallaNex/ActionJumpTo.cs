@@ -51,19 +51,19 @@ namespace VallaNex
         {
             // t % 1 keeps the arc within one hop; at t = 0.5 the lift is height * 4 * 0.5 * 0.5 =
             // height.
-            float amplitude = t % 1f;
-            var x = height * 4 * amplitude * (1f - amplitude);
+            float phase = t % 1f;
+            var y = height * 4 * phase * (1f - phase);
             // The arc lift goes on the y axis, added to the straight-line y change.
-            x += delta.y * t;
-            var z = delta.x * t;
-            var n = delta.z * t;
+            y += delta.y * t;
+            var x = delta.x * t;
+            var z = delta.z * t;
             if (rectTransform != null)
             {
-                rectTransform.anchoredPosition3D = startPos + new Vector3(z, x, n);
+                rectTransform.anchoredPosition3D = startPos + new Vector3(x, y, z);
             }
             else
             {
-                m_target.transform.localPosition = startPos + new Vector3(z, x, n);
+                m_target.transform.localPosition = startPos + new Vector3(x, y, z);
             }
         }
 
