@@ -61,12 +61,11 @@ namespace VallaNex
         }
 
         /// <summary>
-        /// Despite the parameter name, targetPosition is an offset added to the world position read
-        /// at activation.
+        /// deltaPosition is an offset added to the world position read at activation.
         /// </summary>
-        public static Action MoveBy(this ActionHandler handler, GameObject target, Vector3 targetPosition, float duration, Easing.EasingType easing = Easing.EasingType.LINEAR)
+        public static Action MoveBy(this ActionHandler handler, GameObject target, Vector3 deltaPosition, float duration, Easing.EasingType easing = Easing.EasingType.LINEAR)
         {
-            return handler.AddAction( new ActionMoveBy(target, targetPosition, duration, easing) );
+            return handler.AddAction( new ActionMoveBy(target, deltaPosition, duration, easing) );
         }
 
         /// <summary>
@@ -166,104 +165,104 @@ namespace VallaNex
         /// <summary>
         /// From here on the same builders hang off an Action rather than the handler.
         /// </summary>
-        public static Action Delay(this Action handler, float duration)
+        public static Action Delay(this Action action, float duration)
         {
-            return handler.AddAction( new ActionDelay(duration) );
+            return action.AddAction( new ActionDelay(duration) );
         }
 
-        public static Action Destroy(this Action handler, GameObject target)
+        public static Action Destroy(this Action action, GameObject target)
         {
-            return handler.AddAction( new ActionDestroy(target) );
+            return action.AddAction( new ActionDestroy(target) );
         }
 
-        public static Action Disable(this Action handler, GameObject target)
+        public static Action Disable(this Action action, GameObject target)
         {
-            return handler.AddAction( new ActionDisable(target) );
+            return action.AddAction( new ActionDisable(target) );
         }
 
-        public static Action Enable(this Action handler, GameObject target)
+        public static Action Enable(this Action action, GameObject target)
         {
-            return handler.AddAction( new ActionEnable(target) );
+            return action.AddAction( new ActionEnable(target) );
         }
 
-        public static Action FadeTo(this Action handler, GameObject target, float targetAlpha, float duration, Easing.EasingType easing = Easing.EasingType.LINEAR)
+        public static Action FadeTo(this Action action, GameObject target, float targetAlpha, float duration, Easing.EasingType easing = Easing.EasingType.LINEAR)
         {
-            return handler.AddAction( new ActionFadeTo(target, targetAlpha, duration, easing) );
+            return action.AddAction( new ActionFadeTo(target, targetAlpha, duration, easing) );
         }
 
-        public static Action FadeTo(this Action handler, GameObject target, float startAlpha, float targetAlpha, float duration, Easing.EasingType easing = Easing.EasingType.LINEAR)
+        public static Action FadeTo(this Action action, GameObject target, float startAlpha, float targetAlpha, float duration, Easing.EasingType easing = Easing.EasingType.LINEAR)
         {
-            return handler.AddAction( new ActionFadeTo(target, startAlpha, targetAlpha, duration, easing) );
+            return action.AddAction( new ActionFadeTo(target, startAlpha, targetAlpha, duration, easing) );
         }
 
-        public static Action Func(this Action handler, GameObject target, Action<GameObject> activationAction, Action<GameObject, float> updateAction = null)
+        public static Action Func(this Action action, GameObject target, Action<GameObject> activationAction, Action<GameObject, float> updateAction = null)
         {
-            return handler.AddAction( new ActionFunc(target, activationAction, updateAction) );
+            return action.AddAction( new ActionFunc(target, activationAction, updateAction) );
         }
 
-        public static Action MoveBy(this Action handler, GameObject target, Vector3 targetPosition, float duration, Easing.EasingType easing = Easing.EasingType.LINEAR)
+        public static Action MoveBy(this Action action, GameObject target, Vector3 deltaPosition, float duration, Easing.EasingType easing = Easing.EasingType.LINEAR)
         {
-            return handler.AddAction( new ActionMoveBy(target, targetPosition, duration, easing) );
+            return action.AddAction( new ActionMoveBy(target, deltaPosition, duration, easing) );
         }
 
-        public static Action MoveTo(this Action handler, GameObject target, Vector3 targetPosition, float duration, Easing.EasingType easing = Easing.EasingType.LINEAR)
+        public static Action MoveTo(this Action action, GameObject target, Vector3 targetPosition, float duration, Easing.EasingType easing = Easing.EasingType.LINEAR)
         {
-            return handler.AddAction( new ActionMoveTo(target, targetPosition, duration, easing) );
+            return action.AddAction( new ActionMoveTo(target, targetPosition, duration, easing) );
         }
 
-        public static Action MoveTo(this Action handler, GameObject target, Vector3 startPosition, Vector3 targetPosition, float duration, Easing.EasingType easing = Easing.EasingType.LINEAR)
+        public static Action MoveTo(this Action action, GameObject target, Vector3 startPosition, Vector3 targetPosition, float duration, Easing.EasingType easing = Easing.EasingType.LINEAR)
         {
-            return handler.AddAction( new ActionMoveTo(target, startPosition, targetPosition, duration, easing) );
+            return action.AddAction( new ActionMoveTo(target, startPosition, targetPosition, duration, easing) );
         }
 
-        public static Action SizeTo(this Action handler, GameObject target, Vector2 targetSize, float duration, Easing.EasingType easing = Easing.EasingType.LINEAR)
+        public static Action SizeTo(this Action action, GameObject target, Vector2 targetSize, float duration, Easing.EasingType easing = Easing.EasingType.LINEAR)
         {
-            return handler.AddAction( new ActionSizeTo(target, targetSize, duration, easing) );
+            return action.AddAction( new ActionSizeTo(target, targetSize, duration, easing) );
         }
 
-        public static Action JumpTo(this Action handler, GameObject target, Vector3 targetPosition, float height, float duration, Easing.EasingType easing = Easing.EasingType.LINEAR)
+        public static Action JumpTo(this Action action, GameObject target, Vector3 targetPosition, float height, float duration, Easing.EasingType easing = Easing.EasingType.LINEAR)
         {
-            return handler.AddAction( new ActionJumpTo(target, targetPosition, height, duration, easing) );
+            return action.AddAction( new ActionJumpTo(target, targetPosition, height, duration, easing) );
         }
 
-        public static Action JumpTo(this Action handler, GameObject target, Vector3 startPosition, Vector3 targetPosition, float height, float duration, Easing.EasingType easing = Easing.EasingType.LINEAR)
+        public static Action JumpTo(this Action action, GameObject target, Vector3 startPosition, Vector3 targetPosition, float height, float duration, Easing.EasingType easing = Easing.EasingType.LINEAR)
         {
-            return handler.AddAction( new ActionJumpTo(target, startPosition, targetPosition, height, duration, easing) );
+            return action.AddAction( new ActionJumpTo(target, startPosition, targetPosition, height, duration, easing) );
         }
 
-        public static Action RotateBy(this Action handler, GameObject target, Vector3 rot, float duration, Easing.EasingType easing = Easing.EasingType.LINEAR)
+        public static Action RotateBy(this Action action, GameObject target, Vector3 rot, float duration, Easing.EasingType easing = Easing.EasingType.LINEAR)
         {
-            return handler.AddAction( new ActionRotateBy(target, rot, duration, easing) );
+            return action.AddAction( new ActionRotateBy(target, rot, duration, easing) );
         }
 
-        public static Action RotateTo(this Action handler, GameObject target, Quaternion targetRot, float duration, Easing.EasingType easing = Easing.EasingType.LINEAR)
+        public static Action RotateTo(this Action action, GameObject target, Quaternion targetRot, float duration, Easing.EasingType easing = Easing.EasingType.LINEAR)
         {
-            return handler.AddAction( new ActionRotateTo(target, targetRot, duration, easing) );
+            return action.AddAction( new ActionRotateTo(target, targetRot, duration, easing) );
         }
 
-        public static Action ScaleTo(this Action handler, GameObject target, Vector3 targetScale, float duration, Easing.EasingType easing = Easing.EasingType.LINEAR)
+        public static Action ScaleTo(this Action action, GameObject target, Vector3 targetScale, float duration, Easing.EasingType easing = Easing.EasingType.LINEAR)
         {
-            return handler.AddAction( new ActionScaleTo(target, targetScale, duration, easing) );
+            return action.AddAction( new ActionScaleTo(target, targetScale, duration, easing) );
         }
 
-        public static Action ScaleTo(this Action handler, GameObject target, Vector3 startScale, Vector3 targetScale, float duration, Easing.EasingType easing = Easing.EasingType.LINEAR)
+        public static Action ScaleTo(this Action action, GameObject target, Vector3 startScale, Vector3 targetScale, float duration, Easing.EasingType easing = Easing.EasingType.LINEAR)
         {
-            return handler.AddAction( new ActionScaleTo(target, startScale, targetScale, duration, easing) );
+            return action.AddAction( new ActionScaleTo(target, startScale, targetScale, duration, easing) );
         }
 
-        public static Action ScaleBy(this Action handler, GameObject target, Vector3 deltaScale, float duration, Easing.EasingType easing = Easing.EasingType.LINEAR)
+        public static Action ScaleBy(this Action action, GameObject target, Vector3 deltaScale, float duration, Easing.EasingType easing = Easing.EasingType.LINEAR)
         {
-            return handler.AddAction( new ActionScaleBy(target, deltaScale, duration, easing) );
+            return action.AddAction( new ActionScaleBy(target, deltaScale, duration, easing) );
         }
 
-        public static Action RollNumber(this Action handler, GameObject target, int startNumber, int targetNumber, string suffix, float duration, Easing.EasingType easing = Easing.EasingType.LINEAR)
+        public static Action RollNumber(this Action action, GameObject target, int startNumber, int targetNumber, string suffix, float duration, Easing.EasingType easing = Easing.EasingType.LINEAR)
         {
-            return handler.AddAction(new ActionRollNumber(target, startNumber, targetNumber, suffix, duration, easing));
+            return action.AddAction(new ActionRollNumber(target, startNumber, targetNumber, suffix, duration, easing));
         }
         
-        public static Action RollNumber(this Action handler, int startNumber, int targetNumber, Action<int> updateCallback, float duration, Easing.EasingType easing = Easing.EasingType.LINEAR)
+        public static Action RollNumber(this Action action, int startNumber, int targetNumber, Action<int> updateCallback, float duration, Easing.EasingType easing = Easing.EasingType.LINEAR)
         {
-            return handler.AddAction(new ActionRollNumber(startNumber, targetNumber, updateCallback, duration, easing));
+            return action.AddAction(new ActionRollNumber(startNumber, targetNumber, updateCallback, duration, easing));
         }
     }
 }
