@@ -81,9 +81,7 @@ namespace VallaNex
             if (queues.Count > 0)
             {
                 // Goes backwards so that removing a finished queue does not skip the next one.
-                int qCount = queues.Count - 1;
-
-                for (int k = qCount; k >= 0; --k)
+                for (int k = queues.Count - 1; k >= 0; --k)
                 {
                     ActionQueue queue = queues[k];
                     
