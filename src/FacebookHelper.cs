@@ -28,10 +28,10 @@ public static class FacebookHelper
 	{
 		if (File.Exists(path))
 		{
-			Texture2D texture2D = new Texture2D(1, 1);
-			if (texture2D.LoadImage(File.ReadAllBytes(path)))
+			Texture2D texture = new Texture2D(1, 1);
+			if (texture.LoadImage(File.ReadAllBytes(path)))
 			{
-				callback(texture2D);
+				callback(texture);
 			}
 			else
 			{
