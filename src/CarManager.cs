@@ -176,8 +176,8 @@ public class CarManager : MonoBehaviour
         // Iterates backwards because reparenting takes each child out of storedCar's child list.
         for (int i = storedCar.transform.childCount - 1; i >= 0; i--)
         {
-            Transform transform = storedCar.transform.GetChild(i);
-            transform.SetParent(baseCar.transform, false);
+            Transform child = storedCar.transform.GetChild(i);
+            child.SetParent(baseCar.transform, false);
         }
 
         // Sounds, model and shadow are searched on the base car, so this has to come after the
@@ -229,18 +229,18 @@ public class CarManager : MonoBehaviour
     /// Example: 2 of 4 speed upgrades gives the halfway speed. Handling drives both frictions and
     /// turn speed; nitro drives both boost stats.
     /// </summary>
-    public CarProperties.Values GetUpgrades(StoredCar values, string carName)
+    public CarProperties.Values GetUpgrades(StoredCar car, string carName)
     {
         return new CarProperties.Values()
         {
-            normalMaxSpeed = Mathf.Lerp(values.defaultValues.normalMaxSpeed, values.maxValues.normalMaxSpeed, (float)CloudPlayerPrefs.Instance.GetInt(carName + "speedCount", 0) / (float)values.speedCount),
-            acceleration = Mathf.Lerp(values.defaultValues.acceleration, values.maxValues.acceleration, (float)CloudPlayerPrefs.Instance.GetInt(carName + "accelerationCount", 0) / (float)values.accelerationCount),
-            driftFriction = Mathf.Lerp(values.defaultValues.driftFriction, values.maxValues.driftFriction, (float)CloudPlayerPrefs.Instance.GetInt(carName + "handlingCount", 0) / (float)values.handlingCount),
-            normalfriction = Mathf.Lerp(values.defaultValues.normalfriction, values.maxValues.normalfriction, (float)CloudPlayerPrefs.Instance.GetInt(carName + "handlingCount", 0) / (float)values.handlingCount),
-            turnSpeed = Mathf.Lerp(values.defaultValues.turnSpeed, values.maxValues.turnSpeed, (float)CloudPlayerPrefs.Instance.GetInt(carName + "handlingCount", 0) / (float)values.handlingCount),
-            boostMaxSpeed = Mathf.Lerp(values.defaultValues.boostMaxSpeed, values.maxValues.boostMaxSpeed, (float)CloudPlayerPrefs.Instance.GetInt(carName + "nitroCount", 0) / (float)values.nitroCount),
-            boostPerSecond = Mathf.Lerp(values.defaultValues.boostPerSecond, values.maxValues.boostPerSecond, (float)CloudPlayerPrefs.Instance.GetInt(carName + "nitroCount", 0) / (float)values.nitroCount),
-            offroad = Mathf.Lerp(values.defaultValues.offroad, values.maxValues.offroad, (float)CloudPlayerPrefs.Instance.GetInt(carName + "offroadCount", 0) / (float)values.offroadCount),
+            normalMaxSpeed = Mathf.Lerp(car.defaultValues.normalMaxSpeed, car.maxValues.normalMaxSpeed, (float)CloudPlayerPrefs.Instance.GetInt(carName + "speedCount", 0) / (float)car.speedCount),
+            acceleration = Mathf.Lerp(car.defaultValues.acceleration, car.maxValues.acceleration, (float)CloudPlayerPrefs.Instance.GetInt(carName + "accelerationCount", 0) / (float)car.accelerationCount),
+            driftFriction = Mathf.Lerp(car.defaultValues.driftFriction, car.maxValues.driftFriction, (float)CloudPlayerPrefs.Instance.GetInt(carName + "handlingCount", 0) / (float)car.handlingCount),
+            normalfriction = Mathf.Lerp(car.defaultValues.normalfriction, car.maxValues.normalfriction, (float)CloudPlayerPrefs.Instance.GetInt(carName + "handlingCount", 0) / (float)car.handlingCount),
+            turnSpeed = Mathf.Lerp(car.defaultValues.turnSpeed, car.maxValues.turnSpeed, (float)CloudPlayerPrefs.Instance.GetInt(carName + "handlingCount", 0) / (float)car.handlingCount),
+            boostMaxSpeed = Mathf.Lerp(car.defaultValues.boostMaxSpeed, car.maxValues.boostMaxSpeed, (float)CloudPlayerPrefs.Instance.GetInt(carName + "nitroCount", 0) / (float)car.nitroCount),
+            boostPerSecond = Mathf.Lerp(car.defaultValues.boostPerSecond, car.maxValues.boostPerSecond, (float)CloudPlayerPrefs.Instance.GetInt(carName + "nitroCount", 0) / (float)car.nitroCount),
+            offroad = Mathf.Lerp(car.defaultValues.offroad, car.maxValues.offroad, (float)CloudPlayerPrefs.Instance.GetInt(carName + "offroadCount", 0) / (float)car.offroadCount),
         };
     }
 
@@ -248,18 +248,18 @@ public class CarManager : MonoBehaviour
     /// Bot stats run from 75% of the defaults at t = 0 to the full maximum at t = 1, so easy bots
     /// are weaker than a stock car.
     /// </summary>
-    public CarProperties.Values GetUpgrades(StoredCar values, string carName, float t)
+    public CarProperties.Values GetUpgrades(StoredCar car, string carName, float t)
     {
         CarProperties.Values data = new CarProperties.Values();
         float baseMulti = 0.75f;
-        data.normalMaxSpeed = Mathf.Lerp(Mathf.Max(0, baseMulti * values.defaultValues.normalMaxSpeed), values.maxValues.normalMaxSpeed, t);
-        data.acceleration = Mathf.Lerp(Mathf.Max(0, baseMulti * values.defaultValues.acceleration), values.maxValues.acceleration, t);
-        data.driftFriction = Mathf.Lerp(Mathf.Max(0, baseMulti * values.defaultValues.driftFriction), values.maxValues.driftFriction, t);
-        data.normalfriction = Mathf.Lerp(Mathf.Max(0, baseMulti * values.defaultValues.normalfriction), values.maxValues.normalfriction, t);
-        data.turnSpeed = Mathf.Lerp(Mathf.Max(0, baseMulti * values.defaultValues.turnSpeed), values.maxValues.turnSpeed, t);
-        data.boostMaxSpeed = Mathf.Lerp(Mathf.Max(0, baseMulti * values.defaultValues.boostMaxSpeed), values.maxValues.boostMaxSpeed, t);
-        data.boostPerSecond = Mathf.Lerp(Mathf.Max(0, baseMulti * values.defaultValues.boostPerSecond), values.maxValues.boostPerSecond, t);
-        data.offroad = Mathf.Lerp(Mathf.Max(0, baseMulti * values.defaultValues.offroad), values.maxValues.offroad, t);
+        data.normalMaxSpeed = Mathf.Lerp(Mathf.Max(0, baseMulti * car.defaultValues.normalMaxSpeed), car.maxValues.normalMaxSpeed, t);
+        data.acceleration = Mathf.Lerp(Mathf.Max(0, baseMulti * car.defaultValues.acceleration), car.maxValues.acceleration, t);
+        data.driftFriction = Mathf.Lerp(Mathf.Max(0, baseMulti * car.defaultValues.driftFriction), car.maxValues.driftFriction, t);
+        data.normalfriction = Mathf.Lerp(Mathf.Max(0, baseMulti * car.defaultValues.normalfriction), car.maxValues.normalfriction, t);
+        data.turnSpeed = Mathf.Lerp(Mathf.Max(0, baseMulti * car.defaultValues.turnSpeed), car.maxValues.turnSpeed, t);
+        data.boostMaxSpeed = Mathf.Lerp(Mathf.Max(0, baseMulti * car.defaultValues.boostMaxSpeed), car.maxValues.boostMaxSpeed, t);
+        data.boostPerSecond = Mathf.Lerp(Mathf.Max(0, baseMulti * car.defaultValues.boostPerSecond), car.maxValues.boostPerSecond, t);
+        data.offroad = Mathf.Lerp(Mathf.Max(0, baseMulti * car.defaultValues.offroad), car.maxValues.offroad, t);
         return data;
     }
 
