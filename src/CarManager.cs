@@ -96,7 +96,7 @@ public class CarManager : MonoBehaviour
         }
         else
         {
-            car = (Instantiate(BaseCar, pos, rot) as GameObject).GetComponent<ArcadeCarController>();
+            car = Instantiate(BaseCar, pos, rot).GetComponent<ArcadeCarController>();
         }
         car.carType = type;
         AttachToCar(car, carName, skin, difficulty);
@@ -116,7 +116,7 @@ public class CarManager : MonoBehaviour
     //Equips a car model to a physix controller
     public void AttachToCar(ArcadeCarController baseCar, string carName, string textureName, int skin, float difficulty)
     {
-        GameObject stored = GameObject.Instantiate(Resources.Load<GameObject>("Cars/" + carName)) as GameObject;
+        GameObject stored = GameObject.Instantiate(Resources.Load<GameObject>("Cars/" + carName));
         StoredCar storedCar = stored.GetComponent<StoredCar>();
 
         Rigidbody baseRigidbody = baseCar.GetComponent<Rigidbody>();
