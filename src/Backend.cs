@@ -417,10 +417,10 @@ public class Backend : MonoBehaviour
 
     public void StartRankedGame(string game_id, Action<JsonResponse> callback)
     {
-        JsonObject scoreObject = new JsonObject();
-        scoreObject["game_id"] = game_id;
+        JsonObject parameters = new JsonObject();
+        parameters["game_id"] = game_id;
 
-        RequestJSON("/game/start", scoreObject, callback);
+        RequestJSON("/game/start", parameters, callback);
     }
 
     public void EndRankedGame(string game_id, float score, Action<JsonResponse> callback)
@@ -434,8 +434,8 @@ public class Backend : MonoBehaviour
 
     public void GetRankings(String range, String country, Action<JsonResponse> callback)
     {
-        var Url = String.Format("/rank/list/{0}/{1}", range, country);
-        RequestJSON(Url, null, callback);
+        var url = String.Format("/rank/list/{0}/{1}", range, country);
+        RequestJSON(url, null, callback);
     }
 
     public void GetPlayerProfile(string device, Action<JsonResponse> callback)
