@@ -72,10 +72,10 @@ public class CarUpgradeManager : MonoBehaviour
         // Blends a square curve with a straight line from startPrice to maxPrice. Example,
         // defaults, level 4, 2 upgrades: index 5, square part 1273.44, linear part 6685 since
         // 49500/40 is integer division to 1237, mix 2626.33.
-        float price1 = ((maxPrice-startPrice) / Mathf.Pow(maxID,2)) * Mathf.Pow(priceID,2) + startPrice;
-        float price2 = ((maxPrice - startPrice)/maxID) * priceID + startPrice;
+        float squarePrice = ((maxPrice-startPrice) / Mathf.Pow(maxID,2)) * Mathf.Pow(priceID,2) + startPrice;
+        float linearPrice = ((maxPrice - startPrice)/maxID) * priceID + startPrice;
 
-        float price = (price1 * 0.75f + price2 * 0.25f) * upgradeData.multiplier;
+        float price = (squarePrice * 0.75f + linearPrice * 0.25f) * upgradeData.multiplier;
 
         // Rounds up to the next priceRounder step, so 2626.33 becomes 2700.
         int roundPrice = (int) Mathf.Ceil(price / priceRounder) * priceRounder;
