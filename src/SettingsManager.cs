@@ -48,9 +48,9 @@ public class SettingsManager : MonoBehaviour {
     }
 
     void SetResolution() {
-        var t = ParseResolution();
-        Debug.Log ("Set resolution " + t.width +"x"+ t.height + (Screen.fullScreen ? " fullscreen" : " windowed"));
-        Screen.SetResolution(t.width, t.height, Screen.fullScreen);
+        var resolution = ParseResolution();
+        Debug.Log ("Set resolution " + resolution.width +"x"+ resolution.height + (Screen.fullScreen ? " fullscreen" : " windowed"));
+        Screen.SetResolution(resolution.width, resolution.height, Screen.fullScreen);
     }
 
     /// <summary>
