@@ -320,9 +320,9 @@ public class PhotonHelper : Photon.MonoBehaviour {
 				if (PhotonNetwork.room != null && PhotonNetwork.room.playerCount >= minimumPlayers) {
 						matchmakingTimer += Time.deltaTime;
 
-						int lockSlots = matchMakingPlayers - PhotonNetwork.room.playerCount;
+						int emptySlots = matchMakingPlayers - PhotonNetwork.room.playerCount;
 
-						if (lockSlots == 0 || matchmakingTimer >= lockSlots * waitForPlayers) {
+						if (emptySlots == 0 || matchmakingTimer >= emptySlots * waitForPlayers) {
 								if (PhotonNetwork.isMasterClient) {
 										Debug.Log ("Matchmaking: ready");
 										gameRoomJoined = true;
