@@ -244,8 +244,8 @@ public class RankSystem : Photon.MonoBehaviour
 							{
 								for (int i = 0; i < array.Count; i++)
 								{
-									JsonObject dataI = (JsonObject)array[i];
-									string device = dataI.GetString("device", string.Empty);
+									JsonObject entry = (JsonObject)array[i];
+									string device = entry.GetString("device", string.Empty);
 
 									if (device == Backend.Instance.myDevice)
 									{
