@@ -74,12 +74,12 @@ public class MultiplayerTestClient : MonoBehaviour
         Race.OnRaceStart -= OnRaceStart;
     }
 
-    void OnCarInstantiated(ArcadeCarController obj)
+    void OnCarInstantiated(ArcadeCarController car)
     {
         if (AIEnabled)
         {
             // Applies to each car as it spawns, not to cars already present.
-            obj.input.controlType = ControlType.AI;
+            car.input.controlType = ControlType.AI;
         }
     }
 
