@@ -126,9 +126,9 @@ public class MenuStateController : MonoBehaviour
 		SingleRaceMenu.AddNode(MenuState.GARAGE);
 		SingleRaceMenu.AddNode(MenuState.SINGLE_RACE_OPTIONS);
 
-		var GerandPrixMenu = SinglePlayer.AddNode(MenuState.GRAND_PRIX);
+		var GrandPrixMenu = SinglePlayer.AddNode(MenuState.GRAND_PRIX);
 
-		var CupMenu = GerandPrixMenu.AddNode(MenuState.CUP_MENU);
+		var CupMenu = GrandPrixMenu.AddNode(MenuState.CUP_MENU);
 		var CupGarage = CupMenu.AddNode(MenuState.GARAGE);
 
 		multiPlayer.AddNode(MenuState.PROFILE);
