@@ -244,7 +244,7 @@ public class CarSelector : MonoBehaviour, IBeginDragHandler, IDragHandler, IEndD
     {
         selectedCar = cars[ID].GetComponent<StoredCar>();
 
-        CarProperties.Values prices = CarManager.Instance.GetUpgrades(selectedCar, selectedCar.prefabName);
+        CarProperties.Values upgrades = CarManager.Instance.GetUpgrades(selectedCar, selectedCar.prefabName);
 
         // Each bar gets default and max values, the saved upgrade count, and the car's upgrade
         // total.

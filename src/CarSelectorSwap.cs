@@ -164,7 +164,7 @@ public class CarSelectorSwap : MonoBehaviour, IBeginDragHandler, IDragHandler, I
     {
         selectedCar = cars[ID].GetComponent<StoredCar>();
 
-        CarProperties.Values prices = CarManager.Instance.GetUpgrades(selectedCar, selectedCar.prefabName);
+        CarProperties.Values upgrades = CarManager.Instance.GetUpgrades(selectedCar, selectedCar.prefabName);
 
         speedBar.UpdateStats(selectedCar.defaultValues.normalMaxSpeed, selectedCar.maxValues.normalMaxSpeed, CloudPlayerPrefs.Instance.GetInt(selectedCar.prefabName + "speedCount", 0), selectedCar.speedCount);
         accelerationBar.UpdateStats(selectedCar.defaultValues.acceleration, selectedCar.maxValues.acceleration, CloudPlayerPrefs.Instance.GetInt(selectedCar.prefabName + "accelerationCount", 0), selectedCar.accelerationCount);
