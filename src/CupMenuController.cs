@@ -47,7 +47,7 @@ public class CupMenuController : BaseMenuController {
         for(int i=0; i < cup.tracks.Count; i++) {
             TrackDef track = cup.tracks[i];
 
-            GameObject item = (GameObject)Instantiate(levelItemPrefab, levelItemRoot, false);
+            GameObject item = Instantiate(levelItemPrefab, levelItemRoot, false);
             CupLevelItem levelItem = item.GetComponent<CupLevelItem>();
             // The first uncompleted track is still playable; every track after it is locked.
             levelItem.SetLevel(track, !clickable);

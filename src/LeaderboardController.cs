@@ -284,7 +284,7 @@ public class LeaderboardController : BaseMenuController
 		var scale = 50;
 		// Each row is taken as 50 units tall. Example: a content offset of 175 gives CeilToInt
 		// 175, 175 / 50 = 3, so the rows show entries 3 to 14.
-		currentIndex = (int)(Mathf.CeilToInt(itemRoot.localPosition.y) / scale);
+		currentIndex = Mathf.CeilToInt(itemRoot.localPosition.y) / scale;
 		// Only scrolls when the last row still has an entry and the index is not negative, so
 		// dataList is never indexed past its end.
 		if (currentIndex != previousIndex && currentIndex + itemList.Count - 1 < dataList.Count && currentIndex >= 0)
