@@ -223,7 +223,7 @@ public class LeaderboardController : BaseMenuController
 				{
 					var json = (SimpleJson.JsonObject)_item;
 					// Read outside the click handler so each row opens its own player's profile.
-					var dev = json.GetString("device");
+					var device = json.GetString("device");
 
 					var data = new LeaderboardItem.Data
 					{
@@ -233,11 +233,11 @@ public class LeaderboardController : BaseMenuController
 						sprite = defaultPlayerIcon,
 						onClick = () =>
 						{
-							Backend.Instance.GetPlayerProfile(dev, (json2) =>
+							Backend.Instance.GetPlayerProfile(device, (response) =>
 							{
-								if (json2.success)
+								if (response.success)
 								{
-									ProfileData.ProfileToShow = new Profile((SimpleJson.JsonObject)json2.json["profile"]);
+									ProfileData.ProfileToShow = new Profile((SimpleJson.JsonObject)response.json["profile"]);
 
 									AnimateOut();
 									MenuStateController.Instance.InvokeMenu(MenuState.PROFILE);
