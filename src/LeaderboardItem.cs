@@ -18,8 +18,8 @@ public class LeaderboardItem : MonoBehaviour {
     /// </summary>
     public void SetData(Data data) {
         canClick = true;
-        bool color = data.rank % 2 == 0;
-        GetComponent<Graphic>().color = color ? evenColor : oddColor;
+        bool even = data.rank % 2 == 0;
+        GetComponent<Graphic>().color = even ? evenColor : oddColor;
         OnClick = data.onClick;
         nameText.text = data.rank + ". " + data.player;
         timeText.text = data.score;
@@ -27,8 +27,8 @@ public class LeaderboardItem : MonoBehaviour {
 
 
         // Aspect ratio; a 2:1 sprite gets a 100x50 icon at fixed 50 height.
-        float imgWidth = data.sprite.rect.width / data.sprite.rect.height;
-        icon.rectTransform.SetSizeWithCurrentAnchors(RectTransform.Axis.Horizontal, 50f * imgWidth);
+        float aspect = data.sprite.rect.width / data.sprite.rect.height;
+        icon.rectTransform.SetSizeWithCurrentAnchors(RectTransform.Axis.Horizontal, 50f * aspect);
         icon.rectTransform.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, 50f);
     }
 
