@@ -43,12 +43,12 @@ public class MatchMakingController : BaseMenuController
 
 				// Ordering by player ID keeps each player in the same slot between frames; only
 				// four slots are filled, so items needs at least four entries.
-				var list = PhotonNetwork.playerList.OrderBy(p => p.ID).ToList();
+				var players = PhotonNetwork.playerList.OrderBy(p => p.ID).ToList();
 				for (int i = 0; i < 4; i++)
 				{
-					if (i < list.Count)
+					if (i < players.Count)
 					{
-						items[i].SetInfo(true, list[i]);
+						items[i].SetInfo(true, players[i]);
 					}
 					else
 					{
