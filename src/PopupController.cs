@@ -19,7 +19,7 @@ public class PopupController : MonoBehaviour {
 	private bool enabled = false;
 
 	private float autoCloseTimer = 0.0f;
-	private bool useAutoCloseTImer = true;
+	private bool useAutoCloseTimer = true;
 
 	private bool clickToClose = true;
 
@@ -53,7 +53,7 @@ public class PopupController : MonoBehaviour {
 			stripe.transform.localPosition = endPosition;
 		}
 
-		useAutoCloseTImer = autoClose;
+		useAutoCloseTimer = autoClose;
 		this.clickToClose = clickToClose;
 
 		InputEater.SetActive(true);
@@ -86,7 +86,7 @@ public class PopupController : MonoBehaviour {
 		if (enabled) {
 			// With both options on, a click or 1.5 seconds of display closes it, whichever comes
 			// first.
-			if ((Input.GetMouseButtonDown(0) && clickToClose) || (useAutoCloseTImer && autoCloseTimer >= 1.5f)) {
+			if ((Input.GetMouseButtonDown(0) && clickToClose) || (useAutoCloseTimer && autoCloseTimer >= 1.5f)) {
 				Hide(true);
 			}
 		}
