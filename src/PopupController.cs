@@ -16,7 +16,7 @@ public class PopupController : MonoBehaviour {
 
 	private ActionHandler actionHandler;
 
-	private bool enabled = false;
+	private bool showing = false;
 
 	private float autoCloseTimer = 0.0f;
 	private bool useAutoCloseTimer = true;
@@ -37,7 +37,7 @@ public class PopupController : MonoBehaviour {
 	public void Show(string message, bool autoClose=true, bool clickToClose=true, bool animate=true) {
 		autoCloseTimer = 0.0f;
 
-		enabled = true;
+		showing = true;
 		text.text = message;
 
 		actionHandler.ClearActions();
@@ -64,7 +64,7 @@ public class PopupController : MonoBehaviour {
 		InputEater.SetActive(false);
 		FadeBackground.SetActive(false);
         
-        enabled = false;
+        showing = false;
 
         actionHandler.ClearActions();
 
@@ -83,7 +83,7 @@ public class PopupController : MonoBehaviour {
 		// message is up.
 		autoCloseTimer += Time.deltaTime;
 
-		if (enabled) {
+		if (showing) {
 			// With both options on, a click or 1.5 seconds of display closes it, whichever comes
 			// first.
 			if ((Input.GetMouseButtonDown(0) && clickToClose) || (useAutoCloseTimer && autoCloseTimer >= 1.5f)) {
