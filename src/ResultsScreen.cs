@@ -74,16 +74,16 @@ public class ResultsScreen : MonoBehaviour
 		return car.IsLocal() ? Backend.Instance.myDevice : car.GetPhotonView().owner.name;
 	}
 
-	void GetValues(List<float> list, out float sum, out float smallest)
+	void GetValues(List<float> lapTimes, out float sum, out float smallest)
 	{
 		sum = 0;
 		smallest = 0;
-		foreach (float val in list)
+		foreach (float lapTime in lapTimes)
 		{
-			sum += val;
-			if(smallest == 0 || val < smallest)
+			sum += lapTime;
+			if(smallest == 0 || lapTime < smallest)
 			{
-				smallest = val;
+				smallest = lapTime;
 			}
 		}
 	}
