@@ -51,8 +51,8 @@ public class SliderSelectionController : MonoBehaviour
             // gives index 2, and 1.0 gives 4, which is clamped to 3.
             var range = slider.maxValue - slider.minValue;
             var step = range / valueList.Count;
-            var iv = (int)(slider.value / step);
-            label = valueList[Mathf.Clamp(iv, 0, valueList.Count - 1)];
+            var index = (int)(slider.value / step);
+            label = valueList[Mathf.Clamp(index, 0, valueList.Count - 1)];
         }        
 
         optionsTitle.text = title + label + suffix;
