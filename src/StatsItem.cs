@@ -22,8 +22,7 @@ public class StatsItem : MonoBehaviour {
 		// baseValue and maxUpgrade are fractions of this item's width. Example: width 200, base
 		// 0.4, max 0.7 gives bars of 80 and 60.
 		float width = GetComponent<RectTransform>().sizeDelta.x;
-		float width1 = width * baseValue; 
-		baseImage.SetSizeWithCurrentAnchors(RectTransform.Axis.Horizontal, width1);
+		baseImage.SetSizeWithCurrentAnchors(RectTransform.Axis.Horizontal, width * baseValue);
 		upgradeRangeImage.SetSizeWithCurrentAnchors(RectTransform.Axis.Horizontal, (maxUpgrade - baseValue) * width);
 
 		// The first upgradeCount pieces are shown; of those, the first upgrades pieces use
