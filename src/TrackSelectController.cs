@@ -13,12 +13,12 @@ public class TrackSelectController : BaseMenuController
         // and OnEnable skips it.
         if (Selectors.childCount < 1)
         {
-            foreach (var pair in LevelManager.Instance.levels)
+            foreach (var level in LevelManager.Instance.levels)
             {
                 var newLevel = Instantiate(TrackSelectorPrefab).GetComponent<LevelButton>();
                 newLevel.ShowSelectedLevel = false;
                 newLevel.transform.SetParent(Selectors, false);
-                newLevel.SetContent(pair);
+                newLevel.SetContent(level);
                 // Each button passes its level back. The random button passes null, which
                 // OnTrackSelect treats as a random track.
                 newLevel.OnClick += (_level) => {
