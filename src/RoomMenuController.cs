@@ -43,19 +43,19 @@ public class RoomMenuController : BaseMenuController
         // remains is destroyed below.
         var removeRooms = new List<string>(roomItems.Keys);
 
-        foreach (var pair in PhotonNetwork.GetRoomList())
+        foreach (var roomInfo in PhotonNetwork.GetRoomList())
         {
             // Closed rooms are skipped, so they also fall into the removal list and disappear from
             // the menu.
-            if (!pair.open)
+            if (!roomInfo.open)
                 continue;
 
             RoomItemHelper room = null;
-            if (!roomItems.ContainsKey(pair.name))
+            if (!roomItems.ContainsKey(roomInfo.name))
             {                
                 room = Instantiate(roomPrefab).GetComponent<RoomItemHelper>();
                 room.transform.SetParent(itemRoot, false);
-                roomItems[pair.name] = room;
+                roomItems[roomInfo.name] = room;
                 // New entries stay hidden for 0.2 s before appearing, giving a short staggered
                 // pop-in.
                 room.gameObject.SetActive(false);
@@ -63,22 +63,22 @@ public class RoomMenuController : BaseMenuController
             }
             else
             {
-                room = roomItems[pair.name];
+                room = roomItems[roomInfo.name];
             }
 
             // The "name" custom property takes priority as the display name. The room's network
             // name is the fallback.
-            if (pair.customProperties.ContainsKey("name"))
+            if (roomInfo.customProperties.ContainsKey("name"))
             {
-                room.friendlyName.text = pair.customProperties["name"].ToString();
+                room.friendlyName.text = roomInfo.customProperties["name"].ToString();
             }else
             {
-                room.friendlyName.text = pair.name;
+                room.friendlyName.text = roomInfo.name;
             }
             
-            room.roomName = pair.name;
-            room.players.text = pair.playerCount + "/" + pair.maxPlayers;
-            removeRooms.Remove(pair.name);
+            room.roomName = roomInfo.name;
+            room.players.text = roomInfo.playerCount + "/" + roomInfo.maxPlayers;
+            removeRooms.Remove(roomInfo.name);
         }
 
         foreach(var name in removeRooms)
