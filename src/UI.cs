@@ -142,14 +142,14 @@ public class UI : MonoBehaviour {
 		var car = CameraController.Instance.target.GetComponent<ArcadeCarController>();
 		// Steps through the player list from the currently watched car's owner, wrapping at both
 		// ends.
-		var player = Race.Instance.Players.IndexOf(car.GetPhotonView().owner);
-		player += side;
-		if (player < 0) {
-			player = Race.Instance.Players.Count - 1;
-		} else if (player >= Race.Instance.Players.Count) {
-			player = 0;
+		var index = Race.Instance.Players.IndexOf(car.GetPhotonView().owner);
+		index += side;
+		if (index < 0) {
+			index = Race.Instance.Players.Count - 1;
+		} else if (index >= Race.Instance.Players.Count) {
+			index = 0;
 		}
-		CameraController.Instance.SetTarget (GameManager.Instance.MultiplayerCars[Race.Instance.Players[player]], false);
+		CameraController.Instance.SetTarget (GameManager.Instance.MultiplayerCars[Race.Instance.Players[index]], false);
 	}
 
 	void Update () {
