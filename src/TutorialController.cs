@@ -73,8 +73,8 @@ public class TutorialController : MonoBehaviour
         rightHide.gameObject.SetActive(false);
         boostBG.gameObject.SetActive(false);
         boostHide.gameObject.SetActive(false);
-        leftText.gameObject.SetActive(false);
-        rightText.gameObject.SetActive(false);
-        boostText.gameObject.SetActive(false);
+        leftText.SetActive(false);
+        rightText.SetActive(false);
+        boostText.SetActive(false);
     }
 }
