@@ -45,13 +45,13 @@ public class UIColorController : MonoBehaviour
         {
             // Darkening approaches at 40x per second and restoring at 10x. Unscaled time keeps it
             // working while the game is paused.
-            var animTimer = Time.unscaledDeltaTime * 40.0f;
+            var animStep = Time.unscaledDeltaTime * 40.0f;
             if (animTTo <= 0.0f)
             {
-                animTimer = Time.unscaledDeltaTime * 10.0f;
+                animStep = Time.unscaledDeltaTime * 10.0f;
             }
 
-            animT = Mathf.Lerp(animT, animTTo, animTimer);
+            animT = Mathf.Lerp(animT, animTTo, animStep);
 
             // The value snaps to the target within 0.001 to end the exponential approach.
             if (Mathf.Abs(animT - animTTo) < 0.001f)
