@@ -127,15 +127,15 @@ public class UIGenerator : MonoBehaviour {
 
         start = 4;
         // Local press colour, distinct from the shadowColor field used for the shadow quad.
-        Color shadowColor = new Color(0.02f, 0.15f, 0.59f);
+        Color pressedColor = new Color(0.02f, 0.15f, 0.59f);
         Color fillColorEnd = new Color(0f, 0.4f, 0.8f);
 
-        colors[start] = Color.Lerp(highLightColor, shadowColor, t);
-        colors[start + 1] = Color.Lerp(Color.Lerp(highLightColor, fillColor, 0.85f), shadowColor, t);
-        colors[start + 2] = Color.Lerp(Color.Lerp(highLightColor, fillColor, 0.4f), shadowColor, t);
+        colors[start] = Color.Lerp(highLightColor, pressedColor, t);
+        colors[start + 1] = Color.Lerp(Color.Lerp(highLightColor, fillColor, 0.85f), pressedColor, t);
+        colors[start + 2] = Color.Lerp(Color.Lerp(highLightColor, fillColor, 0.4f), pressedColor, t);
         colors[start + 3] = Color.Lerp(fillColor, Color.Lerp(fillColor, fillColorEnd, 0.5f), t); 
         colors[start + 4] = Color.Lerp(fillColor, fillColorEnd, t); 
-        colors[start + 5] = Color.Lerp(fillColor, shadowColor, t);
+        colors[start + 5] = Color.Lerp(fillColor, pressedColor, t);
 
         mesh.colors = colors.ToArray();
     }
