@@ -21,13 +21,13 @@ public class UpgradeItemController : MonoBehaviour
 
     }
 
-    public void SetInfo(StoredCar car, int price, bool button)
+    public void SetInfo(StoredCar car, int price, bool canUpgrade)
     {
 
-        // The button flag selects between the buy button and the maxed-out marker. The two are
+        // The canUpgrade flag selects between the buy button and the maxed-out marker. The two are
         // never shown together.
-        priceButton.SetActive(button);
-        maxedOut.SetActive(!button);
+        priceButton.SetActive(canUpgrade);
+        maxedOut.SetActive(!canUpgrade);
         this.price = price;
         priceLabel.text = this.price.ToString();
 
