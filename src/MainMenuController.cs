@@ -14,7 +14,7 @@ public class MainMenuController : BaseMenuController
 
 	public Image PriceImage;
 
-	private int previousInt;
+	private int previousSecondsLeft;
 
 	// Use this for initialization
 	void Awake()
@@ -55,20 +55,20 @@ public class MainMenuController : BaseMenuController
 	{
 		// Seconds until the challenge ends, plus 2 so the countdown reaches zero a little after
 		// EndsOn. Example: EndsOn 100.0 at realtime 90.4 gives 9 + 2 = 11.
-		int intTime = (int)(DailyChallengeHelper.Instance.EndsOn - Time.realtimeSinceStartup) + 2;
-		if (intTime < 0)
+		int secondsLeft = (int)(DailyChallengeHelper.Instance.EndsOn - Time.realtimeSinceStartup) + 2;
+		if (secondsLeft < 0)
 		{
-			intTime = 0;
+			secondsLeft = 0;
 		}
 
 		// Text and refetch run only when the whole second changes, so Fetch fires once when the
 		// count hits 0, not every frame.
-		if (DailyChallengeHelper.Instance.FetchCompleted && previousInt != intTime)
+		if (DailyChallengeHelper.Instance.FetchCompleted && previousSecondsLeft != secondsLeft)
 		{
-			previousInt = intTime;
-			NextChallengeText.text = "Next challenge in:\n" + Utils.HumanTime(intTime);
+			previousSecondsLeft = secondsLeft;
+			NextChallengeText.text = "Next challenge in:\n" + Utils.HumanTime(secondsLeft);
 
-			if (intTime == 0)
+			if (secondsLeft == 0)
 			{
 				DailyChallengeHelper.Instance.Fetch();
 			}
