@@ -73,19 +73,19 @@ public class CarUnlockMenuController : MonoBehaviour {
         // Each button is set from whether the car already owns its part type.
         for (int i = 0; i < partButtons.Count; i++)
         {
-            bool available = false;
+            bool owned = false;
 
             for (int j = 0; j < parts.Count; j++)
             {
                 if (partButtons[i].partType == parts[j])
                 {
                     Debug.Log("has part");
-                    available = true;
+                    owned = true;
                     break;
                 }
             }
 
-            partButtons[i].Set(available);
+            partButtons[i].Set(owned);
         }
     }
 }
