@@ -186,8 +186,8 @@ public class UI : MonoBehaviour {
 		PlayerList.transform.parent.gameObject.SetActive(false);
 		
 		if (Race.Instance.IsSpectating) {
-			var mouseLeft = false;
-			var mouseRight = false;
+			var tapLeft = false;
+			var tapRight = false;
 			
 			// Taps only count in the lower 60% of the screen; left half goes to the previous
 			// player, right half to the next.
@@ -199,21 +199,21 @@ public class UI : MonoBehaviour {
 					
 					if(touch.position.x < Screen.width / 2f) {
 						if(touch.position.y < Screen.height * buttonHeight) {
-							mouseLeft = true;
+							tapLeft = true;
 						}
 					}
 					if(touch.position.x > Screen.width / 2f) {
 						if(touch.position.y < Screen.height * buttonHeight) {
-							mouseRight = true;
+							tapRight = true;
 						}
 					}
 				}
 			}
 			
 			// Left takes precedence when both sides are tapped in one frame.
-			if (mouseLeft || Input.GetKeyDown (KeyCode.LeftArrow)) {
+			if (tapLeft || Input.GetKeyDown (KeyCode.LeftArrow)) {
 				NextSpectator (-1);
-			} else if (mouseRight || Input.GetKeyDown (KeyCode.RightArrow)) {
+			} else if (tapRight || Input.GetKeyDown (KeyCode.RightArrow)) {
 				NextSpectator (1);
 			}
 		} else {
