@@ -223,7 +223,7 @@ public class LeaderboardController : BaseMenuController
 				{
 					var json = (SimpleJson.JsonObject)_item;
 					// Read outside the click handler so each row opens its own player's profile.
-					var dev = json.GetString("device");
+					var device = json.GetString("device");
 
 					var data = new LeaderboardItem.Data
 					{
@@ -233,11 +233,11 @@ public class LeaderboardController : BaseMenuController
 						sprite = defaultPlayerIcon,
 						onClick = () =>
 						{
-							Backend.Instance.GetPlayerProfile(dev, (json2) =>
+							Backend.Instance.GetPlayerProfile(device, (response) =>
 							{
-								if (json2.success)
+								if (response.success)
 								{
-									ProfileData.ProfileToShow = new Profile((SimpleJson.JsonObject)json2.json["profile"]);
+									ProfileData.ProfileToShow = new Profile((SimpleJson.JsonObject)response.json["profile"]);
 
 									AnimateOut();
 									MenuStateController.Instance.InvokeMenu(MenuState.PROFILE);
@@ -284,7 +284,7 @@ public class LeaderboardController : BaseMenuController
 		var scale = 50;
 		// Each row is taken as 50 units tall. Example: a content offset of 175 gives CeilToInt
 		// 175, 175 / 50 = 3, so the rows show entries 3 to 14.
-		currentIndex = (int)(Mathf.CeilToInt(itemRoot.localPosition.y) / scale);
+		currentIndex = Mathf.CeilToInt(itemRoot.localPosition.y) / scale;
 		// Only scrolls when the last row still has an entry and the index is not negative, so
 		// dataList is never indexed past its end.
 		if (currentIndex != previousIndex && currentIndex + itemList.Count - 1 < dataList.Count && currentIndex >= 0)
