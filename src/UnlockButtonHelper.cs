@@ -35,7 +35,7 @@ public class UnlockButtonHelper : ButtonHelper
 
         if (active)
         {
-            // A duration of 0 is passed so the state changes without a visible animation.
+            // 0 is the ease position to start from, so the change animates from its beginning.
             SetTargetState(inactiveState, 0.0f);
         }else
         {
